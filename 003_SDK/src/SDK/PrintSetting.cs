@@ -1,0 +1,21 @@
+namespace Vellevia.UsbDev
+{
+    public class PrintSetting
+    {
+        public int Direction { get; set; }
+        public int OffsetH { get; set; }
+        public int OffsetV { get; set; }
+
+        public int PaperType { get; set; } = 1;
+        public int Height { get; set; } = 30;
+        public int Width { get; set; } = 50;
+        public int Gap { get; set; } = 3;
+        public int Speed { get; set; } = 60;
+        public int Deepness { get; set; } = 4;
+        public int Copy { get; set; } = 1;
+        public bool OneByOne { get; set; } = true;
+        public int MaxDotValue { get; set; } = 384;
+        public float DPI { get; set; } = 8f;
+    }
+
+}
