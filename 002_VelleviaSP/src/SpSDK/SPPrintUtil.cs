@@ -306,6 +306,7 @@ namespace Vellevia.SP.SDK {
                                               .FirstOrDefault();
                         if (prtCrt != null) {
                             prtCrt.AddPrintTask(bitmaps, materialWidthmms, printSet);
+                            return true;
                         }
                     } else {
                         var prtCrt = 
@@ -316,6 +317,7 @@ namespace Vellevia.SP.SDK {
                                         .FirstOrDefault();
                         if (prtCrt != null) {
                             prtCrt.AddPrintTask(bitmaps, materialWidthmms, printSet);
+                            return true;
                         }
                     }
                 }

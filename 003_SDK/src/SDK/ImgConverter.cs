@@ -98,7 +98,8 @@ namespace Vellevia.UsbDev
         public void SetImg(Bitmap bmp)
         {
             Dispose();
-            bmp.RotateFlip(RotateFlipType.RotateNoneFlipX); // 灵光的图片翻转, 翻转后平移到只能有头面才能后印到相应位置。具体看界面打印图片
+            bmp = new Bitmap(bmp); // 先转成32位图: libgdiplus 对画过的24位图做90度旋转会崩溃
+            bmp.RotateFlip(RotateFlipType.Rotate90FlipX); // 灵光的图片翻转, 翻转后平移到只能有头面才能后印到相应位置。具体看界面打印图片
             _szBmp = bmp.Size;
             BitmapData bd = bmp.LockBits(new Rectangle(0, 0, _szBmp.Width, _szBmp.Height),
                 ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);

@@ -16,6 +16,19 @@ namespace Vellevia.UsbDev
         public bool OneByOne { get; set; } = true;
         public int MaxDotValue { get; set; } = 384;
         public float DPI { get; set; } = 8f;
+
+        public int MaterialCode { get; set; }
+        public int CutType { get; set; }
+        public float MaterialHeightmm { get; set; }
+        public float MaterialWidthmm { get; set; }
+        public int PrintHeightdot { get; set; }
+        public float MarginLeft { get; set; }
+        public float MarginRight { get; set; }
+        public float HoleWidth { get; set; }
+        /// <summary>
+        /// 切刀间隔(每几张切一次)
+        /// </summary>
+        public int Interval { get; set; } = 1;
     }
 
 }

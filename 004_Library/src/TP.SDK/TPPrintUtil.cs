@@ -345,6 +345,7 @@ namespace Vellevia.TP.SDK
                         if (frmlibusbprintcrt != null)
                         {
                             frmlibusbprintcrt.AddPrintTask(bmps, widthmms, ps);
+                            return true;
                         }
                     }
                     else
@@ -353,6 +354,7 @@ namespace Vellevia.TP.SDK
                         if (frmprintcrt != null)
                         {
                             frmprintcrt.AddPrintTask(bmps, widthmms, ps);
+                            return true;
                         }
                     }
 
@@ -431,6 +433,16 @@ namespace Vellevia.TP.SDK
                         frmLibUsbPrintCrts.Add(new frmLibUsbPrintCrt(devicePath));
                         list.Add(devicePath);
                     }
+                }
+            }
+
+            //USB(非HID)设备
+            foreach (string devicePath in UsbCtrlFunc.GetDevPaths())
+            {
+                if (UsbCtrlFunc.IsTP(UsbCtrlFunc.GetDevType(devicePath)))
+                {
+                    frmPrintCrts.Add(new frmPrintCrt(devicePath));
+                    list.Add(devicePath);
                 }
             }
 

@@ -6,6 +6,7 @@ using System.Drawing.Printing;
 using System.Text;
 using System.Threading;
 using Vellevia.TP.SDK;
+using Vellevia.TP.SDK.Utils;
 
 namespace Vellevia.UsbDev
 {
@@ -183,6 +184,8 @@ namespace Vellevia.UsbDev
             _bCancelled = false;
             _nPrintPageTotalCount = PrintImages.Count;
             _nDevPrintedPageCount = 0;
+            printResult.PrintPageTotalCount = _nPrintPageTotalCount;
+            printResult.DevPrintedPageCount = _nDevPrintedPageCount;
             isTransferdata = false;
 
             var devType = UsbCtrlFunc.GetDevType(DevPath);
@@ -378,6 +381,7 @@ namespace Vellevia.UsbDev
                 else
                 {
                     _nDevPrintedPageCount++;
+                    printResult.DevPrintedPageCount = _nDevPrintedPageCount;
                     if (_nDevPrintedPageCount < _nPrintPageTotalCount)
                     {
                         return true;

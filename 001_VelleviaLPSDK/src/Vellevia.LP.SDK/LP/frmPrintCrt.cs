@@ -191,6 +191,8 @@ namespace Vellevia.UsbDev
             //记录打印页数变量初始化：
             this._nPrintPageTotalCount = this.PrintImages.Count;
             this._nDevPrintedPageCount = 0;
+            printResult.PrintPageTotalCount = this._nPrintPageTotalCount;
+            printResult.DevPrintedPageCount = this._nDevPrintedPageCount;
             isTransferdata = false;
             //对不同的打印机机型重新设置命令的字节码，并向下位机发送打印机状态查询命令，根据状态进行判断
             if (UsbCtrlFunc.IsLP(UsbCtrlFunc.GetDevType(this.DevPath)))
@@ -368,6 +370,7 @@ namespace Vellevia.UsbDev
                     if (this._nDevPrintedPageCount < this._nPrintPageTotalCount)
                     {
                         this._nDevPrintedPageCount++;
+                        printResult.DevPrintedPageCount = this._nDevPrintedPageCount;
                         return true;
                     }
                     else if (_ptFlag.FSTA_REG.sDevBusy == 0

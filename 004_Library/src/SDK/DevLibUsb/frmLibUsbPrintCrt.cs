@@ -859,7 +859,7 @@ namespace Vellevia.UsbDev
             StopPrint();//关闭上一次打印
 
             //8.启动打印
-            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "启动打印..." : "Start printing...");
+            SetMsg(Langage.Equals("zh-CN") ? "启动打印..." : "Start printing...", string.Empty);
             if (!SendCmd(CMD_STATR_PRINT, usValue))
             {
                 SetMsg(string.Empty, Langage.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
@@ -948,11 +948,11 @@ namespace Vellevia.UsbDev
                         }
                         if (_P76ptFlag.FSTA_REG.PrtSta)
                         {
-                            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "打印中..." : "Printing...");
+                            SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                         }
                         else
                         {
-                            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "打印被终止" : "Printing was suspended"); return false;
+                            SetMsg(Langage.Equals("zh-CN") ? "打印被终止" : "Printing was suspended", string.Empty); return false;
                         }
                     }
                 }
@@ -978,12 +978,12 @@ namespace Vellevia.UsbDev
                 }
                 else
                 {
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "打印中..." : "Printing...");
+                    SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                 }
             }
             if (_nDevPrintedPageCount >= _nPrintPageTotalCount)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed");
+                SetMsg(Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed", string.Empty);
             }
             else
             {
@@ -1117,7 +1117,7 @@ namespace Vellevia.UsbDev
             {
                 return 2;
             }
-            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "正在传送数据... ..." : "Data transfering .....");
+            SetMsg(Langage.Equals("zh-CN") ? "正在传送数据... ..." : "Data transfering .....", string.Empty);
 
             byte index = 0x5C;
             ushort value = (ushort)dataSend.Length;
