@@ -1,0 +1,220 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Vellevia.UsbDev;
+using Xunit;
+using LP = Vellevia.LP.SDK;
+using SP = Vellevia.SP.SDK;
+using T50 = Vellevia.T50PRO.SDK;
+using TP = Vellevia.TP.SDK;
+
+namespace SdkTests
+{
+    /// <summary>
+    /// One test a job: through the public entry classes to stubs/printer.
+    /// </summary>
+    public class PrintJobTests : StandIn
+    {
+        const string Done = "打印已完成";
+
+        [Fact]
+        public void LpPrintsEveryCopyOfEveryPage()
+        {
+            string path = PathOf(LP.LPPrintUtil.GetDevicePaths(), "LP0001");
+            var pages = new[] { "Hello", "123" }.Select(text => new LP.SDKPrintPage
+            {
+                Width = 30,
+                DrawObjects = new List<LP.SDKPrintPageDrawObject>
+                {
+                    new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 1, Y = 1, Width = 15, Height = 6, FontName = "Arial", FontSize = "4" },
+                    new LP.SDKPrintPageDrawObject { Format = "QRCODE", Content = text, X = 18, Y = 1, Width = 10, Height = 10 },
+                },
+            }).ToList();
+
+            Assert.True(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet { Copy = 2, Deepness = 6 }, PrintPages = pages }, path));
+
+            var result = LP.LPPrintUtil.GetPrintResult(path);
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal(4, result.PrintPageTotalCount);
+            Assert.Equal(4, result.DevPrintedPageCount);
+            var blocks = Blocks("LP0001");
+            AssertPages(blocks, 4);
+            Assert.All(blocks, b => Assert.Equal(6, (b[3] >> 2) & 0xF));
+            Assert.All(blocks, b => Assert.Equal(160 / 8, b[6]));
+        }
+
+        [Theory]
+        [InlineData("SP0001")]
+        [InlineData("SP0002")]
+        public void SpPrintsOverUsbAndHid(string serial)
+        {
+            string path = PathOf(SP.SPPrintUtil.GetDevicePaths(), serial);
+            var pages = new[] { "Hello", "123" }.Select(text => new SP.SDKPrintPage
+            {
+                DrawObjects = new List<SP.SDKPrintPageDrawObject>
+                {
+                    new SP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
+                    new SP.SDKPrintPageDrawObject { Format = "CODE_128", Content = text, X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
+                },
+            }).ToList();
+            var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5 };
+
+            Assert.True(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = set, PrintPages = pages }, path));
+
+            var result = SP.SPPrintUtil.GetPrintResult(path);
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal(4, result.PrintPageTotalCount);
+            Assert.Equal(4, result.DevPrintedPageCount);
+            var blocks = Blocks(serial);
+            AssertPages(blocks, 4);
+            Assert.All(blocks, b => Assert.Equal(0x25, b[3]));  // material 2, deepness 5
+            Assert.Contains("1a 0002", Requests(serial));       // material set
+            Assert.Equal(serial == "SP0002", Captured(serial).Any(p => p[0] == "packed"));
+        }
+
+        static TP.SDKTPParamter TpLabel(int copy, string text = "Hello", string excel = null, int column = -1)
+        {
+            return new TP.SDKTPParamter
+            {
+                PrintSet = new TP.SDKPrintSet { Copy = copy, MaterialCode = 2, Deepness = 3, PrintHeightdot = 96 },
+                PrintPages = new List<TP.SDKPrintPage>
+                {
+                    new TP.SDKPrintPage
+                    {
+                        Width = 40,
+                        ExcelFilePath = excel,
+                        DrawObjects = new List<TP.SDKPrintPageDrawObject>
+                        {
+                            new TP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, ColumnIndex = column, X = 1, Y = 0, Width = 18, Height = 8, FontName = "Arial", FontSize = "4" },
+                            new TP.SDKPrintPageDrawObject { Format = "QRCODE", Content = text, ColumnIndex = column, X = 22, Y = 0, Width = 8, Height = 8 },
+                        },
+                    },
+                },
+            };
+        }
+
+        /// <summary>TP76 (raw blocks) and TP8.6 (LZMA-packed 4 KiB blocks) over HID.</summary>
+        [Theory]
+        [InlineData("TP0001")]
+        [InlineData("TP0002")]
+        public void TpPrintsOverHid(string serial)
+        {
+            string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), serial);
+
+            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(3), path));
+
+            var result = TP.TPPrintUtil.GetPrintResult(path);
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal("", result.ErrorMsg);
+            Assert.Equal(3, result.PrintPageTotalCount);
+            Assert.Equal(3, result.DevPrintedPageCount);
+            var blocks = Blocks(serial);
+            AssertPages(blocks, 3);
+            Assert.All(blocks, b => Assert.Equal(3, (b[3] >> 2) & 0xF));
+            if (serial == "TP0002")
+            {
+                Assert.Contains(Captured(serial), p => p[0] == "packed");
+                Assert.All(blocks, b => Assert.Equal(2, b[3] >> 6)); // material type 2
+            }
+            else
+            {
+                Assert.Contains("12 0201", Requests(serial));       // check device: material 2, cut 1
+            }
+        }
+
+        [Fact]
+        public void TpPrintsOverUsb()
+        {
+            var paths = TP.TPPrintUtil.GetDevicePaths();
+            string path = PathOf(paths, "TP0003");
+            Assert.DoesNotContain(paths, p => p.EndsWith("#LP0001") || p.EndsWith("#SP0001"));
+
+            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(2), path));
+
+            var result = TP.TPPrintUtil.GetPrintResult(path);
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal(2, result.PrintPageTotalCount);
+            Assert.Equal(2, result.DevPrintedPageCount);
+            // TP76 blocks: columns in bytes 8-9, 12 bytes (96 dots) a column from byte 22
+            var blocks = Blocks("TP0003");
+            Assert.Equal(2 * (int)(40 * 11.8f + 0.5f), blocks.Sum(b => b[8] | b[9] << 8));
+            Assert.Contains("18 0201", Requests("TP0003"));
+            Assert.Contains("11 0000", Requests("TP0003"));  // finish
+        }
+
+        [Fact]
+        public void TpCancelStopsARunningJob()
+        {
+            string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001");
+            var printing = new Thread(() => TP.TPPrintUtil.DoPrint(TpLabel(30), path));
+            printing.Start();
+            var result = TP.TPPrintUtil.GetPrintResult(path);
+            while (string.IsNullOrEmpty(result.PrintDes))
+            {
+                Thread.Sleep(10);
+            }
+            Assert.Equal(TP.DeviceState.Printting, result.State);
+
+            Assert.True(TP.TPPrintUtil.CancelPrint(path));
+            printing.Join();
+
+            Assert.Equal("打印被终止！", result.PrintDes);
+            Assert.Equal(30, result.PrintPageTotalCount);
+            Assert.True(result.DevPrintedPageCount < 30);
+            Assert.Contains("14 0000", Requests("TP0001"));  // stop
+        }
+
+        [Fact]
+        public void TpPrintsOneLabelASpreadsheetRow()
+        {
+            string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001");
+
+            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(1, "unused", Path.GetFullPath("rows.csv"), 0), path));
+
+            var result = TP.TPPrintUtil.GetPrintResult(path);
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal(3, result.DevPrintedPageCount);
+            // the raster of each label: block data up to the page end
+            var labels = new List<string> { "" };
+            foreach (var block in Blocks("TP0001"))
+            {
+                labels[labels.Count - 1] += string.Concat(block.Skip(14));
+                if ((block[2] & 0x04) != 0)
+                {
+                    labels.Add("");
+                }
+            }
+            labels.RemoveAt(labels.Count - 1);
+            Assert.Equal(3, labels.Count);
+            Assert.Equal(3, labels.Distinct().Count());
+        }
+
+        [Fact]
+        public void T50ProPrintsBySerial()
+        {
+            var serials = T50.T50PROPrintUtil.GetDevicePaths();
+            Assert.Contains("T50P0001", serials);
+            var page = new T50.SDKPrintPage
+            {
+                DrawObjects = new List<T50.SDKPrintPageDrawObject>
+                {
+                    new T50.SDKPrintPageDrawObject { Format = "TEXT", Content = "Hello", X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
+                    new T50.SDKPrintPageDrawObject { Format = "EAN_13", Content = "692000000001", X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
+                },
+            };
+            var set = new T50.SDKPrintSet { Copy = 2, PaperType = 2, Deepness = 7 };
+
+            Assert.True(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = set, PrintPages = new List<T50.SDKPrintPage> { page } }, "T50P0001"));
+
+            var result = T50.T50PROPrintUtil.GetPrintResult("T50P0001");
+            Assert.Equal(Done, result.PrintDes);
+            Assert.Equal(2, result.PrintPageTotalCount);
+            Assert.Equal(2, result.DevPrintedPageCount);
+            var blocks = Blocks("T50P0001");
+            AssertPages(blocks, 2);
+            Assert.All(blocks, b => Assert.Equal(0x27, b[3]));  // paper type 2, deepness 7
+            Assert.Equal(2 * 50 * 8, blocks.Sum(b => b[4]));    // 50 mm at 8 dots/mm a page
+        }
+    }
+}
