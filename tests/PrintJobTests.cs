@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Vellevia.UsbDev;
 using Xunit;
@@ -188,6 +193,81 @@ namespace SdkTests
             labels.RemoveAt(labels.Count - 1);
             Assert.Equal(3, labels.Count);
             Assert.Equal(3, labels.Distinct().Count());
+        }
+
+        /// <summary>
+        /// Images from a file and from a URL, page rotation and Repeat, as TP renders them:
+        /// 144-dot columns, the 96-dot page centred from dot 24.
+        /// </summary>
+        [Fact]
+        public void TpRendersImagesRotationAndRepeat()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "vellevia-square.png");
+            Square(8).Save(file, ImageFormat.Png);
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string url = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/square.png";
+            server.Stop();
+            var http = new HttpListener();
+            http.Prefixes.Add(url.Replace("square.png", ""));
+            http.Start();
+            var serving = new Thread(() =>
+            {
+                var context = http.GetContext();
+                Square(6).Save(context.Response.OutputStream, ImageFormat.Png);
+                context.Response.Close();
+            });
+            serving.Start();
+            var set = new TP.SDKPrintSet { MaterialCode = 2, PrintHeightdot = 96 };
+            var pages = new List<TP.SDKPrintPage>
+            {
+                new TP.SDKPrintPage { Width = 40, Repeat = 2, DrawObjects = new List<TP.SDKPrintPageDrawObject> { new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = file, Width = 2, Height = 2, FontSize = "1" } } },
+                new TP.SDKPrintPage { Width = 40, Rotate = 3, DrawObjects = new List<TP.SDKPrintPageDrawObject> { new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = url, Width = 2, Height = 2, FontSize = "1" } } },
+            };
+            string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001");
+            DateTime start = DateTime.Now.AddSeconds(-1);
+
+            Assert.True(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = set, PrintPages = pages }, path));
+            serving.Join();
+            http.Stop();
+
+            Assert.Equal(3, TP.TPPrintUtil.GetPrintResult(path).DevPrintedPageCount);
+            Assert.True(File.GetLastWriteTime("print.bmp") >= start);
+            // dark dots of each label: (column, dot)
+            var labels = new List<List<(int, int)>> { new List<(int, int)>() };
+            int column = 0;
+            foreach (var block in Blocks("TP0001"))
+            {
+                for (int c = 0; c < (block[4] | block[5] << 8); c++, column++)
+                {
+                    for (int dot = 0; dot < 144; dot++)
+                    {
+                        if ((block[14 + c * 18 + dot / 8] >> (dot % 8) & 1) != 0)
+                        {
+                            labels[labels.Count - 1].Add((column, dot));
+                        }
+                    }
+                }
+                if ((block[2] & 0x04) != 0)
+                {
+                    labels.Add(new List<(int, int)>());
+                    column = 0;
+                }
+            }
+            Assert.Equal(new[] { 64, 64, 36, 0 }, labels.Select(l => l.Count));
+            Assert.Equal((0, 24), labels[0].Min());
+            Assert.Equal(labels[0], labels[1]);
+            Assert.Equal((466, 114), labels[2].Min());
+        }
+
+        static Bitmap Square(int size)
+        {
+            var bmp = new Bitmap(size, size);
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.Black);
+            }
+            return bmp;
         }
 
         [Fact]
