@@ -30,6 +30,7 @@ namespace SdkTests
             var pages = new[] { "Hello", "123" }.Select(text => new LP.SDKPrintPage
             {
                 Width = 30,
+                Repeat = text == "123" ? 2 : 1,
                 DrawObjects = new List<LP.SDKPrintPageDrawObject>
                 {
                     new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 1, Y = 1, Width = 15, Height = 6, FontName = "Arial", FontSize = "4" },
@@ -41,10 +42,10 @@ namespace SdkTests
 
             var result = LP.LPPrintUtil.GetPrintResult(path);
             Assert.Equal(Done, result.PrintDes);
-            Assert.Equal(4, result.PrintPageTotalCount);
-            Assert.Equal(4, result.DevPrintedPageCount);
+            Assert.Equal(6, result.PrintPageTotalCount);
+            Assert.Equal(6, result.DevPrintedPageCount);
             var blocks = Blocks("LP0001");
-            AssertPages(blocks, 4);
+            AssertPages(blocks, 6);
             Assert.All(blocks, b => Assert.Equal(6, (b[3] >> 2) & 0xF));
             Assert.All(blocks, b => Assert.Equal(160 / 8, b[6]));
         }
@@ -57,6 +58,7 @@ namespace SdkTests
             string path = PathOf(SP.SPPrintUtil.GetDevicePaths(), serial);
             var pages = new[] { "Hello", "123" }.Select(text => new SP.SDKPrintPage
             {
+                Repeat = text == "123" ? 2 : 1,
                 DrawObjects = new List<SP.SDKPrintPageDrawObject>
                 {
                     new SP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
@@ -69,10 +71,10 @@ namespace SdkTests
 
             var result = SP.SPPrintUtil.GetPrintResult(path);
             Assert.Equal(Done, result.PrintDes);
-            Assert.Equal(4, result.PrintPageTotalCount);
-            Assert.Equal(4, result.DevPrintedPageCount);
+            Assert.Equal(6, result.PrintPageTotalCount);
+            Assert.Equal(6, result.DevPrintedPageCount);
             var blocks = Blocks(serial);
-            AssertPages(blocks, 4);
+            AssertPages(blocks, 6);
             Assert.All(blocks, b => Assert.Equal(0x25, b[3]));  // material 2, deepness 5
             Assert.Contains("1a 0002", Requests(serial));       // material set
             Assert.Equal(serial == "SP0002", Captured(serial).Any(p => p[0] == "packed"));
@@ -277,6 +279,7 @@ namespace SdkTests
             Assert.Contains("T50P0001", serials);
             var page = new T50.SDKPrintPage
             {
+                Repeat = 2,
                 DrawObjects = new List<T50.SDKPrintPageDrawObject>
                 {
                     new T50.SDKPrintPageDrawObject { Format = "TEXT", Content = "Hello", X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
@@ -289,12 +292,12 @@ namespace SdkTests
 
             var result = T50.T50PROPrintUtil.GetPrintResult("T50P0001");
             Assert.Equal(Done, result.PrintDes);
-            Assert.Equal(2, result.PrintPageTotalCount);
-            Assert.Equal(2, result.DevPrintedPageCount);
+            Assert.Equal(4, result.PrintPageTotalCount);
+            Assert.Equal(4, result.DevPrintedPageCount);
             var blocks = Blocks("T50P0001");
-            AssertPages(blocks, 2);
+            AssertPages(blocks, 4);
             Assert.All(blocks, b => Assert.Equal(0x27, b[3]));  // paper type 2, deepness 7
-            Assert.Equal(2 * 50 * 8, blocks.Sum(b => b[4]));    // 50 mm at 8 dots/mm a page
+            Assert.Equal(4 * 50 * 8, blocks.Sum(b => b[4]));    // 50 mm at 8 dots/mm a page
         }
     }
 }

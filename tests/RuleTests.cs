@@ -208,6 +208,7 @@ namespace SdkTests
 
             T50.T50PROPrintUtil.GetDevicePaths();
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage>() }, "T50P0001"));
+            Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject>() } } }, "TNOPE"));
             Assert.Null(T50.T50PROPrintUtil.GetPrintResult("T0000"));
 
             Assert.Empty(Requests("LP0001").Concat(Requests("SP0001")).Concat(Requests("T50P0001")));

@@ -295,6 +295,10 @@ namespace Vellevia.SP.SDK {
                         catch { }
                         bitmaps.Add(bitmap);
                         materialWidthmms.Add(paramter.PrintSet.MaterialWidthmm);
+                        for (var i = 1; i < p.Repeat; i++) {
+                            bitmaps.Add(bitmap);
+                            materialWidthmms.Add(paramter.PrintSet.MaterialWidthmm);
+                        }
                     }
 
                     if (devicePath.ToUpper().Contains("MI_00")) {

@@ -181,6 +181,8 @@ namespace Vellevia.T50PRO.SDK
                         }
                         catch { }
                         bitmaps.Add(bitmap);
+                        for (int i = 1; i < page.Repeat; i++)
+                            bitmaps.Add(bitmap);
                     }
 
                     frmLibUsbPrintCrt frmLibUsbPrintCrt = null;
@@ -189,8 +191,10 @@ namespace Vellevia.T50PRO.SDK
                     else if (devicePath.ToUpper().StartsWith("T"))
                     { frmLibUsbPrintCrt = frmLibUsbPrintCrts.Where(g => g.DevSn.Equals(devicePath)).FirstOrDefault(); }
                     if (frmLibUsbPrintCrt != null)
+                    {
                         frmLibUsbPrintCrt.AddPrintTask(bitmaps, setting);
-                    return true;
+                        return true;
+                    }
                 }
             }
             catch (Exception ex) { File.AppendAllText("error.txt", ex.ToString()); }

@@ -262,6 +262,11 @@ namespace Vellevia.LP.SDK
                     bitmap.Save("print.bmp");
                     bitmaps.Add(bitmap);
                     pagewidthmms.Add(sdkP.Width);
+                    for (int i = 1; i < sdkP.Repeat; i++)
+                    {
+                        bitmaps.Add(bitmap);
+                        pagewidthmms.Add(sdkP.Width);
+                    }
                 }
 
                 frmPrintCrt frm = frmPrintCrts.Where(g => g.DevPath.Equals(devicePath)).FirstOrDefault();
