@@ -27,14 +27,16 @@ namespace SdkTests
         public void LpPrintsEveryCopyOfEveryPage()
         {
             string path = PathOf(LP.LPPrintUtil.GetDevicePaths(), "LP0001");
-            var pages = new[] { "Hello", "123" }.Select(text => new LP.SDKPrintPage
+            // font size 0: the first page's text shrinks to fit its box
+            var pages = new[] { "Hello World", "123" }.Select(text => new LP.SDKPrintPage
             {
                 Width = 30,
                 Repeat = text == "123" ? 2 : 1,
                 DrawObjects = new List<LP.SDKPrintPageDrawObject>
                 {
-                    new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 1, Y = 1, Width = 15, Height = 6, FontName = "Arial", FontSize = "4" },
+                    new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 1, Y = 1, Width = 15, Height = 6, FontName = "Arial", FontSize = text == "123" ? "4" : "0" },
                     new LP.SDKPrintPageDrawObject { Format = "QRCODE", Content = text, X = 18, Y = 1, Width = 10, Height = 10 },
+                    new LP.SDKPrintPageDrawObject { Format = "CODE_39", Content = text.ToUpper(), X = 1, Y = 12, Width = 28, Height = 7, FontSize = "0" },
                 },
             }).ToList();
 
@@ -48,6 +50,13 @@ namespace SdkTests
             AssertPages(blocks, 6);
             Assert.All(blocks, b => Assert.Equal(6, (b[3] >> 2) & 0xF));
             Assert.All(blocks, b => Assert.Equal(160 / 8, b[6]));
+            Assert.Equal("CODE_39:123", SavedBarcode());
+
+            // the "123" page alone, from where print.bmp cannot be saved, prints as it did after the shrunk page
+            WherePrintBmpCannotBeSaved(() => Assert.True(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = pages.Skip(1).ToList() }, path)));
+            Assert.Equal(Done, result.PrintDes);
+            var labels = Labels(Blocks("LP0001"));
+            Assert.Equal(new[] { labels[1], labels[1] }, labels.Skip(6));
         }
 
         [Theory]
@@ -62,7 +71,7 @@ namespace SdkTests
                 DrawObjects = new List<SP.SDKPrintPageDrawObject>
                 {
                     new SP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
-                    new SP.SDKPrintPageDrawObject { Format = "CODE_128", Content = text, X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
+                    new SP.SDKPrintPageDrawObject { Format = text == "123" ? "CODE_39" : "CODE_128", Content = text, X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
                 },
             }).ToList();
             var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5 };
@@ -78,9 +87,10 @@ namespace SdkTests
             Assert.All(blocks, b => Assert.Equal(0x25, b[3]));  // material 2, deepness 5
             Assert.Contains("1a 0002", Requests(serial));       // material set
             Assert.Equal(serial == "SP0002", Captured(serial).Any(p => p[0] == "packed"));
+            Assert.Equal("CODE_39:123", SavedBarcode());
         }
 
-        static TP.SDKTPParamter TpLabel(int copy, string text = "Hello", string excel = null, int column = -1)
+        static TP.SDKTPParamter TpLabel(int copy, string text = "Hello", string excel = null, int column = -1, string format = "TEXT")
         {
             return new TP.SDKTPParamter
             {
@@ -93,7 +103,7 @@ namespace SdkTests
                         ExcelFilePath = excel,
                         DrawObjects = new List<TP.SDKPrintPageDrawObject>
                         {
-                            new TP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, ColumnIndex = column, X = 1, Y = 0, Width = 18, Height = 8, FontName = "Arial", FontSize = "4" },
+                            new TP.SDKPrintPageDrawObject { Format = format, Content = text, ColumnIndex = column, X = 1, Y = 0, Width = 18, Height = 8, FontName = "Arial", FontSize = "4" },
                             new TP.SDKPrintPageDrawObject { Format = "QRCODE", Content = text, ColumnIndex = column, X = 22, Y = 0, Width = 8, Height = 8 },
                         },
                     },
@@ -137,7 +147,7 @@ namespace SdkTests
             string path = PathOf(paths, "TP0003");
             Assert.DoesNotContain(paths, p => p.EndsWith("#LP0001") || p.EndsWith("#SP0001"));
 
-            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(2), path));
+            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(2, "HELLO", format: "CODE_39"), path));
 
             var result = TP.TPPrintUtil.GetPrintResult(path);
             Assert.Equal(Done, result.PrintDes);
@@ -148,6 +158,7 @@ namespace SdkTests
             Assert.Equal(2 * (int)(40 * 11.8f + 0.5f), blocks.Sum(b => b[8] | b[9] << 8));
             Assert.Contains("18 0201", Requests("TP0003"));
             Assert.Contains("11 0000", Requests("TP0003"));  // finish
+            Assert.Equal("CODE_39:HELLO", SavedBarcode());
         }
 
         [Fact]
@@ -176,23 +187,14 @@ namespace SdkTests
         public void TpPrintsOneLabelASpreadsheetRow()
         {
             string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001");
+            var label = TpLabel(1, "unused", Path.GetFullPath("rows.csv"), 0);
 
-            Assert.True(TP.TPPrintUtil.DoPrint(TpLabel(1, "unused", Path.GetFullPath("rows.csv"), 0), path));
+            WherePrintBmpCannotBeSaved(() => Assert.True(TP.TPPrintUtil.DoPrint(label, path)));
 
             var result = TP.TPPrintUtil.GetPrintResult(path);
             Assert.Equal(Done, result.PrintDes);
             Assert.Equal(3, result.DevPrintedPageCount);
-            // the raster of each label: block data up to the page end
-            var labels = new List<string> { "" };
-            foreach (var block in Blocks("TP0001"))
-            {
-                labels[labels.Count - 1] += string.Concat(block.Skip(14));
-                if ((block[2] & 0x04) != 0)
-                {
-                    labels.Add("");
-                }
-            }
-            labels.RemoveAt(labels.Count - 1);
+            var labels = Labels(Blocks("TP0001"));
             Assert.Equal(3, labels.Count);
             Assert.Equal(3, labels.Distinct().Count());
         }
@@ -284,6 +286,7 @@ namespace SdkTests
                 {
                     new T50.SDKPrintPageDrawObject { Format = "TEXT", Content = "Hello", X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
                     new T50.SDKPrintPageDrawObject { Format = "EAN_13", Content = "692000000001", X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
+                    new T50.SDKPrintPageDrawObject { Format = "CODE_39", Content = "T50", X = 2, Y = 26, Width = 46, Height = 4, FontSize = "0" },
                 },
             };
             var set = new T50.SDKPrintSet { Copy = 2, PaperType = 2, Deepness = 7 };
@@ -298,6 +301,7 @@ namespace SdkTests
             AssertPages(blocks, 4);
             Assert.All(blocks, b => Assert.Equal(0x27, b[3]));  // paper type 2, deepness 7
             Assert.Equal(4 * 50 * 8, blocks.Sum(b => b[4]));    // 50 mm at 8 dots/mm a page
+            Assert.Equal("CODE_39:T50", SavedBarcode());
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using Xunit;
+using ZXing;
 
 namespace SdkTests
 {
@@ -48,6 +50,50 @@ namespace SdkTests
         protected static List<string> Requests(string serial)
         {
             return Captured(serial).Where(p => p[0] == "req").Select(p => p[2] + " " + p[3]).ToList();
+        }
+
+        /// <summary>The raster of each label: the data of its blocks (after the 14-byte header) up to the page end.</summary>
+        protected static List<string> Labels(List<byte[]> blocks)
+        {
+            var labels = new List<string> { "" };
+            foreach (var block in blocks)
+            {
+                labels[labels.Count - 1] += BitConverter.ToString(block, 14);
+                if ((block[2] & 0x04) != 0)
+                {
+                    labels.Add("");
+                }
+            }
+            labels.RemoveAt(labels.Count - 1);
+            return labels;
+        }
+
+        /// <summary>The CODE_39 or CODE_128 barcode on the page last saved as print.bmp, as "FORMAT:text".</summary>
+        protected static string SavedBarcode()
+        {
+            using (var page = new Bitmap("print.bmp"))
+            {
+                var result = new BarcodeReader { Options = { TryHarder = true, PossibleFormats = new[] { BarcodeFormat.CODE_39, BarcodeFormat.CODE_128 } } }.Decode(page);
+                return result?.BarcodeFormat + ":" + result?.Text;
+            }
+        }
+
+        /// <summary>Runs a print from a working directory where print.bmp cannot be written (it is a directory).</summary>
+        protected static void WherePrintBmpCannotBeSaved(Action print)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "vellevia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "print.bmp"));
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                print();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Vellevia.SP.SDK {
                                     float fontsize = 
                                         float.Parse(d.FontSize) * paramter.PrintSet.DPI;
                                     Bitmap bitmapBarcode = 
-                                        DrawCode39Bitmap(d.Content, fontsize, rctContent);
+                                        DrawCode39Bitmap(d.Content, fontsize, rctContent, d.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
                                     if (bitmapBarcode != null) {
                                         g.DrawImage(
                                                     bitmapBarcode,
@@ -191,6 +191,7 @@ namespace Vellevia.SP.SDK {
                                                 );
                                             }
                                             bmpImage.Dispose();
+                                            stream.Close();
                                         }
                                     }
                                 }
@@ -388,16 +389,17 @@ namespace Vellevia.SP.SDK {
         #region 条码模块
 
         /// <summary>
-        ///     一维码128
+        ///     一维码128或39
         /// </summary>
         /// <param name="text"></param>
         /// <param name="fontsize"></param>
         /// <param name="rctb"></param>
+        /// <param name="barcodeFormat">CODE_128或CODE_39</param>
         /// <returns></returns>
-        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb) {
+        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat) {
             var m = BuildBitMatrix(
                                    text,
-                                   BarcodeFormat.CODE_128,
+                                   barcodeFormat,
                                    rctb
                                   );
             if (m == null) {
@@ -985,6 +987,7 @@ namespace Vellevia.SP.SDK {
 
                 HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
                 if (resp.StatusCode != HttpStatusCode.OK) {
+                    resp.Close();
                     return null;
                 }
                 return resp.GetResponseStream();

@@ -64,7 +64,7 @@ namespace Vellevia.T50PRO.SDK
                                     else if (dobj.Format.ToUpper() == "CODE_128" || dobj.Format.ToUpper() == "CODE_39")
                                     {
                                         var fz = float.Parse(dobj.FontSize) * paramter.PrintSet.DPI;
-                                        var bit = DrawCode39Bitmap(dobj.Content, fz, RctL);
+                                        var bit = DrawCode39Bitmap(dobj.Content, fz, RctL, dobj.Format.ToUpper() == "CODE_39" ? ZXing.BarcodeFormat.CODE_39 : ZXing.BarcodeFormat.CODE_128);
                                         if (bit != null)
                                         {
                                             g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
@@ -102,6 +102,7 @@ namespace Vellevia.T50PRO.SDK
                                                     g.DrawImage(bitt, new RectangleF(RctB.X, RctB.Y, (float)bitt.Width, (float)bitt.Height), new Rectangle(0, 0, bitt.Width, bitt.Height), GraphicsUnit.Pixel);
                                                 }
                                                 bitt.Dispose();
+                                                bit.Close();
                                             }
                                         }
 
@@ -234,10 +235,10 @@ namespace Vellevia.T50PRO.SDK
        
 
         #region
-        static System.Drawing.Bitmap DrawCode39Bitmap(string text, float fontsize, System.Drawing.RectangleF rctb)
+        static System.Drawing.Bitmap DrawCode39Bitmap(string text, float fontsize, System.Drawing.RectangleF rctb, ZXing.BarcodeFormat barcodeFormat)
         {
 
-            var bitMatrix = BuildBitMatrix(text, ZXing.BarcodeFormat.CODE_128, rctb);
+            var bitMatrix = BuildBitMatrix(text, barcodeFormat, rctb);
             if (bitMatrix == null) return null;
             var bitmap = new System.Drawing.Bitmap((int)rctb.Width, (int)rctb.Height);
             using (var g = System.Drawing.Graphics.FromImage(bitmap))
@@ -620,6 +621,7 @@ namespace Vellevia.T50PRO.SDK
                 var webResponse = (HttpWebResponse)webrequest.GetResponse();
                 if (webResponse.StatusCode != HttpStatusCode.OK)
                 {
+                    webResponse.Close();
                     return null;
                 }
                 var stream = webResponse.GetResponseStream();

@@ -190,7 +190,7 @@ namespace Vellevia.TP.SDK
                                         else if (drawObject.Format.ToUpper() == "CODE_128" || drawObject.Format.ToUpper() == "CODE_39")
                                         {
                                             var fontSize = float.Parse(drawObject.FontSize) * PrintPointScale;
-                                            Bitmap Code39bmp = DrawCode39Bitmap(drawObject.Content, fontSize, rctb);
+                                            Bitmap Code39bmp = DrawCode39Bitmap(drawObject.Content, fontSize, rctb, drawObject.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
 
                                             if (Code39bmp != null)
                                             {
@@ -232,6 +232,7 @@ namespace Vellevia.TP.SDK
                                                         g.DrawImage(bmp, new RectangleF(rectf.X, rectf.Y, bmp.Width, bmp.Height), new Rectangle(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel);
                                                     }
                                                     bmp.Dispose();
+                                                    imgStream.Close();
                                                 }
                                             }
                                         }
@@ -324,7 +325,11 @@ namespace Vellevia.TP.SDK
                                 }
 
                             }
-                            bit.Save("print.bmp");
+                            try
+                            {
+                                bit.Save("print.bmp");
+                            }
+                            catch { }
                             bmps.Add(bit);
                             widthmms.Add((float)print_page.Width);
 
@@ -595,9 +600,9 @@ namespace Vellevia.TP.SDK
         }
         #endregion
         #region Code39
-        static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb)
+        static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
         {
-            ZXing.Common.BitMatrix bitMatrix = BuildBitMatrix(text, BarcodeFormat.CODE_128, rctb);
+            ZXing.Common.BitMatrix bitMatrix = BuildBitMatrix(text, barcodeFormat, rctb);
             if (bitMatrix == null)
             {
                 return null;
@@ -1070,6 +1075,7 @@ namespace Vellevia.TP.SDK
 
                 if (httpWebResponse.StatusCode != HttpStatusCode.OK)
                 {
+                    httpWebResponse.Close();
                     return null;
                 }
 

@@ -56,6 +56,7 @@ namespace Vellevia.LP.SDK
                foreach (SDKPrintPage sdkP in paramter.PrintPages)
                {
                     Bitmap bitmap = null;
+                    sigle = 1;
                     if (sdkP.Width == 0)
                     {
                         if (!(sdkP.DrawObjects.Count == 1 && sdkP.DrawObjects[0].Format.ToUpper() == "TEXT"))
@@ -127,7 +128,7 @@ namespace Vellevia.LP.SDK
                                 else if (item.Format.ToUpper() == "CODE_128"|| item.Format.ToUpper() == "CODE_39")
                                 {
                                     float fontsize = float.Parse(item.FontSize) * paramter.PrintSet.DPI;
-                                    Bitmap tmp = DrawCode39Bitmap(item.Content, fontsize, rctb);
+                                    Bitmap tmp = DrawCode39Bitmap(item.Content, fontsize, rctb, item.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
                                     if (tmp != null)
                                     {
                                         g.DrawImage(
@@ -181,6 +182,7 @@ namespace Vellevia.LP.SDK
                                               GraphicsUnit.Pixel);
                                             }
                                             tmp.Dispose();
+                                            stream.Close();
                                         }
                                     }
                                 }
@@ -259,7 +261,11 @@ namespace Vellevia.LP.SDK
                             bitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
                         }
                     }
-                    bitmap.Save("print.bmp");
+                    try
+                    {
+                        bitmap.Save("print.bmp");
+                    }
+                    catch { }
                     bitmaps.Add(bitmap);
                     pagewidthmms.Add(sdkP.Width);
                     for (int i = 1; i < sdkP.Repeat; i++)
@@ -319,17 +325,18 @@ namespace Vellevia.LP.SDK
         }
 
         /// <summary>
-        /// 生成Code128码位图
+        /// 生成Code128或Code39码位图
         /// </summary>
         /// <param name="text">条码文本</param>
         /// <param name="fontsize">条码文本显示字体</param>
         /// <param name="rctb">指定的区域</param>
+        /// <param name="barcodeFormat">条码格式(CODE_128或CODE_39)</param>
         /// <returns>返回生成的位图</returns>
-        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb)
+        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
         {
             Bitmap bitmap;
             BitMatrix bitMatrix;
-            bitMatrix = BuildBitMatrix(text, BarcodeFormat.CODE_128, rctb);
+            bitMatrix = BuildBitMatrix(text, barcodeFormat, rctb);
             int codeWidth = bitMatrix == null ? 0 : bitMatrix.Width;
             if (codeWidth <= 0) return null;
             bitmap = new Bitmap((int)rctb.Width, (int)rctb.Height);
@@ -728,7 +735,10 @@ namespace Vellevia.LP.SDK
                 request.ProtocolVersion = System.Net.HttpVersion.Version10;
                 System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                {
+                    response.Close();
                     return null;
+                }
                 System.IO.Stream stream = response.GetResponseStream();
 
                 return stream;

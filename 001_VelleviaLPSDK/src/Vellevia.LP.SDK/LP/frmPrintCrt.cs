@@ -552,7 +552,11 @@ namespace Vellevia.UsbDev
                  GraphicsUnit.Pixel);
             gPrinting.Dispose();
             //保存本地打印bmp
-            bmpPrinting.Save("print.bmp");
+            try
+            {
+                bmpPrinting.Save("print.bmp");
+            }
+            catch { }
             this._imgCnvt.SetImg(bmpPrinting);
             System.GC.Collect();
         }
