@@ -74,7 +74,7 @@ namespace SdkTests
                     new SP.SDKPrintPageDrawObject { Format = text == "123" ? "CODE_39" : "CODE_128", Content = text, X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
                 },
             }).ToList();
-            var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5 };
+            var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5, MarginLeft = 3, MarginRight = 1 };
 
             Assert.True(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = set, PrintPages = pages }, path));
 
@@ -85,6 +85,8 @@ namespace SdkTests
             var blocks = Blocks(serial);
             AssertPages(blocks, 6);
             Assert.All(blocks, b => Assert.Equal(0x25, b[3]));  // material 2, deepness 5
+            // a page's first block: left margin past the hole and 1 mm, right margin, in dots
+            Assert.All(blocks.Where(b => (b[2] & 0x02) != 0), b => Assert.Equal((24, 12), (b[8] | b[9] << 8, b[10] | b[11] << 8)));
             Assert.Contains("1a 0002", Requests(serial));       // material set
             Assert.Equal(serial == "SP0002", Captured(serial).Any(p => p[0] == "packed"));
             Assert.Equal("CODE_39:123", SavedBarcode());

@@ -425,11 +425,11 @@ namespace Vellevia.UsbDev
                 if (_nCurrentColumnIndex == 0)
                 {
                     int nMarginLeft = (int)((PrintSetting.MarginLeft - PrintSetting.HoleWidth - 1) * PrintSetting.DPI + 0.5f);
-                    nMarginLeft = Math.Min(nMarginLeft, 1);
+                    nMarginLeft = Math.Max(nMarginLeft, 0);
                     btInf[8] = (byte)nMarginLeft;//左边额外空白
                     btInf[9] = (byte)(nMarginLeft >> 8);
                     int nMarginRight = (int)(PrintSetting.MarginRight * PrintSetting.DPI + 0.5f);
-                    nMarginRight = Math.Min(nMarginRight, 1);
+                    nMarginRight = Math.Max(nMarginRight, 0);
                     btInf[10] = (byte)nMarginRight;//右边额外空白
                     btInf[11] = (byte)(nMarginRight >> 8);
                 }

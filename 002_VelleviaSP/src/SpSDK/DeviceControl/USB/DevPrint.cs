@@ -399,12 +399,12 @@ namespace Vellevia.UsbDev
               if (_nCurrentColumnIndex == 0)
               {
                   int skip = (int)((this.PrintSetting.MarginLeft - this.PrintSetting.HoleWidth-1) * this.PrintSetting.DPI + 0.5f);
-                  skip = Math.Min(skip, 1);
+                  skip = Math.Max(skip, 0);
                   btHeader[8] = (byte)skip;
                   btHeader[9] = (byte)(skip >> 8);
 
                   int dummy = (int)(this.PrintSetting.MarginRight * this.PrintSetting.DPI + 0.5f);
-                  dummy = Math.Min(dummy, 1);
+                  dummy = Math.Max(dummy, 0);
                   btHeader[10] = (byte)dummy;
                   btHeader[11] = (byte)(dummy >> 8);
               }
