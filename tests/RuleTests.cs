@@ -126,21 +126,33 @@ namespace SdkTests
         [Fact]
         public void ImgConverterTurnsLabelColumnsIntoDotRows()
         {
-            // 20 columns of 16 dots; a dark dot at column 3, dot 5 and a light one at column 4
+            // 20 columns of 16 dots; dark dots at column 3, dot 5 and (yellow, grey 227) at column 4, dot 12,
+            // a light one (pale yellow, grey 243) at column 4, dot 9 and a red one at column 6, dot 7
             var bmp = new Bitmap(20, 16);
             using (var g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);
             }
             bmp.SetPixel(3, 5, Color.Black);
-            bmp.SetPixel(4, 9, Color.FromArgb(250, 250, 250));
+            bmp.SetPixel(4, 9, Color.FromArgb(255, 245, 200));
+            bmp.SetPixel(4, 12, Color.Yellow);
+            bmp.SetPixel(6, 7, Color.Red);
             var cnvt = new ImgConverter();
             cnvt.SetImg(bmp);
 
             Assert.Equal(new Size(16, 20), cnvt.ImageSize);
             byte[] rows = cnvt.GetBytes(240, 2, 3);
-            Assert.Equal(new byte[] { 0, 0, 1 << 5, 0, 0, 0 }, rows);
+            Assert.Equal(new byte[] { 0, 0, 1 << 5, 0, 0, 1 << 4 }, rows);
             Assert.Null(cnvt.GetBytes(240, 20, 3));
+            Assert.Equal(new byte[] { 0, 0, 1 << 7, 0 }, cnvt.GetBytes(Color.Red, 5, 2));
+
+            // LCP: turned clockwise, so column x, dot y is row x, dot 15 - y
+            cnvt.SetImgLcp(bmp);
+            var lcp = new byte[16];
+            lcp[3 * 2 + 1] = 1 << 2;
+            lcp[4 * 2] = 1 << 3;
+            lcp[6 * 2 + 1] = 1 << 0;
+            Assert.Equal(lcp, cnvt.GetBytesLcp(240, 0, 8));
         }
 
         [Fact]
@@ -214,18 +226,58 @@ namespace SdkTests
             Assert.Empty(Requests("LP0001").Concat(Requests("SP0001")).Concat(Requests("T50P0001")));
         }
 
-        [Fact]
-        public void APrinterGoneSinceListingReportsNoDevice()
+        /// <summary>
+        /// A printer gone since listing reports 无可用设备！; once it is back, the next print on it reports no error.
+        /// </summary>
+        [Theory]
+        [InlineData("LP0001")]
+        [InlineData("SP0001")]
+        [InlineData("SP0002")]
+        [InlineData("TP0001")]
+        [InlineData("TP0003")]
+        [InlineData("T50P0001")]
+        public void APrinterGoneSinceListingReportsNoDeviceUntilItIsBack(string serial)
         {
-            string path = PathOf(SP.SPPrintUtil.GetDevicePaths(), "SP0001");
+            Func<bool> print;
+            Func<(string, int)> result;
+            if (serial.StartsWith("LP"))
+            {
+                string path = PathOf(LP.LPPrintUtil.GetDevicePaths(), serial);
+                var text = new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = "A", Width = 5, Height = 5, FontName = "Arial", FontSize = "3" };
+                var pages = new List<LP.SDKPrintPage> { new LP.SDKPrintPage { Width = 10, DrawObjects = new List<LP.SDKPrintPageDrawObject> { text } } };
+                print = () => LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = pages }, path);
+                result = () => (LP.LPPrintUtil.GetPrintResult(path).ErrorMsg, LP.LPPrintUtil.GetPrintResult(path).DevPrintedPageCount);
+            }
+            else if (serial.StartsWith("SP"))
+            {
+                string path = PathOf(SP.SPPrintUtil.GetDevicePaths(), serial);
+                var pages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject>() } };
+                print = () => SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = pages }, path);
+                result = () => (SP.SPPrintUtil.GetPrintResult(path).ErrorMsg, SP.SPPrintUtil.GetPrintResult(path).DevPrintedPageCount);
+            }
+            else if (serial.StartsWith("TP"))
+            {
+                string path = PathOf(TP.TPPrintUtil.GetDevicePaths(), serial);
+                var text = new TP.SDKPrintPageDrawObject { Format = "TEXT", Content = "A", Width = 5, Height = 5, FontName = "Arial", FontSize = "3" };
+                var pages = new List<TP.SDKPrintPage> { new TP.SDKPrintPage { Width = 10, DrawObjects = new List<TP.SDKPrintPageDrawObject> { text } } };
+                print = () => TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet { MaterialCode = 2, PrintHeightdot = 96 }, PrintPages = pages }, path);
+                result = () => (TP.TPPrintUtil.GetPrintResult(path).ErrorMsg, TP.TPPrintUtil.GetPrintResult(path).DevPrintedPageCount);
+            }
+            else
+            {
+                T50.T50PROPrintUtil.GetDevicePaths();
+                var pages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject>() } };
+                print = () => T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = pages }, serial);
+                result = () => (T50.T50PROPrintUtil.GetPrintResult(serial).ErrorMsg, T50.T50PROPrintUtil.GetPrintResult(serial).DevPrintedPageCount);
+            }
             Environment.SetEnvironmentVariable("VELLEVIA_PRINTERS", "");
-            var page = new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject>() };
 
-            Assert.True(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage> { page } }, path));
+            Assert.True(print());
+            Assert.Equal(("无可用设备！", 0), result());
 
-            var result = SP.SPPrintUtil.GetPrintResult(path);
-            Assert.Equal("无可用设备！", result.ErrorMsg);
-            Assert.Equal(0, result.DevPrintedPageCount);
+            Environment.SetEnvironmentVariable("VELLEVIA_PRINTERS", Printers);
+            Assert.True(print());
+            Assert.Equal(("", 1), result());
         }
     }
 }

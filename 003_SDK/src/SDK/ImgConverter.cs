@@ -175,9 +175,9 @@ namespace Vellevia.UsbDev
             {
                 for (int nCol = 0; nCol < this._szBmp.Width; nCol++)
                 {
-                    if ((0.3 * srcBuffer[nRow * this._nStride + 4 * nCol + 1]
-                        + 0.59 * srcBuffer[nRow * this._nStride + 4 * nCol + 2]
-                        + 0.11 * srcBuffer[nRow * this._nStride + 4 * nCol + 3]) < threshold)
+                    if ((0.3 * srcBuffer[nRow * this._nStride + 4 * nCol + 2]
+                        + 0.59 * srcBuffer[nRow * this._nStride + 4 * nCol + 1]
+                        + 0.11 * srcBuffer[nRow * this._nStride + 4 * nCol]) < threshold)
                     {
                         data[nRow * nBitByteWidth + (nCol / 8)] |= (byte)(1 << (nCol % 8));
 
@@ -217,9 +217,9 @@ namespace Vellevia.UsbDev
             {
                 for (int nCol = 0; nCol < this._szBmp.Width; nCol++)
                 {
-                    if ((0.3 * srcBuffer[nRow * this._nStride + 3 * nCol]
-                        + 0.59 * srcBuffer[nRow * this._nStride + 3 * nCol + 1]
-                        + 0.11 * srcBuffer[nRow * this._nStride + 3 * nCol + 2]) < threshold)
+                    if ((0.3 * srcBuffer[nRow * this._nStride + 4 * nCol + 2]
+                        + 0.59 * srcBuffer[nRow * this._nStride + 4 * nCol + 1]
+                        + 0.11 * srcBuffer[nRow * this._nStride + 4 * nCol]) < threshold)
                     {
                         data[nRow * nBitByteWidth + (nCol / 8)] |= (byte)(1 << (nCol % 8));
 
@@ -252,8 +252,8 @@ namespace Vellevia.UsbDev
             {
                 for (int nCol = 0; nCol < this._szBmp.Width; nCol++)
                 {
-                    Color c = Color.FromArgb(srcBuffer[nRow * this._nStride + 3 * nCol + 2], srcBuffer[nRow * this._nStride + 3 * nCol + 1],
-                        srcBuffer[nRow * this._nStride + 3 * nCol]);
+                    Color c = Color.FromArgb(srcBuffer[nRow * this._nStride + 4 * nCol + 2], srcBuffer[nRow * this._nStride + 4 * nCol + 1],
+                        srcBuffer[nRow * this._nStride + 4 * nCol]);
                     if (Math.Abs(c.R - clr.R) <= 13 && Math.Abs(c.G - clr.G) <= 13 && Math.Abs(c.B - clr.B) <= 13)
                     {
                         data[nRow * nBitByteWidth + (nCol / 8)] |= (byte)(1 << (nCol % 8));

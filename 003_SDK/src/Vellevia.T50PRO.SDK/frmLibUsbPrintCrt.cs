@@ -80,6 +80,7 @@ namespace Vellevia.T50PRO.SDK
                 }
             }
 
+            printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
             printResult.State = DeviceState.Waiting;

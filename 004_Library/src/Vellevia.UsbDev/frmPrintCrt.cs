@@ -75,6 +75,7 @@ namespace Vellevia.UsbDev
                 }
             }
 
+            printResult.ErrorMsg = String.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
             printResult.State = DeviceState.Waiting;

@@ -131,6 +131,7 @@ namespace Vellevia.UsbDev
                 }
             }
 
+            printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             this.DoPrint();
             printResult.State = DeviceState.Waiting;

@@ -41,6 +41,7 @@ namespace Vellevia.UsbDev
                 }
             }
 
+            printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
             printResult.State = DeviceState.Waiting;

@@ -151,6 +151,7 @@ namespace Vellevia.UsbDev
                     }
                 }
             }
+            printResult.ErrorMsg = string.Empty;
             printResult.State = Vellevia.TP.SDK.DeviceState.Printting;
             DoPrint();
             printResult.State = Vellevia.TP.SDK.DeviceState.Waiting;

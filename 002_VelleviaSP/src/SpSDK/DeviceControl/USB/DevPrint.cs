@@ -56,6 +56,7 @@ namespace Vellevia.UsbDev
               }
           }
 
+          this.printResult.ErrorMsg = string.Empty;
           this.printResult.State = DeviceState.Printting;
           DoPrint();
           this.printResult.State = DeviceState.Waiting;
