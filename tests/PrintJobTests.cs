@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Vellevia.UsbDev;
 using Xunit;
 using LP = Vellevia.LP.SDK;
@@ -135,6 +136,14 @@ namespace SdkTests
             {
                 Assert.Contains(Captured(serial), p => p[0] == "packed");
                 Assert.All(blocks, b => Assert.Equal(2, b[3] >> 6)); // material type 2
+
+                // pages 10, 100, 10, 100 mm: the later, longer pages are sent whole too
+                var mixed = TpLabel(2);
+                mixed.PrintPages.Insert(0, new TP.SDKPrintPage { Width = 10, DrawObjects = mixed.PrintPages[0].DrawObjects });
+                mixed.PrintPages[1].Width = 100;
+                Assert.True(Task.Run(() => TP.TPPrintUtil.DoPrint(mixed, path)).Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal((Done, 4), (result.PrintDes, result.DevPrintedPageCount));
+                AssertPages(Blocks(serial).Skip(blocks.Count).ToList(), 4);
             }
             else
             {

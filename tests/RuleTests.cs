@@ -1,3 +1,4 @@
+extern alias TPLib;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -168,6 +169,18 @@ namespace SdkTests
             Assert.Equal(new Size(10, 5), ImgConverter.CutImage(bmp, 30, 15, 50, 50).Size);
             Assert.Null(ImgConverter.CutImage(bmp, 40, 0, 5, 5));
             Assert.Equal(new Size(30, 30), ImgConverter.SizeImageWithOldPercent(bmp, 30, 30).Size);
+        }
+
+        [Fact]
+        public void TpCutsOnceEveryIntervalLabels()
+        {
+            string path = PathOf(HidUsbCtrlFunc.GetDevPaths(), "TP0002");
+            var label = new Bitmap(100, 96);
+
+            // TP8.6, one block a 10 mm label, cut every second label
+            new TPLib::Vellevia.UsbDev.frmLibUsbPrintCrt(path).AddPrintTask(Enumerable.Repeat(label, 4).ToList(), Enumerable.Repeat(10f, 4).ToList(), new PrintSetting { MaterialCode = 2, Interval = 2 });
+
+            Assert.Equal(new[] { 0, 1, 0, 1 }, Blocks("TP0002").Select(b => b[2] >> 4 & 3));
         }
 
         [Fact]

@@ -2,7 +2,8 @@
  * Stand-in for Vellevia label printers and their USB stack, built as
  * libusb-1.0.so. It exports the libusb-1.0 functions that the SDK's
  * UsbCtrlFunc/HidUsbCtrlFunc call and answers as plain, ready printers:
- * no faults, no timing. It is not a USB stack and not a printer.
+ * no faults, and no timing but TP76's buffer 1 (below). It is not a USB
+ * stack and not a printer.
  *
  * VELLEVIA_PRINTERS  the printers, separated by ',': PID:KIND:SERIAL
  *                    (PID hex product id, KIND "usb" = vendor interface, "hid")
@@ -14,10 +15,12 @@
  *                                                     a raw HID transfer or unpacked
  *
  * Status answer (8 bytes): for the TP76 USB family FSTA(b0-1: Ok, Prting) and
- * MSTA(b2-3: Ok); for the others MSTA b0 (ChkMatOk), b1 (command done), FSTA b2
- * (printing bit 0x40), b4-5 pages finished. The printing bit is set by the start
- * command and cleared by the stop/finish command or the block flagged print-end
- * (0x08); a block flagged page-end (0x04) finishes a page. Counts start at open.
+ * MSTA(b2-3: Ok, and B1Full from a buffer-full command up to the next status
+ * query, as while the printer prints that buffer); for the others MSTA b0
+ * (ChkMatOk), b1 (command done), FSTA b2 (printing bit 0x40), b4-5 pages
+ * finished. The printing bit is set by the start command and cleared by the
+ * stop/finish command or the block flagged print-end (0x08); a block flagged
+ * page-end (0x04) finishes a page. Counts start at open.
  */
 #include <lzma.h>
 #include <stdint.h>
@@ -69,7 +72,7 @@ typedef struct device {
 
 typedef struct handle {
     libusb_device dev;
-    int printing, pages, packed;
+    int printing, pages, packed, b1full;
     size_t len;
     unsigned char block[BLOCK_MAX];
 } libusb_device_handle;
@@ -258,7 +261,10 @@ int libusb_control_transfer(libusb_device_handle *h, uint8_t type, uint8_t req, 
     if (tp76) {
         if (req == 0x10) h->printing = 1;                   /* start */
         if (req == 0x11 || req == 0x12) h->printing = 0;    /* finish, stop */
-        if (req == 0x16) take_blocks(h);                    /* buffer full */
+        if (req == 0x16) {                                  /* buffer full */
+            take_blocks(h);
+            h->b1full = 1;
+        }
     } else {
         if (req == 0x13) h->printing = 1;                   /* start */
         if (req == 0x14) h->printing = 0;                   /* stop */
@@ -268,7 +274,8 @@ int libusb_control_transfer(libusb_device_handle *h, uint8_t type, uint8_t req, 
     unsigned char sta[8] = {0};
     if (tp76) {
         sta[1] = 0x08 | (h->printing ? 0x04 : 0);
-        sta[2] = 0x40;
+        sta[2] = 0x40 | h->b1full;
+        if (req == 0x13) h->b1full = 0;                     /* status query */
     } else {
         sta[0] = 0x80;
         sta[2] = h->printing ? 0x40 : 0;

@@ -381,7 +381,10 @@ namespace Vellevia.UsbDev
                 }
                 else
                 {
-                    _nDevPrintedPageCount++;
+                    if (_nDevPrintedPageCount < _nPrintPageTotalCount)
+                    {
+                        _nDevPrintedPageCount++;
+                    }
                     printResult.DevPrintedPageCount = _nDevPrintedPageCount;
                     if (_nDevPrintedPageCount < _nPrintPageTotalCount)
                     {

@@ -957,6 +957,10 @@ namespace Vellevia.UsbDev
                         }
                     }
                 }
+                else
+                {
+                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"); return false;
+                }
             }
 
             //等待打印完成
@@ -1019,10 +1023,7 @@ namespace Vellevia.UsbDev
                     bufferColumnCount = 909;
                 }
                 bufferCountImage = (_nColumnTotalCount + bufferColumnCount - 1) / bufferColumnCount;
-                if (bufferTotalCount == 0)
-                {
-                    bufferTotalCount = bufferCountImage * PrintImages.Count;
-                }
+                bufferTotalCount += bufferCountImage;
                 for (int bagindex = 0; bagindex < bufferCountImage; bagindex++)
                 {
                     if (_bCancelled)
@@ -1045,7 +1046,7 @@ namespace Vellevia.UsbDev
                         data.Cut = 2;
                     }
 
-                    if (PrintSetting.Interval != 1 && ((bagindex + 1) % PrintSetting.Interval) != 0)//第几张切一次间隔
+                    if (PrintSetting.Interval != 1 && ((imgIndx + 1) % PrintSetting.Interval) != 0)//第几张切一次间隔
                     {
                         data.Cut = 0;
                     }
