@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using Vellevia.UsbDev;
 using Xunit;
 using LP = Vellevia.LP.SDK;
@@ -141,7 +140,9 @@ namespace SdkTests
                 var mixed = TpLabel(2);
                 mixed.PrintPages.Insert(0, new TP.SDKPrintPage { Width = 10, DrawObjects = mixed.PrintPages[0].DrawObjects });
                 mixed.PrintPages[1].Width = 100;
-                Assert.True(Task.Run(() => TP.TPPrintUtil.DoPrint(mixed, path)).Wait(TimeSpan.FromSeconds(30)));
+                var printing = new Thread(() => TP.TPPrintUtil.DoPrint(mixed, path)) { IsBackground = true };
+                printing.Start();
+                Assert.True(printing.Join(TimeSpan.FromSeconds(30)));
                 Assert.Equal((Done, 4), (result.PrintDes, result.DevPrintedPageCount));
                 AssertPages(Blocks(serial).Skip(blocks.Count).ToList(), 4);
             }
