@@ -28,7 +28,7 @@ namespace Vellevia.LP.SDK
         {
             try
             {
-                float sigle = 1;
+                float textScale = 1;
                 if (string.IsNullOrEmpty(devicePath))
                 {
                     return false;
@@ -56,7 +56,7 @@ namespace Vellevia.LP.SDK
                foreach (SDKPrintPage sdkP in paramter.PrintPages)
                {
                     Bitmap bitmap = null;
-                    sigle = 1;
+                    textScale = 1;
                     if (sdkP.Width == 0)
                     {
                         if (!(sdkP.DrawObjects.Count == 1 && sdkP.DrawObjects[0].Format.ToUpper() == "TEXT"))
@@ -95,9 +95,9 @@ namespace Vellevia.LP.SDK
                                 StringFormat format1 = new StringFormat();
                                 path.AddString(sdkP.DrawObjects[0].Content.ToString(), new FontFamily(sdkP.DrawObjects[0].FontName), sdkP.DrawObjects[0].FontStyle, fontsize, new Point(0, 0), format1);
                                 RectangleF rctb = path.GetBounds();
-                                sigle = (float)sdkP.DrawObjects[0].Width * paramter.PrintSet.DPI / rctb.Width;
-                                sigle = Math.Min((float)sdkP.DrawObjects[0].Height * paramter.PrintSet.DPI / rctb.Height, sigle);
-                                sigle = Math.Min(sigle, 1f);
+                                textScale = (float)sdkP.DrawObjects[0].Width * paramter.PrintSet.DPI / rctb.Width;
+                                textScale = Math.Min((float)sdkP.DrawObjects[0].Height * paramter.PrintSet.DPI / rctb.Height, textScale);
+                                textScale = Math.Min(textScale, 1f);
                             }
                         }
                     }
@@ -128,7 +128,7 @@ namespace Vellevia.LP.SDK
                                 else if (item.Format.ToUpper() == "CODE_128"|| item.Format.ToUpper() == "CODE_39")
                                 {
                                     float fontsize = float.Parse(item.FontSize) * paramter.PrintSet.DPI;
-                                    Bitmap tmp = DrawCode39Bitmap(item.Content, fontsize, rctb, item.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
+                                    Bitmap tmp = DrawBarcodeBitmap(item.Content, fontsize, rctb, item.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
                                     if (tmp != null)
                                     {
                                         g.DrawImage(
@@ -229,11 +229,11 @@ namespace Vellevia.LP.SDK
                                         {
                                             StringFormat format1 = new StringFormat();
                                             path.AddString(item.Content.ToString(), new FontFamily(item.FontName), item.FontStyle, fontsize, new Point(0, 0), format1);
-                                            if (sigle < 1)
+                                            if (textScale < 1)
                                             {
                                                 using (Matrix m = new Matrix())
                                                 {
-                                                    m.Scale(sigle, sigle);
+                                                    m.Scale(textScale, textScale);
                                                     path.Transform(m);
                                                 }
                                              }
@@ -332,7 +332,7 @@ namespace Vellevia.LP.SDK
         /// <param name="rctb">指定的区域</param>
         /// <param name="barcodeFormat">条码格式(CODE_128或CODE_39)</param>
         /// <returns>返回生成的位图</returns>
-        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
+        private static Bitmap DrawBarcodeBitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
         {
             Bitmap bitmap;
             BitMatrix bitMatrix;
@@ -446,13 +446,13 @@ namespace Vellevia.LP.SDK
                 Brush brushBackground = new SolidBrush(Color.White);
                 Brush brushForeground = new SolidBrush(Color.Black);
                 g.FillRectangle(brushBackground, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
-                int loc1 = 0;
-                int loc2 = 0;
-                int preguardstart = 0;
-                int postguardstart = 0;
-                int middleguardstart = 0;
-                int middleguardend = 0;
-                int complete = 0;
+                int n01 = 0;
+                int n10 = 0;
+                int b1Start = 0;
+                int b2Start = 0;
+                int b3Start = 0;
+                int b3End = 0;
+                int b2End = 0;
                 for (int i = 0; i < bitMatrix.Width; i++)
                 {
                     if (bitMatrix[i, 0])
@@ -465,17 +465,17 @@ namespace Vellevia.LP.SDK
                     {
                         if (!bitMatrix[i, 0] && bitMatrix[ti, 0])
                         {
-                            loc1 += 1;
+                            n01 += 1;
                         }
                         if (bitMatrix[i, 0] && !bitMatrix[ti, 0])
                         {
-                            loc2 += 1;
+                            n10 += 1;
                         }
-                        if (loc1 == 1) preguardstart = i;
-                        if (loc2 == 1) postguardstart = i + 2;
-                        if (loc1 == 14) complete = i + 2;
-                        if (loc2 == 15) middleguardstart = i + 2;
-                        if (loc1 == 28) middleguardend = i + 2;
+                        if (n01 == 1) b1Start = i;
+                        if (n10 == 1) b2Start = i + 2;
+                        if (n01 == 14) b2End = i + 2;
+                        if (n10 == 15) b3Start = i + 2;
+                        if (n01 == 28) b3End = i + 2;
                     }
                 }
 
@@ -491,33 +491,33 @@ namespace Vellevia.LP.SDK
                       text[0].ToString(),
                       new Font("Arial", fontsize * 0.8f),
                       brushForeground,
-                      new RectangleF(rctb.X - rctb.X, y + offset - rctb.Y, preguardstart * barwidth, fontsize + offset),
+                      new RectangleF(rctb.X - rctb.X, y + offset - rctb.Y, b1Start * barwidth, fontsize + offset),
                       stringFormat);
-                    string t = text.Substring(1, 6);
-                    RectangleF rct = new RectangleF(rctb.X + postguardstart * barwidth - rctb.X, y + offset - rctb.Y, (complete - postguardstart) * barwidth, fontsize + offset);
-                    g.FillRectangle(brushBackground, rct);
-                    int point = (int)rct.Width / 6;
-                    for (int i = 0; i < t.Length; i++)
+                    string lftext = text.Substring(1, 6);
+                    RectangleF lft = new RectangleF(rctb.X + b2Start * barwidth - rctb.X, y + offset - rctb.Y, (b2End - b2Start) * barwidth, fontsize + offset);
+                    g.FillRectangle(brushBackground, lft);
+                    int lftw = (int)lft.Width / 6;
+                    for (int i = 0; i < lftext.Length; i++)
                     {
                         g.DrawString(
-                       t[i].ToString(),
+                       lftext[i].ToString(),
                        new Font("Arial", fontsize * 0.8f),
                        brushForeground,
-                       new RectangleF(rct.X + i * point, rct.Y, point, rct.Height),
+                       new RectangleF(lft.X + i * lftw, lft.Y, lftw, lft.Height),
                        stringFormat);
                     }
 
-                    string u = text.Substring(7, 5).ToString() + CalcCheckDigit(text).ToString();
-                    RectangleF rct1 = new RectangleF(rctb.X + middleguardstart * barwidth - rctb.X, y + offset - rctb.Y, (middleguardend - middleguardstart) * barwidth, fontsize + offset);
-                    g.FillRectangle(brushBackground, rct1);
-                    int point1 = (int)rct1.Width / 6;
-                    for (int i = 0; i < u.Length; i++)
+                    string rgtext = text.Substring(7, 5).ToString() + CalcCheckDigit(text).ToString();
+                    RectangleF rgt = new RectangleF(rctb.X + b3Start * barwidth - rctb.X, y + offset - rctb.Y, (b3End - b3Start) * barwidth, fontsize + offset);
+                    g.FillRectangle(brushBackground, rgt);
+                    int rgtw = (int)rgt.Width / 6;
+                    for (int i = 0; i < rgtext.Length; i++)
                     {
                         g.DrawString(
-                       u[i].ToString(),
+                       rgtext[i].ToString(),
                        new Font("Arial", fontsize * 0.8f),
                        brushForeground,
-                       new RectangleF(rct1.X + i * point1, rct1.Y, point1, rct1.Height),
+                       new RectangleF(rgt.X + i * rgtw, rgt.Y, rgtw, rgt.Height),
                        stringFormat);
                     }
                 }

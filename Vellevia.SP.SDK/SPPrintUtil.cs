@@ -91,7 +91,7 @@ namespace Vellevia.SP.SDK {
                                     float fontsize = 
                                         float.Parse(d.FontSize) * paramter.PrintSet.DPI;
                                     Bitmap bitmapBarcode = 
-                                        DrawCode39Bitmap(d.Content, fontsize, rctContent, d.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
+                                        DrawBarcodeBitmap(d.Content, fontsize, rctContent, d.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
                                     if (bitmapBarcode != null) {
                                         g.DrawImage(
                                                     bitmapBarcode,
@@ -369,17 +369,17 @@ namespace Vellevia.SP.SDK {
             frmLibUsbPrintCrts.Clear();
             frmPrintCrts.Clear();
             List<string> result = new List<string>();
-            List<string> devicePaths = HidUsbCtrlFunc.GetDevPaths();
-            if (devicePaths != null && devicePaths.Count > 0) {
-                foreach (var item in devicePaths) {
+            List<string> hidDevicePaths = HidUsbCtrlFunc.GetDevPaths();
+            if (hidDevicePaths != null && hidDevicePaths.Count > 0) {
+                foreach (var item in hidDevicePaths) {
                     frmLibUsbPrintCrts.Add(new frmLibUsbPrintCrt(item));
                     result.Add(item);
                 }
             }
 
-            List<string> devicePaths2 = UsbCtrlFunc.GetDevPaths();
-            if (devicePaths2 != null && devicePaths2.Count > 0) {
-                foreach (var item in devicePaths2) {
+            List<string> usbDevicePaths = UsbCtrlFunc.GetDevPaths();
+            if (usbDevicePaths != null && usbDevicePaths.Count > 0) {
+                foreach (var item in usbDevicePaths) {
                     frmPrintCrts.Add(new frmPrintCrt(item));
                     result.Add(item);
                 }
@@ -396,7 +396,7 @@ namespace Vellevia.SP.SDK {
         /// <param name="rctb"></param>
         /// <param name="barcodeFormat">CODE_128或CODE_39</param>
         /// <returns></returns>
-        private static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat) {
+        private static Bitmap DrawBarcodeBitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat) {
             var m = BuildBitMatrix(
                                    text,
                                    barcodeFormat,
@@ -572,7 +572,7 @@ namespace Vellevia.SP.SDK {
                                                   bitmap.Height
                                                  )
                                    );
-                    int count1 = 0, count2 = 0, p1 = 0, p2 = 0, p3 = 0, p4 = 0, p7 = 0;
+                    int n01 = 0, n10 = 0, b2Start = 0, b2End = 0, b3Start = 0, b3End = 0, b1Start = 0;
 
                     for (var i = 0; i < m.Width; i++) {
                         if (m[i, 0]) {
@@ -589,25 +589,25 @@ namespace Vellevia.SP.SDK {
                         var b = i + 1;
                         if (b < m.Width) {
                             if ((!m[i, 0]) && m[b, 0]) {
-                                count1++;
+                                n01++;
                             }
                             if (m[i, 0] && (!m[b, 0])) {
-                                count2++;
+                                n10++;
                             }
-                            if (count1 == 1) {
-                                p7 = i;
+                            if (n01 == 1) {
+                                b1Start = i;
                             }
-                            if (count2 == 1) {
-                                p1 = i + 2;
+                            if (n10 == 1) {
+                                b2Start = i + 2;
                             }
-                            if (count1 == 14) {
-                                p2 = i + 2;
+                            if (n01 == 14) {
+                                b2End = i + 2;
                             }
-                            if (count2 == 15) {
-                                p3 = i + 2;
+                            if (n10 == 15) {
+                                b3Start = i + 2;
                             }
-                            if (count1 == 28) {
-                                p4 = i + 2;
+                            if (n01 == 28) {
+                                b3End = i + 2;
                             }
                         }
                     }
@@ -631,71 +631,71 @@ namespace Vellevia.SP.SDK {
                                      new RectangleF(
                                                     rctb.X - rctb.X,
                                                     y + padding - rctb.Y,
-                                                    p7 * w,
+                                                    b1Start * w,
                                                     fontsize + padding
                                                    ),
                                      format
                                     );
 
-                        var text2 = text.Substring(1, 6);
+                        var lftext = text.Substring(1, 6);
 
-                        RectangleF rctb2 = new RectangleF(
-                                                          rctb.X + p1 * w - rctb.X,
+                        RectangleF lft = new RectangleF(
+                                                          rctb.X + b2Start * w - rctb.X,
                                                           y + padding - rctb.Y,
-                                                          (p2 - p1) * w,
+                                                          (b2End - b2Start) * w,
                                                           fontsize + padding
                                                          );
 
-                        g.FillRectangle(Wb, rctb2);
+                        g.FillRectangle(Wb, lft);
 
                         var pad =
-                            (int)rctb2.Width / 6;
-                        for (var i = 0; i < text2.Length; i++) {
+                            (int)lft.Width / 6;
+                        for (var i = 0; i < lftext.Length; i++) {
                             g.DrawString(
-                                         text2[i].ToString(),
+                                         lftext[i].ToString(),
                                          new Font(
                                                   "Arial",
                                                   fontsize * 0.8f
                                                  ),
                                          Bb,
                                          new RectangleF(
-                                                        rctb2.X + i * pad,
-                                                        rctb2.Y,
+                                                        lft.X + i * pad,
+                                                        lft.Y,
                                                         pad,
-                                                        rctb2.Height
+                                                        lft.Height
                                                        ),
                                          format
                                         );
                         }
 
-                        var text3 = text.Substring(7,
+                        var rgtext = text.Substring(7,
                                                    5) + CalcCheckDigit(text);
 
-                        RectangleF rctb3 =
+                        RectangleF rgt =
                             new RectangleF(
-                                           rctb.X + p3 * w - rctb.X,
+                                           rctb.X + b3Start * w - rctb.X,
                                            y + padding - rctb.Y,
-                                           (p4 - p3) * w,
+                                           (b3End - b3Start) * w,
                                            fontsize + padding
                                           );
 
-                        g.FillRectangle(Wb, rctb3);
+                        g.FillRectangle(Wb, rgt);
 
                         pad =
-                            (int)rctb3.Width / 6;
-                        for (var i = 0; i < text3.Length; i++) {
+                            (int)rgt.Width / 6;
+                        for (var i = 0; i < rgtext.Length; i++) {
                             g.DrawString(
-                                         text3[i].ToString(),
+                                         rgtext[i].ToString(),
                                          new Font(
                                                   "Arial",
                                                   fontsize * 0.8f
                                                  ),
                                          Bb,
                                          new RectangleF(
-                                                        rctb3.X + i * pad,
-                                                        rctb3.Y,
+                                                        rgt.X + i * pad,
+                                                        rgt.Y,
                                                         pad,
-                                                        rctb3.Height
+                                                        rgt.Height
                                                        ),
                                          format
                                         );
@@ -726,149 +726,149 @@ namespace Vellevia.SP.SDK {
                 switch (barcodeFormat) {
                     case BarcodeFormat.CODE_39:
 
-                        var options1 = new Dictionary<EncodeHintType, object> {
+                        var code39Options = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        Code39Writer writer11 = new Code39Writer();
-                        matrix = writer11.encode(
+                        Code39Writer code39Writer = new Code39Writer();
+                        matrix = code39Writer.encode(
                                                  Content,
                                                  BarcodeFormat.CODE_39,
                                                  0,
                                                  0,
-                                                 options1
+                                                 code39Options
                                                 );
 
                         break;
                     case BarcodeFormat.CODE_93:
-                        var options2 = new Dictionary<EncodeHintType, object> {
+                        var code93Options = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        Code93Writer writer21 = new Code93Writer();
-                        matrix = writer21.encode(
+                        Code93Writer code93Writer = new Code93Writer();
+                        matrix = code93Writer.encode(
                                                  Content,
                                                  BarcodeFormat.CODE_93,
                                                  0,
                                                  0,
-                                                 options2
+                                                 code93Options
                                                 );
 
                         break;
                     case BarcodeFormat.CODE_128:
-                        var options3 = new Dictionary<EncodeHintType, object> {
+                        var code128Options = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        Code128Writer writer31 = new Code128Writer();
-                        matrix = writer31.encode(
+                        Code128Writer code128Writer = new Code128Writer();
+                        matrix = code128Writer.encode(
                                                  Content,
                                                  BarcodeFormat.CODE_128,
                                                  0,
                                                  0,
-                                                 options3
+                                                 code128Options
                                                 );
 
                         break;
                     case BarcodeFormat.CODABAR:
-                        var options4 = new Dictionary<EncodeHintType, object> {
+                        var codaBarOptions = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        CodaBarWriter writer41 = new CodaBarWriter();
-                        matrix = writer41.encode(
+                        CodaBarWriter codaBarWriter = new CodaBarWriter();
+                        matrix = codaBarWriter.encode(
                                                  Content,
                                                  BarcodeFormat.CODABAR,
                                                  0,
                                                  0,
-                                                 options4
+                                                 codaBarOptions
                                                 );
 
                         break;
                     case BarcodeFormat.ITF:
-                        var options5 = new Dictionary<EncodeHintType, object> {
+                        var itfOptions = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        ITFWriter writer51 = new ITFWriter();
-                        matrix = writer51.encode(
+                        ITFWriter itfWriter = new ITFWriter();
+                        matrix = itfWriter.encode(
                                                  Content,
                                                  BarcodeFormat.ITF,
                                                  0,
                                                  0,
-                                                 options5
+                                                 itfOptions
                                                 );
 
                         break;
                     case BarcodeFormat.UPC_A:
-                        var options6 = new Dictionary<EncodeHintType, object> {
+                        var upcaOptions = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 20 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        UPCAWriter writer61 = new UPCAWriter();
-                        matrix = writer61.encode(
+                        UPCAWriter upcaWriter = new UPCAWriter();
+                        matrix = upcaWriter.encode(
                                                  Content + CalcCheckDigit(Content),
                                                  BarcodeFormat.UPC_A,
                                                  0,
                                                  0,
-                                                 options6
+                                                 upcaOptions
                                                 );
                         break;
                     case BarcodeFormat.UPC_E:
-                        var options7 = new Dictionary<EncodeHintType, object> {
+                        var upceOptions = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 10 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        UPCEWriter writer71 = new UPCEWriter();
-                        matrix = writer71.encode(
+                        UPCEWriter upceWriter = new UPCEWriter();
+                        matrix = upceWriter.encode(
                                                  "0" + Content + CalcCheckDigit(Content),
                                                  BarcodeFormat.UPC_E,
                                                  0,
                                                  0,
-                                                 options7
+                                                 upceOptions
                                                 );
                         break;
                     case BarcodeFormat.EAN_8:
-                        var options8 = new Dictionary<EncodeHintType, object> {
+                        var ean8Options = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 5 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        EAN8Writer writer81 = new EAN8Writer();
-                        matrix = writer81.encode(
+                        EAN8Writer ean8Writer = new EAN8Writer();
+                        matrix = ean8Writer.encode(
                                                  Content + CalcCheckDigit(Content),
                                                  BarcodeFormat.EAN_8,
                                                  0,
                                                  0,
-                                                 options8
+                                                 ean8Options
                                                 );
                         break;
                     case BarcodeFormat.EAN_13:
-                        var options9 = new Dictionary<EncodeHintType, object> {
+                        var ean13Options = new Dictionary<EncodeHintType, object> {
                                                                                   { EncodeHintType.MARGIN, 20 },
                                                                                   { EncodeHintType.WIDTH, rctb.Width },
                                                                                   { EncodeHintType.HEIGHT, rctb.Height }
                                                                               };
-                        EAN13Writer writer91 = new EAN13Writer();
-                        matrix = writer91.encode(
+                        EAN13Writer ean13Writer = new EAN13Writer();
+                        matrix = ean13Writer.encode(
                                                  (Content.Length == 13
                                                       ? Content
                                                       : Content + CalcCheckDigit(Content)),
                                                  BarcodeFormat.EAN_13,
                                                  0,
                                                  0,
-                                                 options9
+                                                 ean13Options
                                                 );
                         break;
                     case BarcodeFormat.PDF_417:
-                        var options10 = new Dictionary<EncodeHintType, object> {
+                        var pdf417Options = new Dictionary<EncodeHintType, object> {
                                                                                    { EncodeHintType.CHARACTER_SET, "UTF-8" },
                                                                                    { EncodeHintType.DISABLE_ECI, true },
                                                                                    { EncodeHintType.MARGIN, 0 },
@@ -882,29 +882,29 @@ namespace Vellevia.SP.SDK {
                                                                                        EncodeHintType.PDF417_COMPACTION,ZXing.PDF417.Internal.Compaction.AUTO
                                                                                    }
                                                                                };
-                        PDF417Writer writer101 = new PDF417Writer();
-                        matrix = writer101.encode(
+                        PDF417Writer pdf417Writer = new PDF417Writer();
+                        matrix = pdf417Writer.encode(
                                                   Content,
                                                   BarcodeFormat.PDF_417,
                                                   0,
                                                   0,
-                                                  options10
+                                                  pdf417Options
                                                  );
                         break;
                     case BarcodeFormat.QR_CODE:
-                        var options11 = new Dictionary<EncodeHintType, object>();
-                        options11[EncodeHintType.MARGIN] = 1;
-                        options11[EncodeHintType.CHARACTER_SET] = "UTF-8";
-                        options11[EncodeHintType.DISABLE_ECI] = true;
-                        options11[EncodeHintType.MARGIN] = 1;
-                        options11[EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L;
-                        QRCodeWriter writer111 = new QRCodeWriter();
-                        matrix = writer111.encode(
+                        var qrCodeOptions = new Dictionary<EncodeHintType, object>();
+                        qrCodeOptions[EncodeHintType.MARGIN] = 1;
+                        qrCodeOptions[EncodeHintType.CHARACTER_SET] = "UTF-8";
+                        qrCodeOptions[EncodeHintType.DISABLE_ECI] = true;
+                        qrCodeOptions[EncodeHintType.MARGIN] = 1;
+                        qrCodeOptions[EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L;
+                        QRCodeWriter qrCodeWriter = new QRCodeWriter();
+                        matrix = qrCodeWriter.encode(
                                                   Content,
                                                   BarcodeFormat.QR_CODE,
                                                   0,
                                                   0,
-                                                  options11
+                                                  qrCodeOptions
                                                  );
                         break;
                 }

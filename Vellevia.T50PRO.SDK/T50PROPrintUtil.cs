@@ -64,7 +64,7 @@ namespace Vellevia.T50PRO.SDK
                                     else if (dobj.Format.ToUpper() == "CODE_128" || dobj.Format.ToUpper() == "CODE_39")
                                     {
                                         var fz = float.Parse(dobj.FontSize) * paramter.PrintSet.DPI;
-                                        var bit = DrawCode39Bitmap(dobj.Content, fz, RctL, dobj.Format.ToUpper() == "CODE_39" ? ZXing.BarcodeFormat.CODE_39 : ZXing.BarcodeFormat.CODE_128);
+                                        var bit = DrawBarcodeBitmap(dobj.Content, fz, RctL, dobj.Format.ToUpper() == "CODE_39" ? ZXing.BarcodeFormat.CODE_39 : ZXing.BarcodeFormat.CODE_128);
                                         if (bit != null)
                                         {
                                             g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
@@ -235,7 +235,7 @@ namespace Vellevia.T50PRO.SDK
        
 
         #region
-        static System.Drawing.Bitmap DrawCode39Bitmap(string text, float fontsize, System.Drawing.RectangleF rctb, ZXing.BarcodeFormat barcodeFormat)
+        static System.Drawing.Bitmap DrawBarcodeBitmap(string text, float fontsize, System.Drawing.RectangleF rctb, ZXing.BarcodeFormat barcodeFormat)
         {
 
             var bitMatrix = BuildBitMatrix(text, barcodeFormat, rctb);

@@ -69,9 +69,9 @@ namespace Vellevia.TP.SDK
                                     }
                                     using (GraphicsPath pen_path = new GraphicsPath())
                                     {
-                                        StringFormat stringForma = new StringFormat();
+                                        StringFormat stringFormat = new StringFormat();
                                         string newContent = HandleReturnStr(print_page.DrawObjects[0].Content, print_page.DrawObjects[0].Align);
-                                        pen_path.AddString(newContent, new FontFamily(print_page.DrawObjects[0].FontName), print_page.DrawObjects[0].FontStyle, fontSize, new Point(0, 0), stringForma);
+                                        pen_path.AddString(newContent, new FontFamily(print_page.DrawObjects[0].FontName), print_page.DrawObjects[0].FontStyle, fontSize, new Point(0, 0), stringFormat);
 
                                         var bounds = pen_path.GetBounds();
 
@@ -101,9 +101,9 @@ namespace Vellevia.TP.SDK
 
                                 using (GraphicsPath pen_path = new GraphicsPath())
                                 {
-                                    StringFormat stringForma = new StringFormat();
+                                    StringFormat stringFormat = new StringFormat();
                                     string newContent = HandleReturnStr(print_page.DrawObjects[0].Content, print_page.DrawObjects[0].Align);
-                                    pen_path.AddString(newContent, new FontFamily(print_page.DrawObjects[0].FontName), print_page.DrawObjects[0].FontStyle, fontSize, new Point(0, 0), stringForma);
+                                    pen_path.AddString(newContent, new FontFamily(print_page.DrawObjects[0].FontName), print_page.DrawObjects[0].FontStyle, fontSize, new Point(0, 0), stringFormat);
 
                                     var bounds = pen_path.GetBounds();
 
@@ -190,13 +190,13 @@ namespace Vellevia.TP.SDK
                                         else if (drawObject.Format.ToUpper() == "CODE_128" || drawObject.Format.ToUpper() == "CODE_39")
                                         {
                                             var fontSize = float.Parse(drawObject.FontSize) * PrintPointScale;
-                                            Bitmap Code39bmp = DrawCode39Bitmap(drawObject.Content, fontSize, rctb, drawObject.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
+                                            Bitmap barcodeBmp = DrawBarcodeBitmap(drawObject.Content, fontSize, rctb, drawObject.Format.ToUpper() == "CODE_39" ? BarcodeFormat.CODE_39 : BarcodeFormat.CODE_128);
 
-                                            if (Code39bmp != null)
+                                            if (barcodeBmp != null)
                                             {
-                                                g.DrawImage(Code39bmp, new RectangleF(rectf.X, rectf.Y, Code39bmp.Width, Code39bmp.Height), new Rectangle(0, 0, Code39bmp.Width, Code39bmp.Height), GraphicsUnit.Pixel);
+                                                g.DrawImage(barcodeBmp, new RectangleF(rectf.X, rectf.Y, barcodeBmp.Width, barcodeBmp.Height), new Rectangle(0, 0, barcodeBmp.Width, barcodeBmp.Height), GraphicsUnit.Pixel);
 
-                                                Code39bmp.Dispose();
+                                                barcodeBmp.Dispose();
                                             }
                                         }
                                         else if (drawObject.Format.ToUpper() == "QRCODE")
@@ -242,14 +242,14 @@ namespace Vellevia.TP.SDK
                                             if (fontSize >= 16)
                                             {
                                                 GraphicsPath pen_path = new GraphicsPath();
-                                                StringFormat stringForma = new StringFormat();
-                                                stringForma.LineAlignment = StringAlignment.Center;
+                                                StringFormat stringFormat = new StringFormat();
+                                                stringFormat.LineAlignment = StringAlignment.Center;
 
                                                 //这两句要加
                                                 try
                                                 {
                                                     pen_path.AddString("√", new FontFamily(drawObject.FontName), drawObject.FontStyle, fontSize, rectf.Location,
-                                                    stringForma);
+                                                    stringFormat);
                                                 }
                                                 catch
                                                 {
@@ -276,9 +276,9 @@ namespace Vellevia.TP.SDK
                                             {
                                                 using (GraphicsPath pen_path = new GraphicsPath())
                                                 {
-                                                    StringFormat stringForma = new StringFormat();
+                                                    StringFormat stringFormat = new StringFormat();
                                                     string newContent = HandleReturnStr(drawObject.Content, drawObject.Align);
-                                                    pen_path.AddString(newContent, new FontFamily(drawObject.FontName), drawObject.FontStyle, fontSize, new Point(0, 0), stringForma);
+                                                    pen_path.AddString(newContent, new FontFamily(drawObject.FontName), drawObject.FontStyle, fontSize, new Point(0, 0), stringFormat);
                                                     if (cScale < 1)
                                                     {
                                                         using (Matrix matrix = new Matrix())
@@ -479,14 +479,14 @@ namespace Vellevia.TP.SDK
                 int strlen = Encoding.GetEncoding(936).GetByteCount(strArr[i]);
                 if (maxLen > strlen)
                 {
-                    string wolf = Encoding.GetEncoding(936).GetString(new byte[] { 32 });
+                    string space = Encoding.GetEncoding(936).GetString(new byte[] { 32 });
 
                     if (align == 1)
                     {
                         int l = (maxLen - strlen + 1) / 2;
                         for (int j = 0; j < l; j++)
                         {
-                            strArr[i] = wolf + strArr[i];
+                            strArr[i] = space + strArr[i];
                         }
                     }
                     else if (align == 2)
@@ -494,7 +494,7 @@ namespace Vellevia.TP.SDK
                         int l = (maxLen - strlen);
                         for (int j = 0; j < l; j++)
                         {
-                            strArr[i] = wolf + strArr[i];
+                            strArr[i] = space + strArr[i];
                         }
                     }
 
@@ -600,7 +600,7 @@ namespace Vellevia.TP.SDK
         }
         #endregion
         #region Code39
-        static Bitmap DrawCode39Bitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
+        static Bitmap DrawBarcodeBitmap(string text, float fontsize, RectangleF rctb, BarcodeFormat barcodeFormat)
         {
             ZXing.Common.BitMatrix bitMatrix = BuildBitMatrix(text, barcodeFormat, rctb);
             if (bitMatrix == null)
@@ -734,13 +734,13 @@ namespace Vellevia.TP.SDK
 
                 #region 条码绘制
                 g.FillRectangle(whiteBrush, new Rectangle(0, 0, image.Width, image.Height));
-                int barCount = 0;
-                int blankCount = 0;
-                int singleIndex = 0;
-                int doubleIndex1 = 0;
-                int doubleIndex2 = 0;
-                int doubleIndex3 = 0;
-                int doubleIndex4 = 0;
+                int n01 = 0;
+                int n10 = 0;
+                int b2Start = 0;
+                int b1Start = 0;
+                int b2End = 0;
+                int b3Start = 0;
+                int b3End = 0;
                 for (int col = 0; col < bitMatrix.Width; col++)
                 {
                     if (bitMatrix[col, 0])
@@ -756,32 +756,32 @@ namespace Vellevia.TP.SDK
                         //计算单竖杠
                         if (!bitMatrix[col, 0] && bitMatrix[tempL, 0])
                         {
-                            barCount++;
+                            n01++;
                         }
                         //计算断竖杠
                         if (bitMatrix[col, 0] && !bitMatrix[tempL, 0])
                         {
-                            blankCount++;
+                            n10++;
                         }
-                        if (barCount == 1)
+                        if (n01 == 1)
                         {
-                            doubleIndex1 = col;
+                            b1Start = col;
                         }
-                        if (blankCount == 1)
+                        if (n10 == 1)
                         {
-                            singleIndex = col + 2;
+                            b2Start = col + 2;
                         }
-                        if (barCount == 14)
+                        if (n01 == 14)
                         {
-                            doubleIndex2 = col + 2;
+                            b2End = col + 2;
                         }
-                        if (blankCount == 15)
+                        if (n10 == 15)
                         {
-                            doubleIndex3 = col + 2;
+                            b3Start = col + 2;
                         }
-                        if (barCount == 28)
+                        if (n01 == 28)
                         {
-                            doubleIndex4 = col + 2;
+                            b3End = col + 2;
                         }
                     }
                 }
@@ -798,33 +798,33 @@ namespace Vellevia.TP.SDK
                         sf.Alignment = StringAlignment.Center;
                         y = rctb.Bottom - fontsize;
 
-                        g.DrawString(text[0].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush, new RectangleF(rctb.X - rctb.X, y + singleLen - rctb.Y, doubleIndex1 * f_width, fontsize + singleLen), sf);//文字上浮
+                        g.DrawString(text[0].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush, new RectangleF(rctb.X - rctb.X, y + singleLen - rctb.Y, b1Start * f_width, fontsize + singleLen), sf);//文字上浮
 
-                        var str = text.Substring(1, 6);
+                        var lftext = text.Substring(1, 6);
 
-                        var tempRectF2 = new RectangleF(rctb.X + singleIndex * f_width - rctb.X, y + singleLen - rctb.Y, (doubleIndex2 - singleIndex) * f_width, fontsize + singleLen);
+                        var lft = new RectangleF(rctb.X + b2Start * f_width - rctb.X, y + singleLen - rctb.Y, (b2End - b2Start) * f_width, fontsize + singleLen);
 
-                        g.FillRectangle(whiteBrush, tempRectF2);
+                        g.FillRectangle(whiteBrush, lft);
 
-                        int lenW = (int)tempRectF2.Width / 6;
+                        int lftw = (int)lft.Width / 6;
 
-                        for (int i = 0; i < str.Length; i++)
+                        for (int i = 0; i < lftext.Length; i++)
                         {
-                            g.DrawString(str[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
-                                new RectangleF(tempRectF2.X + (i) * lenW, (tempRectF2.Y), lenW, tempRectF2.Height), sf);//文字上浮
+                            g.DrawString(lftext[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
+                                new RectangleF(lft.X + (i) * lftw, (lft.Y), lftw, lft.Height), sf);//文字上浮
                         }
 
-                        string str2 = text.Substring(7, 5).ToString() + CalcCheckDigit(text).ToString();
+                        string rgtext = text.Substring(7, 5).ToString() + CalcCheckDigit(text).ToString();
 
-                        var tempRectF = new RectangleF(rctb.X + doubleIndex3 * f_width - rctb.X, y + singleLen - rctb.Y, (doubleIndex4 - doubleIndex3) * f_width, fontsize + singleLen);
+                        var rgt = new RectangleF(rctb.X + b3Start * f_width - rctb.X, y + singleLen - rctb.Y, (b3End - b3Start) * f_width, fontsize + singleLen);
 
-                        g.FillRectangle(whiteBrush, tempRectF);
+                        g.FillRectangle(whiteBrush, rgt);
 
-                        int len = (int)tempRectF.Width / 6;
-                        for (int i = 0; i < str2.Length; i++)
+                        int rgtw = (int)rgt.Width / 6;
+                        for (int i = 0; i < rgtext.Length; i++)
                         {
-                            g.DrawString(str2[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
-                                new RectangleF(tempRectF.X + (i) * len, tempRectF.Y, len, tempRectF.Height), sf);//文字上浮
+                            g.DrawString(rgtext[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
+                                new RectangleF(rgt.X + (i) * rgtw, rgt.Y, rgtw, rgt.Height), sf);//文字上浮
                         }
                     }
                 }
@@ -980,7 +980,7 @@ namespace Vellevia.TP.SDK
                         }
                     case BarcodeFormat.PDF_417:
                         {
-                            var hintsMC = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
+                            var hintsPDF417 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
                                 [EncodeHintType.CHARACTER_SET] = "UTF-8",
                                 [EncodeHintType.DISABLE_ECI] = true,
@@ -989,21 +989,21 @@ namespace Vellevia.TP.SDK
                                 [EncodeHintType.PDF417_COMPACT] = false,
                                 [EncodeHintType.PDF417_COMPACTION] = ZXing.PDF417.Internal.Compaction.AUTO
                             };
-                            bitMatrix = new ZXing.PDF417.PDF417Writer().encode(@Content, ZXing.BarcodeFormat.PDF_417, 0, 0, hintsMC);
+                            bitMatrix = new ZXing.PDF417.PDF417Writer().encode(@Content, ZXing.BarcodeFormat.PDF_417, 0, 0, hintsPDF417);
                             break;
                         }
                     case BarcodeFormat.QR_CODE:
                         {
                             var marg = 1;
 
-                            var hintsQC = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
+                            var hintsQRCode = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
                                 [EncodeHintType.MARGIN] = marg,
                                 [EncodeHintType.CHARACTER_SET] = "UTF-8",
                                 [EncodeHintType.DISABLE_ECI] = true,
                                 [EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L
                             };
-                            bitMatrix = new ZXing.QrCode.QRCodeWriter().encode(@Content, ZXing.BarcodeFormat.QR_CODE, 0, 0, hintsQC);
+                            bitMatrix = new ZXing.QrCode.QRCodeWriter().encode(@Content, ZXing.BarcodeFormat.QR_CODE, 0, 0, hintsQRCode);
                             break;
                         }
                     default:
@@ -1088,7 +1088,7 @@ namespace Vellevia.TP.SDK
         }
         static Image CutForCustom(Stream fromFile, int maxWidth, int maxHeight)
         {
-            int miquality = 100;
+            int quality = 100;
             Image image = Image.FromStream(fromFile, true);
 
             if (image.Width <= maxWidth && image.Height <= maxHeight)
@@ -1207,7 +1207,7 @@ namespace Vellevia.TP.SDK
             }
 
             System.Drawing.Imaging.EncoderParameters myEncoderParameters = new System.Drawing.Imaging.EncoderParameters(1);
-            myEncoderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)miquality);
+            myEncoderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
             g1.Dispose();
             CutG.Dispose();
             cutresult.Dispose();

@@ -75,7 +75,7 @@ namespace Vellevia.UsbDev
         public byte CMD_RETURN_UUID = 215;
 
         private string PAUSE = "终止打印";
-        private string Langage = "zh-CN";
+        private string Language = "zh-CN";
         private string CLOSE = "关闭";
 
         nint hdev = (nint)INVALID_HANDLE_VALUE;
@@ -147,7 +147,7 @@ namespace Vellevia.UsbDev
         {
             if (isTransferdata && wIndex != CMD_BUF_FULL)
             {
-                SetMsg((Langage.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer busy again later"), "");
+                SetMsg((Language.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer busy again later"), "");
                 return false;
             }
             lock (this)
@@ -180,12 +180,12 @@ namespace Vellevia.UsbDev
             hdev = UsbCtrlFunc.OpenByPath(DevPath);
             if (hdev == INVALID_HANDLE_VALUE)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "无可用设备！" : "No printer available"));
+                SetMsg("", (Language.Equals("zh-CN") ? "无可用设备！" : "No printer available"));
                 return false;
             }
             if (this.PrintImages.Count == 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "无打印内容！" : "No printer data"));
+                SetMsg("", (Language.Equals("zh-CN") ? "无打印内容！" : "No printer data"));
                 return false;
             }
             _bCancelled = false;
@@ -203,10 +203,10 @@ namespace Vellevia.UsbDev
                 CMD_STATR_PRINT = 19;
                 CMD_STOP_PRINT = 20;
                 CMD_CHECK_DEVICE = 18;
-                SetMsg((Langage.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer..."), "");
+                SetMsg((Language.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer..."), "");
                 if (!SendCmd(CMD_CHECK_DEVICE, 0))
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"));
                     return false;
                 }
                 //LP-210(1组头)最大打印点数对应时间是480像素：80mm=》480像素=80*480/25.4，调整为160像素合适
@@ -215,71 +215,71 @@ namespace Vellevia.UsbDev
                 //检测打印机是否正常
                 if (!WaitComOk())
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "设备检测命令超时" : "Detect overtime"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "设备检测命令超时" : "Detect overtime"));
                     return false;
                 }
 
                 if (this._ptFlag.MSTA_REG.LabRwErr != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "贴纸盒读写错误" : "Label read and write error"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒读写错误" : "Label read and write error"));
                     return true;
                 }
                 if (this._ptFlag.MSTA_REG.LabEnd != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "贴纸余量为0" : "Label remain amount 0"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "贴纸余量为0" : "Label remain amount 0"));
                     return true;
                 }
                 if (this._ptFlag.MSTA_REG.LabXhErr != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "贴纸盒型号错" : "Wrong ribbon model"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒型号错" : "Wrong ribbon model"));
                     return true;
                 }
                 if (this._ptFlag.MSTA_REG.ComExeSta != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "设备忙" : "Printer busy"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "设备忙" : "Printer busy"));
                     return true;
                 }
                 if (this._ptFlag.MSTA_REG.SysErr != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "固件出错" : "Firmware error"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "固件出错" : "Firmware error"));
                     return true;
                 }
                 if (this._ptFlag.FSTA_REG.CoverOpen != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "上盖未压紧" : "Cover is open"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "上盖未压紧" : "Cover is open"));
                     return true;
                 }
                 if (this._ptFlag.FSTA_REG.LabEnd != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "贴纸用完" : "End of label"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "贴纸用完" : "End of label"));
                     return true;
                 }
                 if (this._ptFlag.FSTA_REG.sDevBusy != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "设备忙" : "Printer busy"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "设备忙" : "Printer busy"));
                     return true;
                 }
                 if (this._ptFlag.FSTA_REG.LabFixErr != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "贴纸未装好" : "The label is not installed"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "贴纸未装好" : "The label is not installed"));
                     return true;
                 }
                 if (this._ptFlag.FSTA_REG.qCutErr != 0)
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "切刀出错" : "Cutter error"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "切刀出错" : "Cutter error"));
                     return true;
                 }
 
-                SetMsg((Langage.Equals("zh-CN") ? "启动打印..." : "Start printing..."), "");
+                SetMsg((Language.Equals("zh-CN") ? "启动打印..." : "Start printing..."), "");
                 //启动打印
                 if (!SendCmd(CMD_STATR_PRINT, 0))
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing"));
                     return false;
                 }
                 if (!WaitComOk())
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
                     return false;
                 }
                 int index = 0;
@@ -288,7 +288,7 @@ namespace Vellevia.UsbDev
                 {
                     if (_bCancelled)
                     {
-                        SetMsg((Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
+                        SetMsg((Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
                         return false;
                     }
                     bool bPrintImage = false;
@@ -303,7 +303,7 @@ namespace Vellevia.UsbDev
                     {
                         if (_bCancelled)
                         {
-                            SetMsg((Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
+                            SetMsg((Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
                         }
                         StopPrint();
                         return false;
@@ -314,7 +314,7 @@ namespace Vellevia.UsbDev
                 }
                 if (this._nDevPrintedPageCount == this._nPrintPageTotalCount)
                 {
-                    SetMsg((Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed"), "");
+                    SetMsg((Language.Equals("zh-CN") ? "打印已完成" : "Printing completed"), "");
                     return true;
                 }
                 return false;
@@ -331,7 +331,7 @@ namespace Vellevia.UsbDev
         {
             //准备图像打印数据
             InitImageData(printImg, pageLength);
-            SetMsg((Langage.Equals("zh-CN") ? "打印中..." : "Printing..."), "");
+            SetMsg((Language.Equals("zh-CN") ? "打印中..." : "Printing..."), "");
             while (true)
             {
                 if (_bCancelled)
@@ -341,7 +341,7 @@ namespace Vellevia.UsbDev
                 Thread.Sleep(500);
                 if (!SendCmd(CMD_INQUIRY_STA, 0))
                 {
-                    SetMsg("", (Langage.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!"));
                     return false;
                 }
                 if (DevCheckErrMsg(true))
@@ -362,7 +362,7 @@ namespace Vellevia.UsbDev
                         }
                         if (_ptFlag.FSTA_REG.PrtSta == 1)
                         {
-                            SetMsg((Langage.Equals("zh-CN") ? "打印中..." : "Printing..."), "");
+                            SetMsg((Language.Equals("zh-CN") ? "打印中..." : "Printing..."), "");
                         }
                     }
                 }
@@ -397,7 +397,7 @@ namespace Vellevia.UsbDev
                 int blocksPerline = PrintSetting.MaxDotValue / 8;
                 _btBuf.Initialize();
                 int currentColumnCount = (BufLength - beforeData) / (PrintSetting.MaxDotValue / 8);
-                ushort printColorumCount = 0;
+                ushort printColumnCount = 0;
                 PAGE_REG_BITS REG;
                 REG = default(PAGE_REG_BITS);
                 if (this._nCurrentColumnIndex == 0)
@@ -420,14 +420,14 @@ namespace Vellevia.UsbDev
                 if (this._nColumnLeftCount > currentColumnCount)
                 {
                     this._nColumnLeftCount = this._nColumnLeftCount - currentColumnCount;
-                    printColorumCount = (ushort)(currentColumnCount);
-                    byte[] byteArray = _imgCnvt.GetBytes(240, this._nCurrentColumnIndex, printColorumCount);
+                    printColumnCount = (ushort)(currentColumnCount);
+                    byte[] byteArray = _imgCnvt.GetBytes(240, this._nCurrentColumnIndex, printColumnCount);
                     if (byteArray != null)
                     {
                         Array.Copy(byteArray, 0, _btBuf, 14, byteArray.Length);
                         beforeData += byteArray.Length;
                     }
-                    this._nCurrentColumnIndex = this._nCurrentColumnIndex + printColorumCount;
+                    this._nCurrentColumnIndex = this._nCurrentColumnIndex + printColumnCount;
                 }
                 else
                 {
@@ -436,18 +436,18 @@ namespace Vellevia.UsbDev
                     {
                         REG.PrtEnd = 1;
                     }
-                    printColorumCount = (ushort)(this._nColumnLeftCount);
-                    byte[] byteArray = _imgCnvt.GetBytes(240, this._nCurrentColumnIndex, printColorumCount);
+                    printColumnCount = (ushort)(this._nColumnLeftCount);
+                    byte[] byteArray = _imgCnvt.GetBytes(240, this._nCurrentColumnIndex, printColumnCount);
                     if (byteArray != null)
                     {
                         Array.Copy(byteArray, 0, _btBuf, 14, byteArray.Length);
                         beforeData += byteArray.Length;
                     }
-                    this._nCurrentColumnIndex = this._nCurrentColumnIndex + printColorumCount;
+                    this._nCurrentColumnIndex = this._nCurrentColumnIndex + printColumnCount;
                 }
                 Array.Copy(REG.ToBtyeArray(), 0, _btBuf, 2, 2);
-                _btBuf[4] = (byte)printColorumCount;
-                _btBuf[5] = (byte)(printColorumCount >> 8);
+                _btBuf[4] = (byte)printColumnCount;
+                _btBuf[5] = (byte)(printColumnCount >> 8);
                 _btBuf[6] = (byte)blocksPerline;
                 _btBuf[8] = 1;
                 _btBuf[9] = 0;
@@ -504,20 +504,20 @@ namespace Vellevia.UsbDev
                     if (UsbCtrlFunc.BulkWrite(hdev, myBuff, 512, 500) < 0)
                     {
                         isTransferdata = false;
-                        SetMsg("", (Langage.Equals("zh-CN") ? "写错误!" : "Write error!"));
+                        SetMsg("", (Language.Equals("zh-CN") ? "写错误!" : "Write error!"));
                         return 2;
                     }
                     if (UsbCtrlFunc.BulkRead(hdev, sta, 4, 500) < 0)
                     {
                         isTransferdata = false;
-                        SetMsg("", (Langage.Equals("zh-CN") ? "读错误!" : "Read error!"));
+                        SetMsg("", (Language.Equals("zh-CN") ? "读错误!" : "Read error!"));
                         return 2;
                     }
                 }
                 if (!SendCmd(CMD_BUF_FULL, 0))
                 {
                     isTransferdata = false;
-                    SetMsg("", (Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error"));
+                    SetMsg("", (Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error"));
                     return 2;
                 }
                 isTransferdata = false;
@@ -533,7 +533,7 @@ namespace Vellevia.UsbDev
         private void InitImageData(Bitmap bmpPrint, float pageLength)
         {
             System.GC.Collect();
-            SetMsg((Langage.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ..."), "");
+            SetMsg((Language.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ..."), "");
             //用公制总长度获取总列数
             this._nColumnTotalCount = (int)((pageLength * PrintSetting.DPI) + 0.5);
             this._nColumnLeftCount = this._nColumnTotalCount;
@@ -589,42 +589,42 @@ namespace Vellevia.UsbDev
         {
             if (_ptFlag.MSTA_REG.LabRwErr != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "贴纸盒读写错误" : "Label read and write error"));
+                SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒读写错误" : "Label read and write error"));
                 return true;
             }
             if (_ptFlag.MSTA_REG.LabEnd != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "贴纸余量为0" : "Label remain amount 0"));
+                SetMsg("", (Language.Equals("zh-CN") ? "贴纸余量为0" : "Label remain amount 0"));
                 return true;
             }
             if (_ptFlag.MSTA_REG.LabXhErr != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "贴纸盒型号错" : "Wrong ribbon model"));
+                SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒型号错" : "Wrong ribbon model"));
                 return true;
             }
             if (_ptFlag.MSTA_REG.SysErr != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "固件出错" : "Firmware error"));
+                SetMsg("", (Language.Equals("zh-CN") ? "固件出错" : "Firmware error"));
                 return true;
             }
             if (_ptFlag.FSTA_REG.CoverOpen != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "上盖未压紧" : "Cover is open"));
+                SetMsg("", (Language.Equals("zh-CN") ? "上盖未压紧" : "Cover is open"));
                 return true;
             }
             if (_ptFlag.FSTA_REG.LabEnd != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "贴纸用完" : "End of label"));
+                SetMsg("", (Language.Equals("zh-CN") ? "贴纸用完" : "End of label"));
                 return true;
             }
             if (_ptFlag.FSTA_REG.LabFixErr != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "贴纸未装好" : "The label is not installed"));
+                SetMsg("", (Language.Equals("zh-CN") ? "贴纸未装好" : "The label is not installed"));
                 return true;
             }
             if (_ptFlag.FSTA_REG.qCutErr != 0)
             {
-                SetMsg("", (Langage.Equals("zh-CN") ? "切刀出错" : "Cutter error"));
+                SetMsg("", (Language.Equals("zh-CN") ? "切刀出错" : "Cutter error"));
                 return true;
             }
             return false;
@@ -683,7 +683,7 @@ namespace Vellevia.UsbDev
                     }
                     if (_ptFlag.FSTA_REG.PrtSta == 0)
                     {
-                        SetMsg((Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
+                        SetMsg((Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended"), "");
                         return true;
                     }
                 }

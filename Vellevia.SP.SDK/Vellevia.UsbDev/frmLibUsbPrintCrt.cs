@@ -439,29 +439,29 @@ namespace Vellevia.UsbDev
                 #endregion
                 _btBuf.Initialize();
                 Array.Copy(btInf, _btBuf, nHeaderLen);
-                ushort num1 = 0;
+                ushort nColumn = 0;
                 if (_nColumnLeftCount > nDataBufByteLength)
                 {
                     _nColumnLeftCount -= nDataBufByteLength;
-                    num1 = (ushort)nDataBufByteLength;
-                    byte[] fileData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, num1);
+                    nColumn = (ushort)nDataBufByteLength;
+                    byte[] fileData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, nColumn);
                     if (fileData != null)
                     {
                         Array.Copy(fileData, 0, _btBuf, nHeaderLen, fileData.Length);//添加数据
                         nLen += fileData.Length;
                     }
-                    _nCurrentColumnIndex += num1;
+                    _nCurrentColumnIndex += nColumn;
                 }
                 else
                 {
-                    num1 = (ushort)_nColumnLeftCount;
-                    byte[] fileData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, num1);
+                    nColumn = (ushort)_nColumnLeftCount;
+                    byte[] fileData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, nColumn);
                     if (fileData != null)
                     {
                         Array.Copy(fileData, 0, _btBuf, nHeaderLen, fileData.Length);//添加数据
                         nLen += fileData.Length;
                     }
-                    _nCurrentColumnIndex += num1;
+                    _nCurrentColumnIndex += nColumn;
                 }
 
                 int checksum = 0;
@@ -486,15 +486,15 @@ namespace Vellevia.UsbDev
 
                 byte cmdAuthen = 0x5C;
 
-                byte[] fileData1 = LzmaCompress(_btBuf);
-                ushort currByteCnt = (ushort)(fileData1.Length);
+                byte[] lzmaData = LzmaCompress(_btBuf);
+                ushort currByteCnt = (ushort)(lzmaData.Length);
 
                 if (!SendCmd(cmdAuthen, currByteCnt))
                 {
                     return 2;
                 }
 
-                if (HidUsbCtrlFunc.BulkWrite(hdev, fileData1, currByteCnt, 500) < 0)
+                if (HidUsbCtrlFunc.BulkWrite(hdev, lzmaData, currByteCnt, 500) < 0)
                 {
                     SetMsg(string.Empty, "批量写错误!");
                     return 2;

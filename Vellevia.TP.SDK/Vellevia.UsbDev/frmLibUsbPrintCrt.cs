@@ -56,7 +56,7 @@ namespace Vellevia.UsbDev
 
         private const int INVALID_HANDLE_VALUE = (-1);
         private string PAUSE = "终止打印";
-        private string Langage = "zh-CN";
+        private string Language = "zh-CN";
 
         private bool _bCancelled;
         private string state = "";
@@ -191,7 +191,7 @@ namespace Vellevia.UsbDev
         {
             if (isTransferdata && wIndex != CMD_BUF_FULL)
             {
-                SetMsg(Langage.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer is busy ,Try again later", string.Empty);
+                SetMsg(Language.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer is busy ,Try again later", string.Empty);
                 return false;
             }
             int nRet = HidUsbCtrlFunc.VendorReq(hdev, (byte)wIndex, wValue, _btAnswer, 200);
@@ -224,14 +224,14 @@ namespace Vellevia.UsbDev
             hdev = HidUsbCtrlFunc.OpenByPath(DevPath);
             if (hdev == (IntPtr)INVALID_HANDLE_VALUE)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "无可用设备！" : "No printer available");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "无可用设备！" : "No printer available");
                 return false;
             }
 
             //2.判断图像是否存在
             if (PrintImages.Count <= 0)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "无打印内容！" : "No printer data");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "无打印内容！" : "No printer data");
                 return false;
             }
 
@@ -252,18 +252,18 @@ namespace Vellevia.UsbDev
                 }
                 else
                 {
-                    SetMsg(Langage.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer...", string.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer...", string.Empty);
                     //3.检测打印设备
                     ushort wValue = (ushort)((PrintSetting.MaterialCode << 8) + PrintSetting.CutType);
                     if (!SendCmd(CMD_CHECK_DEVICE, wValue))
                     {
-                        SetMsg(string.Empty, Langage.Equals("zh-CN") ? "检测设备失败" : "Failed to detect printer");
+                        SetMsg(string.Empty, Language.Equals("zh-CN") ? "检测设备失败" : "Failed to detect printer");
                         return false;
                     }
                     //4.判断回复
                     if (!WaitComOk())
                     {
-                        SetMsg(string.Empty, Langage.Equals("zh-CN") ? "检测设备超时" : "Detect printer overtime");
+                        SetMsg(string.Empty, Language.Equals("zh-CN") ? "检测设备超时" : "Detect printer overtime");
                         return false;
                     }
                     //5.判断错误信息
@@ -307,10 +307,10 @@ namespace Vellevia.UsbDev
 
                     //8.启动打印
                     StopPrint();//关闭上一次打印
-                    SetMsg(Langage.Equals("zh-CN") ? "启动打印..." : "Start printing...", string.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "启动打印..." : "Start printing...", string.Empty);
                     if (!SendCmd(CMD_STATR_PRINT, wValue))
                     {
-                        SetMsg(string.Empty, Langage.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
+                        SetMsg(string.Empty, Language.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
                         return false;
                     }
                     if (!WaitRun())
@@ -318,10 +318,10 @@ namespace Vellevia.UsbDev
                         if (_bCancelled)
                         {
                             StopPrint();
-                            SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
+                            SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
                             return false;
                         }
-                        SetMsg(string.Empty, _bCancelled ? (Langage.Equals("zh-CN") ? "启动打印命令超时！" : "Printing was suspended") : (Langage.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
+                        SetMsg(string.Empty, _bCancelled ? (Language.Equals("zh-CN") ? "启动打印命令超时！" : "Printing was suspended") : (Language.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
                         return false;
                     }
 
@@ -334,7 +334,7 @@ namespace Vellevia.UsbDev
                             if (_bCancelled)
                             {
                                 StopPrint();
-                                SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
+                                SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
                                 return false;
                             }
                             return false;
@@ -352,7 +352,7 @@ namespace Vellevia.UsbDev
                     {
                         if (!SendCmd(CMD_INQUIRY_STA, 0))
                         {
-                            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!"); return false;
+                            SetMsg(string.Empty, Language.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!"); return false;
                         }
                         //查询打印机状态,并返回相关错误信息
                         if (DevCheckErrMsg(true))
@@ -362,14 +362,14 @@ namespace Vellevia.UsbDev
 
                         _nDevPrintedPageCount = _P76ptFlag.pPageCnt;
                         printResult.DevPrintedPageCount = _nDevPrintedPageCount;
-                        SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
 
                         if (_P76ptFlag.FSTA_REG.PrtSta)
                         {
                             if (_bCancelled)
                             {
                                 StopPrint();
-                                SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
+                                SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
                                 return false;
                             }
                         }
@@ -382,12 +382,12 @@ namespace Vellevia.UsbDev
 
                     if (_nDevPrintedPageCount >= _nPrintPageTotalCount)
                     {
-                        SetMsg(Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed", string.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印已完成" : "Printing completed", string.Empty);
                         return true;
                     }
                     else
                     {
-                        SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", string.Empty);
                         return false;
                     }
                 }
@@ -414,7 +414,7 @@ namespace Vellevia.UsbDev
                 }
                 if (!SendCmd(CMD_INQUIRY_STA, 0))
                 {
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!");
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!");
                     return false;
                 }
                 //查询打印机状态,并返回相关错误信息
@@ -425,7 +425,7 @@ namespace Vellevia.UsbDev
 
                 if (_P76ptFlag.FSTA_REG.PrtSta)
                 {
-                    SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                 }
 
                 if (_nCurrentColumnIndex == _nColumnTotalCount)//所有列已传送完毕
@@ -460,7 +460,7 @@ namespace Vellevia.UsbDev
         private void InitImageData(Bitmap bmpPrint, float pageLength)
         {
             GC.Collect();
-            SetMsg(Langage.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ...", string.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ...", string.Empty);
             _nColumnTotalCount = (int)(pageLength * PrintSetting.DPI + 0.5f);//计算实际需要打印的列数
             _nColumnLeftCount = _nColumnTotalCount;
             _nCurrentColumnIndex = 0;
@@ -508,7 +508,7 @@ namespace Vellevia.UsbDev
         {
             lock (this)
             {
-                SetMsg(Langage.Equals("zh-CN") ? "正在传输数据..." : "Data transfering ...", string.Empty);
+                SetMsg(Language.Equals("zh-CN") ? "正在传输数据..." : "Data transfering ...", string.Empty);
                 const int bufLength = 4096;
                 int nDataOffset = 14;//数据偏移位
                 int nBytesPerColumn = PrintSetting.MaxDotValue / 8;//单位列字节数
@@ -581,7 +581,7 @@ namespace Vellevia.UsbDev
 
                 if (!SendCmd(0X5A, (ushort)nDataOffset))
                 {
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
                     return 2;
                 }
                 //传送数据
@@ -589,14 +589,14 @@ namespace Vellevia.UsbDev
                 if (HidUsbCtrlFunc.BulkWrite(hdev, btReturnData, value, 500) < 0)
                 {
                     isTransferdata = false;
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "批量写错误!" : "Write error!");
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "批量写错误!" : "Write error!");
                     return 2;
                 }
                 //判断打印
                 if (!SendCmd(CMD_BUF_FULL, 0))
                 {
                     isTransferdata = false;
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
                     return 2;
                 }
                 isTransferdata = false;
@@ -689,7 +689,7 @@ namespace Vellevia.UsbDev
                     }
                     else if (!_P76ptFlag.FSTA_REG.PrtSta)//停止打印
                     {
-                        SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended!", string.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended!", string.Empty);
                         return true;
                     }
                 }
@@ -706,55 +706,55 @@ namespace Vellevia.UsbDev
         {
             if (_P76ptFlag.FSTA_REG.CoverOpen)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "上盖没盖好" : "Cover is open"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "上盖没盖好" : "Cover is open"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.RibEnd)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.LabEnd)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "贴纸用完" : "End of label"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "贴纸用完" : "End of label"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.LabRwErr)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "贴纸读取错误" : "Read label error"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "贴纸读取错误" : "Read label error"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.qCutErr)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "切刀出错" : "Cutter error"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "切刀出错" : "Cutter error"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.MatOut)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "出口检测不到材料" : "No media"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "出口检测不到材料" : "No media"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.RibRdErr)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "色带出错" : "Ribbon error"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "色带出错" : "Ribbon error"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.MatIn)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "入口检测不到材料" : "No media"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "入口检测不到材料" : "No media"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.LabRdErr)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "贴纸读取错误" : "Read label error"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "贴纸读取错误" : "Read label error"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.RibBreak)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "色带断带" : "Ribbon error"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "色带断带" : "Ribbon error"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.RibOver)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "色带用完" : "End of ribbon"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "色带用完" : "End of ribbon"); return true;
             }
             else if (_P76ptFlag.MSTA_REG.LabOver)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "贴纸用完" : "End of label"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "贴纸用完" : "End of label"); return true;
             }
             else if (_P76ptFlag.FSTA_REG.NeedAuthen)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "请联网认证" : "Please connect for authentication"); return true;
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "请联网认证" : "Please connect for authentication"); return true;
             }
             return false;
         }
@@ -844,12 +844,12 @@ namespace Vellevia.UsbDev
             ushort usValue = (ushort)((GetTPMaterialTypeCode() << 8) + PrintSetting.CutType);
             if (!SendCmd(CMD_CHECK_DEVICE, usValue))
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "检测设备失败" : "Failed to detect printer");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "检测设备失败" : "Failed to detect printer");
                 return false;
             }
             if (!WaitComOk())
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "检测设备超时" : "Detect printer overtime");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "检测设备超时" : "Detect printer overtime");
                 return false;
             }
             if (DevCheckErrMsg(false))
@@ -860,16 +860,16 @@ namespace Vellevia.UsbDev
             StopPrint();//关闭上一次打印
 
             //8.启动打印
-            SetMsg(Langage.Equals("zh-CN") ? "启动打印..." : "Start printing...", string.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "启动打印..." : "Start printing...", string.Empty);
             if (!SendCmd(CMD_STATR_PRINT, usValue))
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
                 return false;
             }
             if (!WaitComOk())
             {
                 StopPrint();
-                SetMsg(string.Empty, _bCancelled ? (Langage.Equals("zh-CN") ? "打印被终止" : "Printing was suspended") : (Langage.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
+                SetMsg(string.Empty, _bCancelled ? (Language.Equals("zh-CN") ? "打印被终止" : "Printing was suspended") : (Language.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime"));
                 return false;
             }
             ushort speed = 60;
@@ -940,7 +940,7 @@ namespace Vellevia.UsbDev
                         Thread.Sleep(5);
                         if (!SendCmd(CMD_INQUIRY_STA, 0))
                         {
-                            SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"); return false;
+                            SetMsg(string.Empty, Language.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"); return false;
                         }
                         //查询打印机状态,并返回相关错误信息
                         if (DevCheckErrMsg(true))
@@ -949,17 +949,17 @@ namespace Vellevia.UsbDev
                         }
                         if (_P76ptFlag.FSTA_REG.PrtSta)
                         {
-                            SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
+                            SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                         }
                         else
                         {
-                            SetMsg(Langage.Equals("zh-CN") ? "打印被终止" : "Printing was suspended", string.Empty); return false;
+                            SetMsg(Language.Equals("zh-CN") ? "打印被终止" : "Printing was suspended", string.Empty); return false;
                         }
                     }
                 }
                 else
                 {
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"); return false;
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check!"); return false;
                 }
             }
 
@@ -968,7 +968,7 @@ namespace Vellevia.UsbDev
             {
                 if (!SendCmd(CMD_INQUIRY_STA, 0))
                 {
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check"); return false;
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "状态查询命令失败" : "Failed to check"); return false;
                 }
                 //查询打印机状态,并返回相关错误信息
                 if (DevCheckErrMsg(true))
@@ -983,12 +983,12 @@ namespace Vellevia.UsbDev
                 }
                 else
                 {
-                    SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                 }
             }
             if (_nDevPrintedPageCount >= _nPrintPageTotalCount)
             {
-                SetMsg(Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed", string.Empty);
+                SetMsg(Language.Equals("zh-CN") ? "打印已完成" : "Printing completed", string.Empty);
             }
             else
             {
@@ -1119,27 +1119,27 @@ namespace Vellevia.UsbDev
             {
                 return 2;
             }
-            SetMsg(Langage.Equals("zh-CN") ? "正在传送数据... ..." : "Data transfering .....", string.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "正在传送数据... ..." : "Data transfering .....", string.Empty);
 
             byte index = 0x5C;
             ushort value = (ushort)dataSend.Length;
 
             if (!SendCmd(index, value))
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
                 return 2;
             }
             //传送数据
             if (HidUsbCtrlFunc.BulkWrite(hdev, dataSend, value, 500) <= 0)
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "批量写错误" : "Write error!");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "批量写错误" : "Write error!");
                 return 2;
             }
             Thread.Sleep(100);
             //判断打印
             if (!SendCmd(CMD_BUF_FULL, value))
             {
-                SetMsg(string.Empty, Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
+                SetMsg(string.Empty, Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
                 return 2;
             }
             return 1;
@@ -1169,7 +1169,7 @@ namespace Vellevia.UsbDev
         /// <returns></returns>
         private byte[] LzmaCompress(byte[] inpbuf)
         {
-            SevenZip.CoderPropID[] plistPropIDs = new SevenZip.CoderPropID[]
+            SevenZip.CoderPropID[] propIDs = new SevenZip.CoderPropID[]
                 {
                     SevenZip.CoderPropID.DictionarySize,
                     SevenZip.CoderPropID.PosStateBits,
@@ -1180,7 +1180,7 @@ namespace Vellevia.UsbDev
                     SevenZip.CoderPropID.MatchFinder,
                     SevenZip.CoderPropID.EndMarker
                 };
-            object[] plistPropVars = new object[]
+            object[] properties = new object[]
                 {
                     (Int32)(1 << 13),
                     (Int32)(2),
@@ -1192,19 +1192,19 @@ namespace Vellevia.UsbDev
                     false
                 };
 
-            SevenZip.Compression.LZMA.Encoder ldr = new SevenZip.Compression.LZMA.Encoder();
-            ldr.SetCoderProperties(plistPropIDs, plistPropVars);
+            SevenZip.Compression.LZMA.Encoder encoder = new SevenZip.Compression.LZMA.Encoder();
+            encoder.SetCoderProperties(propIDs, properties);
 
             System.IO.MemoryStream instr = new System.IO.MemoryStream(inpbuf);
             System.IO.MemoryStream outstr = new System.IO.MemoryStream();
 
-            ldr.WriteCoderProperties(outstr);
+            encoder.WriteCoderProperties(outstr);
 
             Int64 length = instr.Length;
             for (int i = 0; i < 8; i++)
                 outstr.WriteByte((Byte)(length >> (8 * i)));
 
-            ldr.Code(instr, outstr, -1, -1, null);
+            encoder.Code(instr, outstr, -1, -1, null);
             return outstr.ToArray();
         }
     }

@@ -121,7 +121,7 @@ namespace Vellevia.UsbDev
         public byte CMD_Server_AuthenACK = 0xD6;  //服务器应答数据
         public byte CMD_RETURN_UUID = 0xD7; //设备将UUID信息返回给PC端
         private string PAUSE = "终止打印";
-        private string Langage = "zh-CN";
+        private string Language = "zh-CN";
         private string CLOSE = "关闭";
 
         const int INVALID_HANDLE_VALUE = -1;//无效句柄
@@ -142,7 +142,7 @@ namespace Vellevia.UsbDev
         {
             if (isTransferdata && wIndex != CMD_BUF_FULL)
             {
-                SetMsg(Langage.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer busy again later", String.Empty);
+                SetMsg(Language.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer busy again later", String.Empty);
                 return false;
             }
             lock (this)
@@ -174,12 +174,12 @@ namespace Vellevia.UsbDev
             hdev = UsbCtrlFunc.OpenByPath(DevPath);
             if (hdev == new IntPtr(INVALID_HANDLE_VALUE))
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "无可用设备！" : "No printer available");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "无可用设备！" : "No printer available");
                 return false;
             }
             if (PrintImages.Count == 0)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "无打印内容！" : "No printer data");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "无打印内容！" : "No printer data");
                 return false;
             }
             _bCancelled = false;
@@ -195,11 +195,11 @@ namespace Vellevia.UsbDev
                 return true;
             }
 
-            SetMsg(Langage.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer...", String.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer...", String.Empty);
             UInt16 cut_style = (UInt16)((PrintSetting.MaterialCode << 8) + ((UInt16)PrintSetting.CutType));
             if (!SendCmd(CMD_CHECK_DEVICE, cut_style))
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "自动装入耗材失败" : "Loading consumables failure");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "自动装入耗材失败" : "Loading consumables failure");
                 return false;
             }
             //获取DPI
@@ -232,22 +232,22 @@ namespace Vellevia.UsbDev
 
             if (!WaitComOk())
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "自动装入耗材命令超时" : "Loading consumables overtime");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "自动装入耗材命令超时" : "Loading consumables overtime");
                 return false;
             }
             if (_TP76ptFlag.FSTA_REG.CoverOpen)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "上盖异常打开" : "Cover is open");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "上盖异常打开" : "Cover is open");
                 return false;
             }
             if (_TP76ptFlag.FSTA_REG.MatIn)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "测不到打印材料" : "No media");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "测不到打印材料" : "No media");
                 return false;
             }
             if (_TP76ptFlag.FSTA_REG.RibEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon");
                 return false;
             }
             if (_TP76ptFlag.FSTA_REG.Prting)
@@ -257,47 +257,47 @@ namespace Vellevia.UsbDev
             }
             if (_TP76ptFlag.MSTA_REG.RibRdErr)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "色带出错" : "Ribbon error");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "色带出错" : "Ribbon error");
                 return false;
             }
             if (_TP76ptFlag.MSTA_REG.RibEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "色带用完" : "End of ribbon");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "色带用完" : "End of ribbon");
                 return false;
             }
             if (_TP76ptFlag.MSTA_REG.LabEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "贴纸用完" : "End of label");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "贴纸用完" : "End of label");
                 return false;
             }
             if (_TP76ptFlag.MSTA_REG.LabRdErr)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "贴纸出错" : "Lable error");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "贴纸出错" : "Lable error");
                 return false;
             }
             cut_style = (UInt16)(PrintSetting.Deepness << 8);
             if (!SendCmd(CMD_CHECK_RIB, cut_style))
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "检测色带失败" : "Failed to detect ribbon");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "检测色带失败" : "Failed to detect ribbon");
                 return false;
             }
             if (!WaitComOk())
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "检测色带命令超时" : "Detect ribbon failure");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "检测色带命令超时" : "Detect ribbon failure");
                 return false;
             }
             //-----------------------
             // 启动打印
             //------------------
-            SetMsg(Langage.Equals("zh-CN") ? "启动打印..." : "Start printing...", String.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "启动打印..." : "Start printing...", String.Empty);
             if (!SendCmd(CMD_STATR_PRINT, cut_style))
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "启动打印失败" : "Failed to start printing");
                 return false;
             }
             if (!WaitComOk())
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "启动打印命令超时" : "Start printing overtime");
                 return false;
             }
             //-----------------------
@@ -308,7 +308,7 @@ namespace Vellevia.UsbDev
             {
                 if (_bCancelled)
                 {
-                    SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
                     return false;
                 }
                 bool blnprt = false;
@@ -324,7 +324,7 @@ namespace Vellevia.UsbDev
                 {
                     if (_bCancelled)
                     {
-                        SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
                     }
                     StopPrint();
                     Reposition();
@@ -337,7 +337,7 @@ namespace Vellevia.UsbDev
 
             if (_nDevPrintedPageCount == _nPrintPageTotalCount)
             {
-                SetMsg(Langage.Equals("zh-CN") ? "打印已完成" : "Printing completed", String.Empty);
+                SetMsg(Language.Equals("zh-CN") ? "打印已完成" : "Printing completed", String.Empty);
                 return true;
             }
             return false;
@@ -346,14 +346,14 @@ namespace Vellevia.UsbDev
         private bool PrintImage(Bitmap printImg, float pageLength)
         {
             InitImageData(printImg, pageLength);
-            SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", String.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", String.Empty);
             while (true)
             {
                 if (_bCancelled) return false;
                 Thread.Sleep(500);
                 if (!SendCmd(CMD_INQUIRY_STA, 0))
                 {
-                    SetMsg(String.Empty, Langage.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!");
+                    SetMsg(String.Empty, Language.Equals("zh-CN") ? "状态查询命令失败!" : "Failed to check!");
                     return false;
                 }
                 //错误判断
@@ -375,7 +375,7 @@ namespace Vellevia.UsbDev
 
                         if (_TP76ptFlag.FSTA_REG.Prting)
                         {
-                             SetMsg(Langage.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
+                             SetMsg(Language.Equals("zh-CN") ? "打印中..." : "Printing...", string.Empty);
                         }
                     }
                 }
@@ -406,7 +406,7 @@ namespace Vellevia.UsbDev
                 //复位
                 if (Reposition())
                 {
-                    SetMsg(Langage.Equals("zh-CN") ? "打印完成" : "Print completed", String.Empty);
+                    SetMsg(Language.Equals("zh-CN") ? "打印完成" : "Print completed", String.Empty);
                     return true;
                 }
                 else
@@ -421,7 +421,7 @@ namespace Vellevia.UsbDev
         {
             int wTxlen;
             int nTrynum, nCurprotlen;
-            int bkindex;
+            int nColumnPerTime;
             ushort wCollen = 0;
             byte[] bytCollen;
             int nTrun;
@@ -436,28 +436,28 @@ namespace Vellevia.UsbDev
                 nCurprotlen = 22;//一包打印数据所需要的长度
 
                 _btBuf.Initialize();
-                bkindex = (0x4000 - 22) / (PrintSetting.MaxDotValue / 8);//每次传输的列声
+                nColumnPerTime = (0x4000 - 22) / (PrintSetting.MaxDotValue / 8);//每次传输的列声
                 wCollen = 0;
-                if (_nColumnLeftCount > bkindex)
+                if (_nColumnLeftCount > nColumnPerTime)
                 {
-                    _nColumnLeftCount -= bkindex;
-                    wCollen = (ushort)bkindex;
-                    byte[] but1 = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, wCollen);
-                    if (but1 != null)
+                    _nColumnLeftCount -= nColumnPerTime;
+                    wCollen = (ushort)nColumnPerTime;
+                    byte[] columnData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, wCollen);
+                    if (columnData != null)
                     {
-                        Array.Copy(but1, 0, _btBuf, 22, but1.Length);
-                        nCurprotlen += (ushort)but1.Length;
+                        Array.Copy(columnData, 0, _btBuf, 22, columnData.Length);
+                        nCurprotlen += (ushort)columnData.Length;
                     }
                     _nCurrentColumnIndex += wCollen;
                 }
                 else
                 {
                     wCollen = (ushort)_nColumnLeftCount;
-                    byte[] but1 = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, wCollen);
-                    if (but1 != null)
+                    byte[] columnData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, wCollen);
+                    if (columnData != null)
                     {
-                        Array.Copy(but1, 0, _btBuf, 22, but1.Length);
-                        nCurprotlen += (ushort)but1.Length;
+                        Array.Copy(columnData, 0, _btBuf, 22, columnData.Length);
+                        nCurprotlen += (ushort)columnData.Length;
                     }
                     _nCurrentColumnIndex += wCollen;
                 }
@@ -636,20 +636,20 @@ namespace Vellevia.UsbDev
                     if (UsbCtrlFunc.BulkWrite(hdev, buf, 512, 500) < 0)
                     {
                         isTransferdata = false;
-                        SetMsg(String.Empty, Langage.Equals("zh-CN") ? "写错误!" : "Write error!");
+                        SetMsg(String.Empty, Language.Equals("zh-CN") ? "写错误!" : "Write error!");
                         return 2;
                     }
                     if (UsbCtrlFunc.BulkRead(hdev, retbuf, 4, 500) < 0)
                     {
                         isTransferdata = false;
-                        SetMsg(String.Empty, Langage.Equals("zh-CN") ? "读错误!" : "Read error!");
+                        SetMsg(String.Empty, Language.Equals("zh-CN") ? "读错误!" : "Read error!");
                         return 2;
                     }
                 }
                 if (!SendCmd(CMD_BUF_FULL, 0))
                 {
                     isTransferdata = false;
-                    SetMsg(string.Empty, Langage.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
+                    SetMsg(string.Empty, Language.Equals("zh-CN") ? "传输数据错误" : "Data transfering error");
                     return 2;
                 }
                 isTransferdata = false;
@@ -677,7 +677,7 @@ namespace Vellevia.UsbDev
         {
             //打印图形参数
             GC.Collect();
-            SetMsg(Langage.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ...", String.Empty);
+            SetMsg(Language.Equals("zh-CN") ? "正在收集图像数据... ..." : "Collecting data... ...", String.Empty);
             _nColumnTotalCount = (int)((pageLength * PrintSetting.DPI) + 0.5f);
             _nColumnLeftCount = _nColumnTotalCount;
             _nCurrentColumnIndex = 0;
@@ -732,42 +732,42 @@ namespace Vellevia.UsbDev
             if (_TP76ptFlag.FSTA_REG.CoverOpen)
             {
 
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "上盖异常打开" : "Cover is open");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "上盖异常打开" : "Cover is open");
                 return true;
             }
             if (_TP76ptFlag.FSTA_REG.MatIn)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "测不到打印材料" : "No media");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "测不到打印材料" : "No media");
                 return true;
             }
             if (_TP76ptFlag.FSTA_REG.RibEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "光电检测不到色带" : "Cannot find ribbon");
                 return true;
             }
             if (_TP76ptFlag.FSTA_REG.RibBreak)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "色带出错" : "Ribbon error");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "色带出错" : "Ribbon error");
                 return true;
             }
             if (_TP76ptFlag.MSTA_REG.RibRdErr)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "色带出错" : "Ribbon error");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "色带出错" : "Ribbon error");
                 return true;
             }
             if (_TP76ptFlag.MSTA_REG.RibEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "色带用完" : "End of ribbon");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "色带用完" : "End of ribbon");
                 return true;
             }
             if (_TP76ptFlag.MSTA_REG.LabEnd)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "贴纸用完" : "End of label");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "贴纸用完" : "End of label");
                 return true;
             }
             if (_TP76ptFlag.MSTA_REG.LabRdErr)
             {
-                SetMsg(String.Empty, Langage.Equals("zh-CN") ? "贴纸出错" : "Label error");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "贴纸出错" : "Label error");
                 return true;
             }
             return false;
@@ -813,7 +813,7 @@ namespace Vellevia.UsbDev
 
                     if (!_TP76ptFlag.FSTA_REG.Prting)
                     {
-                        SetMsg(Langage.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
+                        SetMsg(Language.Equals("zh-CN") ? "打印被终止！" : "Printing was suspended", String.Empty);
                         return true;
                     }
                 }
