@@ -340,7 +340,6 @@ namespace Vellevia.LP.SDK
             int codeWidth = bitMatrix == null ? 0 : bitMatrix.Width;
             if (codeWidth <= 0) return null;
             bitmap = new Bitmap((int)rctb.Width, (int)rctb.Height);
-            float factor = Math.Min((float)(rctb.Width / bitMatrix.Width), 3);
             using (Graphics g = Graphics.FromImage(bitmap))
             {
                 g.Save();

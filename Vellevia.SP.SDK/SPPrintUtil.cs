@@ -1012,8 +1012,8 @@ namespace Vellevia.SP.SDK {
             if (image.Width <= maxWidth && image.Height <= maxHeight) {
                 return image;
             }
-            var canvasRW = (double)maxWidth / (double)maxHeight;
-            var imageRW = (double)image.Width / (double)image.Height;
+            var canvasRW = (double)maxWidth / maxHeight;
+            var imageRW = (double)image.Width / image.Height;
 
             if (canvasRW == imageRW) {
                 Image bitmap = new Bitmap(maxWidth, maxHeight);

@@ -57,7 +57,7 @@ namespace Vellevia.T50PRO.SDK
                                         var bit = DrawEAN13Bitmap(dobj.Content, fz, RctL);
                                         if (bit != null)
                                         {
-                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
+                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, bit.Width, bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
                                             bit.Dispose();
                                         }
                                     }
@@ -67,7 +67,7 @@ namespace Vellevia.T50PRO.SDK
                                         var bit = DrawBarcodeBitmap(dobj.Content, fz, RctL, dobj.Format.ToUpper() == "CODE_39" ? ZXing.BarcodeFormat.CODE_39 : ZXing.BarcodeFormat.CODE_128);
                                         if (bit != null)
                                         {
-                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
+                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, bit.Width, bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
                                             bit.Dispose();
                                         }
                                     }
@@ -76,7 +76,7 @@ namespace Vellevia.T50PRO.SDK
                                         var bit = DrawQRCodeBitmap(dobj.Content, RctL);
                                         if (bit != null)
                                         {
-                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
+                                            g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, bit.Width, bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
                                             bit.Dispose();
                                         }
                                     }
@@ -87,7 +87,7 @@ namespace Vellevia.T50PRO.SDK
                                             var bit = new System.Drawing.Bitmap(dobj.Content);
                                             if (bit != null)
                                             {
-                                                g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, (float)bit.Width, (float)bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
+                                                g.DrawImage(bit, new RectangleF(RctB.X, RctB.Y, bit.Width, bit.Height), new Rectangle(0, 0, bit.Width, bit.Height), GraphicsUnit.Pixel);
                                             }
                                             bit.Dispose();
                                         }
@@ -99,7 +99,7 @@ namespace Vellevia.T50PRO.SDK
                                                 var bitt = new System.Drawing.Bitmap(CutForCustom(bit, (int)(dobj.Width * (decimal)paramter.PrintSet.DPI), (int)(dobj.Height * (decimal)paramter.PrintSet.DPI)));
                                                 if (bitt != null)
                                                 {
-                                                    g.DrawImage(bitt, new RectangleF(RctB.X, RctB.Y, (float)bitt.Width, (float)bitt.Height), new Rectangle(0, 0, bitt.Width, bitt.Height), GraphicsUnit.Pixel);
+                                                    g.DrawImage(bitt, new RectangleF(RctB.X, RctB.Y, bitt.Width, bitt.Height), new Rectangle(0, 0, bitt.Width, bitt.Height), GraphicsUnit.Pixel);
                                                 }
                                                 bitt.Dispose();
                                                 bit.Close();
@@ -117,7 +117,7 @@ namespace Vellevia.T50PRO.SDK
                                             sf.LineAlignment = StringAlignment.Center;
                                             try
                                             {
-                                                stringpath.AddString("√", new System.Drawing.FontFamily(dobj.FontName), (int)dobj.FontStyle, fz, RctB.Location, sf);
+                                                stringpath.AddString("√", new System.Drawing.FontFamily(dobj.FontName), dobj.FontStyle, fz, RctB.Location, sf);
                                             }
                                             catch { }
                                             var rect = stringpath.GetBounds();
@@ -141,7 +141,7 @@ namespace Vellevia.T50PRO.SDK
                                             using (var stringPath = new System.Drawing.Drawing2D.GraphicsPath())
                                             {
                                                 var sf = new StringFormat();
-                                                stringPath.AddString(dobj.Content.ToString(), new System.Drawing.FontFamily(dobj.FontName), (int)dobj.FontStyle, fz, new System.Drawing.Point(0, 0), sf);
+                                                stringPath.AddString(dobj.Content.ToString(), new System.Drawing.FontFamily(dobj.FontName), dobj.FontStyle, fz, new System.Drawing.Point(0, 0), sf);
                                                 var rect = stringPath.GetBounds();
 
                                                 using (var matrix = new System.Drawing.Drawing2D.Matrix())
@@ -645,8 +645,8 @@ namespace Vellevia.T50PRO.SDK
 
             double sW = 0, sH = 0;
 
-            sW = (double)maxWidth / (double)maxHeight;
-            sH = (double)iSource.Width / (double)iSource.Height;
+            sW = (double)maxWidth / maxHeight;
+            sH = (double)iSource.Width / iSource.Height;
 
             if (sW == sH)
             {

@@ -77,7 +77,7 @@ namespace Vellevia.TP.SDK
 
                                         print_page.DrawObjects[0].Width = (decimal)(bounds.Width / paramter.PrintSet.DPI);
 
-                                        print_page.Width = (int)(bounds.Width / paramter.PrintSet.DPI + (float)(float)print_page.DrawObjects[0].X * 2 + 2);
+                                        print_page.Width = (int)(bounds.Width / paramter.PrintSet.DPI + (float)print_page.DrawObjects[0].X * 2 + 2);
                                     }
                                 }
                             }
@@ -107,8 +107,8 @@ namespace Vellevia.TP.SDK
 
                                     var bounds = pen_path.GetBounds();
 
-                                    cScale = (float)(float)print_page.DrawObjects[0].Width * paramter.PrintSet.DPI / bounds.Width;
-                                    cScale = Math.Min((float)(float)print_page.DrawObjects[0].Height * paramter.PrintSet.DPI / bounds.Height, cScale);
+                                    cScale = (float)print_page.DrawObjects[0].Width * paramter.PrintSet.DPI / bounds.Width;
+                                    cScale = Math.Min((float)print_page.DrawObjects[0].Height * paramter.PrintSet.DPI / bounds.Height, cScale);
                                     cScale = Math.Min(cScale, 1);
                                 }
                             }
@@ -172,8 +172,8 @@ namespace Vellevia.TP.SDK
                                     }
                                     if (!String.IsNullOrEmpty(drawObject.Content))
                                     {
-                                        var rectf = new RectangleF((float)(float)drawObject.X * paramter.PrintSet.DPI, (float)(float)drawObject.Y * paramter.PrintSet.DPI, (float)(float)drawObject.Width * paramter.PrintSet.DPI,
-                                            (float)(float)drawObject.Height * paramter.PrintSet.DPI);
+                                        var rectf = new RectangleF((float)drawObject.X * paramter.PrintSet.DPI, (float)drawObject.Y * paramter.PrintSet.DPI, (float)drawObject.Width * paramter.PrintSet.DPI,
+                                            (float)drawObject.Height * paramter.PrintSet.DPI);
                                         RectangleF rctb = new RectangleF(0, 0, rectf.Width, rectf.Height);
                                         if (drawObject.Format.ToUpper() == "EAN_13")
                                         {
@@ -331,14 +331,14 @@ namespace Vellevia.TP.SDK
                             }
                             catch { }
                             bmps.Add(bit);
-                            widthmms.Add((float)print_page.Width);
+                            widthmms.Add(print_page.Width);
 
                             if (print_page.Repeat > 1)
                             {
                                 for (int i = 1; i < print_page.Repeat; i++)
                                 {
                                     bmps.Add(bit);
-                                    widthmms.Add((float)print_page.Width);
+                                    widthmms.Add(print_page.Width);
                                 }
                             }
                         }
@@ -1048,7 +1048,7 @@ namespace Vellevia.TP.SDK
         static int Char2Int(char c)
         {
             if (Char.IsDigit(c))
-                return (int)(c - '0');
+                return c - '0';
             return 0;
         }
         #endregion
@@ -1096,7 +1096,7 @@ namespace Vellevia.TP.SDK
                 return image;
             }
             //模板的宽高比例
-            double templateRate = (double)maxWidth / (double)maxHeight;
+            double templateRate = (double)maxWidth / maxHeight;
             //原图片的宽高比例
             double imgRate = Convert.ToDouble(image.Width) / Convert.ToDouble(image.Height);
 
@@ -1127,38 +1127,38 @@ namespace Vellevia.TP.SDK
             if (templateRate > imgRate)
             {
                 // 原图片按比例截取矩形框
-                cutresult = new System.Drawing.Bitmap(image.Width, (int)System.Math.Floor((double)image.Width / templateRate));
+                cutresult = new System.Drawing.Bitmap(image.Width, (int)System.Math.Floor(image.Width / templateRate));
                 CutG = Graphics.FromImage(cutresult);
 
                 // 截取矩形框 x轴坐标
                 CutFromRectangle.X = 0;
                 // 截取矩形框 y轴坐标
-                CutFromRectangle.Y = (int)System.Math.Floor(((double)(image.Height) - ((double)image.Width / templateRate)) / 2);
+                CutFromRectangle.Y = (int)System.Math.Floor((image.Height - image.Width / templateRate) / 2);
                 // 截取矩形框 宽度
                 CutFromRectangle.Width = image.Width;
                 // 截取矩形框 高度
-                CutFromRectangle.Height = (int)System.Math.Floor((double)image.Width / templateRate);
+                CutFromRectangle.Height = (int)System.Math.Floor(image.Width / templateRate);
 
                 // 所需 中间裁剪图 x轴坐标
                 CutToRectangle.X = 0;
                 // 所需 中间裁剪图 y轴坐标
                 CutToRectangle.Y = 0;
                 // 所需 中间裁剪图 宽度
-                CutToRectangle.Width = (int)image.Width;
+                CutToRectangle.Width = image.Width;
                 // 所需 中间裁剪图 高度
-                CutToRectangle.Height = (int)System.Math.Floor((double)image.Width / templateRate);
+                CutToRectangle.Height = (int)System.Math.Floor(image.Width / templateRate);
             }
             else
             {
                 //原图片按比例截取矩形框
-                cutresult = new System.Drawing.Bitmap((int)System.Math.Floor((double)image.Height * templateRate), image.Height);
+                cutresult = new System.Drawing.Bitmap((int)System.Math.Floor(image.Height * templateRate), image.Height);
                 CutG = Graphics.FromImage(cutresult);
                 //截取矩形框 x轴坐标
-                CutFromRectangle.X = (int)System.Math.Floor(((double)image.Width - ((double)image.Height * templateRate)) / 2);
+                CutFromRectangle.X = (int)System.Math.Floor((image.Width - image.Height * templateRate) / 2);
                 //截取矩形框 y轴坐标
                 CutFromRectangle.Y = 0;
                 //截取矩形框 宽度
-                CutFromRectangle.Width = (int)System.Math.Floor((double)image.Height * templateRate);
+                CutFromRectangle.Width = (int)System.Math.Floor(image.Height * templateRate);
                 //截取矩形框 高度
                 CutFromRectangle.Height = image.Height;
 
@@ -1167,7 +1167,7 @@ namespace Vellevia.TP.SDK
                 //所需要的中间裁剪图 y轴坐标
                 CutToRectangle.Y = 0;
                 //所需要中间裁剪图 宽度
-                CutToRectangle.Width = (int)System.Math.Floor((double)image.Height * templateRate);
+                CutToRectangle.Width = (int)System.Math.Floor(image.Height * templateRate);
                 //所需要中间裁剪图 高度
                 CutToRectangle.Height = image.Height;
             }

@@ -78,7 +78,7 @@ namespace Vellevia.UsbDev
         private string Language = "zh-CN";
         private string CLOSE = "关闭";
 
-        nint hdev = (nint)INVALID_HANDLE_VALUE;
+        nint hdev = INVALID_HANDLE_VALUE;
         PRINTER_FLAG _ptFlag = new PRINTER_FLAG();
         ImgConverter _imgCnvt = new ImgConverter();
         byte[] _btAnswer = new byte[8];
@@ -455,9 +455,9 @@ namespace Vellevia.UsbDev
                 _btBuf[11] = 0;
                 _btBuf[12] = 0;
                 _btBuf[13] = 0;
-                ushort temp = (byte)_btBuf[5];
+                ushort temp = _btBuf[5];
                 temp = (ushort)(temp << 8);
-                temp += (byte)_btBuf[4];
+                temp += _btBuf[4];
                 temp = (ushort)(temp * _btBuf[6]);
                 temp = (ushort)(temp + 14);
                 ushort datacheck2 = 0;
@@ -543,7 +543,7 @@ namespace Vellevia.UsbDev
             Graphics gPrinting = Graphics.FromImage(bmpPrinting);
             gPrinting.Clear(Color.White);
             // 计算偏移量，偏移量小于0时取0
-            var offsetX = (int)(((float)bmpPrinting.Width - (float)bmpPrint.Width) / 2.0F + 0.5 + this.PrintSetting.OffsetH);
+            var offsetX = (int)((bmpPrinting.Width - bmpPrint.Width) / 2.0F + 0.5 + this.PrintSetting.OffsetH);
             var offsetY = (int)((bmpPrinting.Height - bmpPrint.Height) / 2 + 0.5 + PrintSetting.OffsetV);
             offsetX = offsetX < 0 ? 0 : offsetX;
             offsetY = offsetY < 0 ? 0 : offsetY;

@@ -409,8 +409,8 @@ namespace Vellevia.UsbDev
                   btHeader[10] = (byte)dummy;
                   btHeader[11] = (byte)(dummy >> 8);
               }
-              btHeader[12] = (byte)(0);
-              btHeader[13] = (byte)(0);
+              btHeader[12] = 0;
+              btHeader[13] = 0;
 
               Array.Clear(_btBuf, 0, _btBuf.Length);
               Array.Copy(btHeader, _btBuf, 14);
@@ -461,7 +461,7 @@ namespace Vellevia.UsbDev
               {
                   Array.Clear(btSend, 0, btSend.Length);
                   
-                  btSend[0] = (byte)((1 << 0));
+                  btSend[0] = 1 << 0;
                   btSend[1] = (byte)(((1 << 7)) + (i % nByteValidFlag));
 
                   ushort wPackIndex = (ushort)(BulkBytes * i);

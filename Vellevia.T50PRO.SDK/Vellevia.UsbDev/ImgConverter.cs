@@ -282,22 +282,22 @@ namespace Vellevia.UsbDev
                 int marginX = 0;
                 int marginY = 0;
                 double dWidthCom = 1;
-                dWidthCom = ((double)iWidth / (double)iHeight) * ((double)srcImage.Height / (double)srcImage.Width);
+                dWidthCom = ((double)iWidth / iHeight) * ((double)srcImage.Height / srcImage.Width);
                 if (dWidthCom > 1)
                 {
-                    tPropW = int.Parse(Math.Round((double)(((double)srcImage.Width) / dWidthCom)).ToString());
+                    tPropW = int.Parse(Math.Round(srcImage.Width / dWidthCom).ToString());
                 }
                 else if (dWidthCom < 1)
                 {
-                    tPropH = int.Parse(Math.Round((double)(((double)srcImage.Height) * dWidthCom)).ToString());
+                    tPropH = int.Parse(Math.Round(srcImage.Height * dWidthCom).ToString());
                 }
                 if (tPropW != srcImage.Width)
                 {
-                    marginX = Math.Abs(int.Parse(Math.Round((double)(((double)srcImage.Width - (double)tPropW) / 2)).ToString()));
+                    marginX = Math.Abs(int.Parse(Math.Round((srcImage.Width - tPropW) / 2.0).ToString()));
                 }
                 else if (tPropH != srcImage.Height)
                 {
-                    marginY = Math.Abs(int.Parse(Math.Round((double)(((double)srcImage.Height - (double)tPropH) / 2)).ToString()));
+                    marginY = Math.Abs(int.Parse(Math.Round((srcImage.Height - tPropH) / 2.0).ToString()));
                 }
 
                 System.Drawing.Bitmap tBitmap = CutImage(srcImage, marginX, marginY, tPropW, tPropH);

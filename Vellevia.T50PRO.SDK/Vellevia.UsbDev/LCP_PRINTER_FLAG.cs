@@ -13,50 +13,50 @@ namespace Vellevia.UsbDev
 		{
 			try
 			{
-				ushort mStaValue = (ushort)b[1];
+				ushort mStaValue = b[1];
 				mStaValue <<= 8;
-				mStaValue += (ushort)b[0];
-				MSTA_REG.bit0 = ((((int)mStaValue & 1) > 0) ? 1 : 0);
-				MSTA_REG.bit1 = ((((int)mStaValue & 2) > 0) ? 1 : 0);
-				MSTA_REG.bit2 = ((((int)mStaValue & 4) > 0) ? 1 : 0);
-				MSTA_REG.bit3 = ((((int)mStaValue & 8) > 0) ? 1 : 0);
-				MSTA_REG.bit4 = ((((int)mStaValue & 0x10) > 0) ? 1 : 0);
-				MSTA_REG.bit5 = ((((int)mStaValue & 0x20) > 0) ? 1 : 0);
-				MSTA_REG.bit6 = ((((int)mStaValue & 0x40) > 0) ? 1 : 0);
-				MSTA_REG.bit7 = ((((int)mStaValue & 0x80) > 0) ? 1 : 0);
-				MSTA_REG.bit8 = ((((int)mStaValue & 0x100) > 0) ? 1 : 0);
-				MSTA_REG.bit9 = ((((int)mStaValue & 0x200) > 0) ? 1 : 0);
-				MSTA_REG.bit10 = ((((int)mStaValue & 0x400) > 0) ? 1 : 0);
-				MSTA_REG.bit11 = ((((int)mStaValue & 0x800) > 0) ? 1 : 0);
-				MSTA_REG.bit12 = ((((int)mStaValue & 0x1000) > 0) ? 1 : 0);
-				MSTA_REG.bit13 = ((((int)mStaValue & 0x2000) > 0) ? 1 : 0);
-				MSTA_REG.bit14 = ((((int)mStaValue & 0x4000) > 0) ? 1 : 0);
-				MSTA_REG.bit15 = ((((int)mStaValue & 0x8000) > 0) ? 1 : 0);
-				ushort fStaValue = (ushort)b[3];
+				mStaValue += b[0];
+				MSTA_REG.bit0 = (mStaValue & 1) > 0 ? 1 : 0;
+				MSTA_REG.bit1 = (mStaValue & 2) > 0 ? 1 : 0;
+				MSTA_REG.bit2 = (mStaValue & 4) > 0 ? 1 : 0;
+				MSTA_REG.bit3 = (mStaValue & 8) > 0 ? 1 : 0;
+				MSTA_REG.bit4 = (mStaValue & 0x10) > 0 ? 1 : 0;
+				MSTA_REG.bit5 = (mStaValue & 0x20) > 0 ? 1 : 0;
+				MSTA_REG.bit6 = (mStaValue & 0x40) > 0 ? 1 : 0;
+				MSTA_REG.bit7 = (mStaValue & 0x80) > 0 ? 1 : 0;
+				MSTA_REG.bit8 = (mStaValue & 0x100) > 0 ? 1 : 0;
+				MSTA_REG.bit9 = (mStaValue & 0x200) > 0 ? 1 : 0;
+				MSTA_REG.bit10 = (mStaValue & 0x400) > 0 ? 1 : 0;
+				MSTA_REG.bit11 = (mStaValue & 0x800) > 0 ? 1 : 0;
+				MSTA_REG.bit12 = (mStaValue & 0x1000) > 0 ? 1 : 0;
+				MSTA_REG.bit13 = (mStaValue & 0x2000) > 0 ? 1 : 0;
+				MSTA_REG.bit14 = (mStaValue & 0x4000) > 0 ? 1 : 0;
+				MSTA_REG.bit15 = (mStaValue & 0x8000) > 0 ? 1 : 0;
+				ushort fStaValue = b[3];
 				fStaValue <<= 8;
-				fStaValue += (ushort)b[2];
-				FSTA_REG.bit0 = ((((int)fStaValue & 1) > 0) ? 1 : 0);
-				FSTA_REG.bit1 = ((((int)fStaValue & 2) > 0) ? 1 : 0);
-				FSTA_REG.bit2 = ((((int)fStaValue & 4) > 0) ? 1 : 0);
-				FSTA_REG.bit3 = ((((int)fStaValue & 8) > 0) ? 1 : 0);
-				FSTA_REG.bit4 = ((((int)fStaValue & 0x10) > 0) ? 1 : 0);
-				FSTA_REG.bit5 = ((((int)fStaValue & 0x20) > 0) ? 1 : 0);
-				FSTA_REG.bit6 = ((((int)fStaValue & 0x40) > 0) ? 1 : 0);
-				FSTA_REG.bit7 = ((((int)fStaValue & 0x80) > 0) ? 1 : 0);
-				FSTA_REG.bit8 = ((((int)fStaValue & 0x100) > 0) ? 1 : 0);
-				FSTA_REG.bit9 = ((((int)fStaValue & 0x200) > 0) ? 1 : 0);
-				FSTA_REG.bit10 = ((((int)fStaValue & 0x400) > 0) ? 1 : 0);
-				FSTA_REG.bit11 = ((((int)fStaValue & 0x800) > 0) ? 1 : 0);
-				FSTA_REG.bit12 = ((((int)fStaValue & 0x1000) > 0) ? 1 : 0);
-				FSTA_REG.bit13 = ((((int)fStaValue & 0x2000) > 0) ? 1 : 0);
-				FSTA_REG.bit14 = ((((int)fStaValue & 0x4000) > 0) ? 1 : 0);
-				FSTA_REG.bit15 = ((((int)fStaValue & 0x8000) > 0) ? 1 : 0);
-				pPageCnt = (ushort)b[5];
+				fStaValue += b[2];
+				FSTA_REG.bit0 = (fStaValue & 1) > 0 ? 1 : 0;
+				FSTA_REG.bit1 = (fStaValue & 2) > 0 ? 1 : 0;
+				FSTA_REG.bit2 = (fStaValue & 4) > 0 ? 1 : 0;
+				FSTA_REG.bit3 = (fStaValue & 8) > 0 ? 1 : 0;
+				FSTA_REG.bit4 = (fStaValue & 0x10) > 0 ? 1 : 0;
+				FSTA_REG.bit5 = (fStaValue & 0x20) > 0 ? 1 : 0;
+				FSTA_REG.bit6 = (fStaValue & 0x40) > 0 ? 1 : 0;
+				FSTA_REG.bit7 = (fStaValue & 0x80) > 0 ? 1 : 0;
+				FSTA_REG.bit8 = (fStaValue & 0x100) > 0 ? 1 : 0;
+				FSTA_REG.bit9 = (fStaValue & 0x200) > 0 ? 1 : 0;
+				FSTA_REG.bit10 = (fStaValue & 0x400) > 0 ? 1 : 0;
+				FSTA_REG.bit11 = (fStaValue & 0x800) > 0 ? 1 : 0;
+				FSTA_REG.bit12 = (fStaValue & 0x1000) > 0 ? 1 : 0;
+				FSTA_REG.bit13 = (fStaValue & 0x2000) > 0 ? 1 : 0;
+				FSTA_REG.bit14 = (fStaValue & 0x4000) > 0 ? 1 : 0;
+				FSTA_REG.bit15 = (fStaValue & 0x8000) > 0 ? 1 : 0;
+				pPageCnt = b[5];
 				pPageCnt <<= 8;
-				pPageCnt += (ushort)b[4];
-				SendData = (ushort)b[7];
+				pPageCnt += b[4];
+				SendData = b[7];
 				SendData <<= 8;
-				SendData += (ushort)b[6];
+				SendData += b[6];
 			}
 			catch (Exception)
 			{
@@ -76,7 +76,7 @@ namespace Vellevia.UsbDev
 			byte result = 0;
 			for (int i = 0; i < 8; i++)
 			{
-				result = (byte)(result + ((byte)((uint)((int)b & (1 << i)) >> i) << 7 - i));
+				result = (byte)(result + (((b & (1 << i)) >> i) << 7 - i));
 			}
 			return result;
 		}

@@ -17,18 +17,18 @@ namespace Vellevia.UsbDev
             var ret = new LabInfoSP600();
             ret.Seq_Sn = bt[1];
             ret.Seq_Sn <<= 8;
-            ret.Seq_Sn += (ushort)bt[0];
+            ret.Seq_Sn += bt[0];
 
             ret.SuitRib = bt[2];
             ret.Color = (RibLabColor)bt[3];
 
             ret.IntLen = bt[5];
             ret.IntLen <<= 8;
-            ret.IntLen += (ushort)bt[4];
+            ret.IntLen += bt[4];
 
             ret.DecLen = bt[7];
             ret.DecLen <<= 8;
-            ret.DecLen += (ushort)bt[6];
+            ret.DecLen += bt[6];
             return ret;
         }
     }

@@ -58,13 +58,13 @@ namespace Vellevia.UsbDev
         {
             mStaReg = bRead[1];
             mStaReg <<= 8;
-            mStaReg += (ushort)bRead[0];
+            mStaReg += bRead[0];
             fStaReg = bRead[3];
             fStaReg <<= 8;
-            fStaReg += (ushort)bRead[2];
+            fStaReg += bRead[2];
             pPageCnt = bRead[5];
             pPageCnt <<= 8;
-            pPageCnt += (ushort)bRead[4];
+            pPageCnt += bRead[4];
             SendData = bRead[7];
             SendData <<= 8;
             SendData += bRead[6];
@@ -103,15 +103,15 @@ namespace Vellevia.UsbDev
         {
             try
             {
-                SystemState = (ushort)b[1];
+                SystemState = b[1];
                 SystemState <<= 8;
-                SystemState += (ushort)b[0];
+                SystemState += b[0];
 
                 FrameNum = b[2];
 
-                CheckSum = (ushort)b[4];
+                CheckSum = b[4];
                 CheckSum <<= 8;
-                CheckSum += (ushort)b[3];
+                CheckSum += b[3];
 
                 RibbonUsed = b[5];
 

@@ -26,7 +26,7 @@ namespace Vellevia.UsbDev
         public int CurrentPage;
         public int CurrentSubPage;
 
-        public nint DevHandle = (nint)(-1);
+        public nint DevHandle = -1;
 
         public static string FormatMessage(int nError)
         {

@@ -23,11 +23,11 @@ namespace Vellevia.UsbDev
 
             ret.IntLen = bt[5];
             ret.IntLen <<= 8;
-            ret.IntLen += (ushort)bt[4];
+            ret.IntLen += bt[4];
 
             ret.DecLen = bt[7];
             ret.DecLen <<= 8;
-            ret.DecLen += (ushort)bt[6];
+            ret.DecLen += bt[6];
             return ret;
         }
     }

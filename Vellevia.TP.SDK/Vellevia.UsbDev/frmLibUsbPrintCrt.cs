@@ -488,7 +488,7 @@ namespace Vellevia.UsbDev
                 {
                     percent = 0;
                 }
-                ptrPrintH = (int)((bmp.Height - bmpPrint.Height) / 2 + PrintSetting.OffsetV + percent);
+                ptrPrintH = (bmp.Height - bmpPrint.Height) / 2 + PrintSetting.OffsetV + percent;
             }
             else
             {
@@ -1032,7 +1032,7 @@ namespace Vellevia.UsbDev
                     }
                     PAGE_REG_BITS data = new PAGE_REG_BITS();
                     data.Nodu = PrintSetting.Deepness;
-                    data.Mat = (byte)GetTPMaterialTypeCode();
+                    data.Mat = GetTPMaterialTypeCode();
                     if (PrintSetting.CutType == 0)
                     {
                         data.Cut = 1;
@@ -1182,12 +1182,12 @@ namespace Vellevia.UsbDev
                 };
             object[] properties = new object[]
                 {
-                    (Int32)(1 << 13),
-                    (Int32)(2),
-                    (Int32)(3),
-                    (Int32)(0),
-                    (Int32)(2),
-                    (Int32)(128),
+                    1 << 13,
+                    2,
+                    3,
+                    0,
+                    2,
+                    128,
                     "bt4",
                     false
                 };

@@ -196,7 +196,7 @@ namespace Vellevia.UsbDev
             }
 
             SetMsg(Language.Equals("zh-CN") ? "正在检测设备..." : "Detecting the printer...", String.Empty);
-            UInt16 cut_style = (UInt16)((PrintSetting.MaterialCode << 8) + ((UInt16)PrintSetting.CutType));
+            UInt16 cut_style = (UInt16)((PrintSetting.MaterialCode << 8) + PrintSetting.CutType);
             if (!SendCmd(CMD_CHECK_DEVICE, cut_style))
             {
                 SetMsg(String.Empty, Language.Equals("zh-CN") ? "自动装入耗材失败" : "Loading consumables failure");
@@ -446,7 +446,7 @@ namespace Vellevia.UsbDev
                     if (columnData != null)
                     {
                         Array.Copy(columnData, 0, _btBuf, 22, columnData.Length);
-                        nCurprotlen += (ushort)columnData.Length;
+                        nCurprotlen += columnData.Length;
                     }
                     _nCurrentColumnIndex += wCollen;
                 }
@@ -457,7 +457,7 @@ namespace Vellevia.UsbDev
                     if (columnData != null)
                     {
                         Array.Copy(columnData, 0, _btBuf, 22, columnData.Length);
-                        nCurprotlen += (ushort)columnData.Length;
+                        nCurprotlen += columnData.Length;
                     }
                     _nCurrentColumnIndex += wCollen;
                 }
