@@ -240,8 +240,7 @@ namespace Vellevia.LP.SDK
                                             using (Matrix mtx = new Matrix())
                                             {
                                                 RectangleF bounds = path.GetBounds();
-                                                float offset = 0;
-                                                offset = item.Align == 1 ? (rectangleF.Width - bounds.Width) / 2 : item.Align == 2 ? rectangleF.Width - bounds.Width : 0;
+                                                float offset = item.Align == 1 ? (rectangleF.Width - bounds.Width) / 2 : item.Align == 2 ? rectangleF.Width - bounds.Width : 0;
                                                 if (item.Align == 0)
                                                 {
                                                     offset = 0;
@@ -349,8 +348,6 @@ namespace Vellevia.LP.SDK
                 float y = rctb.Y;
                 float barwidth = rctb.Width / bitMatrix.Width;
                 float height = rctb.Height;
-                float zoom = 1F;
-                fontsize *= zoom;
                 if (rctb.Height > fontsize)
                     height -= fontsize;
                 g.FillRectangle(brushBackground, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
@@ -437,8 +434,6 @@ namespace Vellevia.LP.SDK
             {
                 g.Save();
                 float height = rctb.Height;
-                float zoom = 1F;
-                fontsize *= zoom;
                 float x = rctb.X;
                 float y = rctb.Y;
                 float barwidth = rctb.Width / bitMatrix.Width;
@@ -651,7 +646,6 @@ namespace Vellevia.LP.SDK
                             @params[EncodeHintType.MARGIN] = 1;
                             @params[EncodeHintType.CHARACTER_SET] = "UTF-8";
                             @params[EncodeHintType.DISABLE_ECI] = true;
-                            @params[EncodeHintType.MARGIN] = 1;
                             @params[EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L;
                             QRCodeWriter qRCodeWriter = new QRCodeWriter();
                             bitMatrix = qRCodeWriter.encode(Content, BarcodeFormat.QR_CODE, 0, 0, @params);

@@ -421,9 +421,6 @@ namespace Vellevia.SP.SDK {
                     float w = rctb.Width / m.Width;
                     float h = rctb.Height;
 
-                    var rate = 1.0f;
-
-                    fontsize *= rate;
 
                     if (rctb.Height > fontsize) {
                         h -= fontsize;
@@ -551,8 +548,6 @@ namespace Vellevia.SP.SDK {
                 Bitmap bitmap = new Bitmap((int)rctb.Width, (int)rctb.Height);
                 using (Graphics g = Graphics.FromImage(bitmap)) {
                     GraphicsState state = g.Save();
-                    var rate = 1f;
-                    fontsize *= rate;
                     var x = rctb.X;
                     var y = rctb.Y;
                     float w = rctb.Width / m.Width;
@@ -896,7 +891,6 @@ namespace Vellevia.SP.SDK {
                         qrCodeOptions[EncodeHintType.MARGIN] = 1;
                         qrCodeOptions[EncodeHintType.CHARACTER_SET] = "UTF-8";
                         qrCodeOptions[EncodeHintType.DISABLE_ECI] = true;
-                        qrCodeOptions[EncodeHintType.MARGIN] = 1;
                         qrCodeOptions[EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L;
                         QRCodeWriter qrCodeWriter = new QRCodeWriter();
                         matrix = qrCodeWriter.encode(

@@ -1,5 +1,3 @@
-using Vellevia.T50PRO.SDK;
-
 namespace Vellevia.T50PRO.SDK
 {
     /// <summary>

@@ -253,8 +253,6 @@ namespace Vellevia.T50PRO.SDK
                 float w = (rctb.Width / bitMatrix.Width);
                 float h = rctb.Height;
 
-                float zoom = 1;
-                fontsize = fontsize * zoom;
                 if (rctb.Height > fontsize)
                 {
                     h -= fontsize;
@@ -338,8 +336,6 @@ namespace Vellevia.T50PRO.SDK
             using (var g = System.Drawing.Graphics.FromImage(bitmap))
             {
                 g.Save();
-                float zoom = 1;
-                fontsize = fontsize * zoom;
 
                 float x = rctb.X;
                 float y = rctb.Y;
@@ -369,7 +365,8 @@ namespace Vellevia.T50PRO.SDK
                         if (n10 == 1)
                             b2Start = i + 2;
                         if (n01 == 14)
-                            b2End = i + 2; if (n10 == 15)
+                            b2End = i + 2;
+                        if (n10 == 15)
                             b3Start = i + 2;
                         if (n01 == 28)
                             b3End = i + 2;
@@ -532,7 +529,6 @@ namespace Vellevia.T50PRO.SDK
                             hints[ZXing.EncodeHintType.MARGIN] =1;
                             hints[ZXing.EncodeHintType.CHARACTER_SET] = "UTF-8";
                             hints[ZXing.EncodeHintType.DISABLE_ECI] = true;
-                            hints[ZXing.EncodeHintType.MARGIN] = 1;
                             hints[ZXing.EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L;
                             bitMatrix = new ZXing.QrCode.QRCodeWriter().encode(Content, ZXing.BarcodeFormat.QR_CODE, 0, 0, hints);
                         }

@@ -621,8 +621,6 @@ namespace Vellevia.TP.SDK
                 var height = rctb.Height;
 
                 #region 需要画数字
-                float singlecale = 1;
-                fontsize = fontsize * singlecale;
                 if (rctb.Height > fontsize)
                 {
                     height = height - fontsize;
@@ -714,20 +712,11 @@ namespace Vellevia.TP.SDK
             {
                 g.Save();
 
-                var heightWordRatio = 1.0f; //数字高度比例
+                var heightWordRatio = 0.8f; //数字高度比例
 
                 var x = rctb.X;
                 var y = rctb.Y;
                 var f_width = rctb.Width / bitMatrix.Width;
-
-                //字体比例1
-                var singlecale = 1 * heightWordRatio;//数字连接
-
-                #region 设置字体大小
-                fontsize = fontsize * singlecale;
-                #endregion
-
-                heightWordRatio = 0.8f;
 
                 Brush whiteBrush = new SolidBrush(Color.White);
                 Brush blackBrush = new SolidBrush(Color.Black);
@@ -854,126 +843,99 @@ namespace Vellevia.TP.SDK
                 {
                     case BarcodeFormat.CODE_39:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsCode39 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.Code39Writer().encode(Content, ZXing.BarcodeFormat.CODE_39, 0, 0, hintsCode39);
                             break;
                         }
                     case BarcodeFormat.CODE_93:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsCode93 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.Code93Writer().encode(Content, ZXing.BarcodeFormat.CODE_93, 0, 0, hintsCode93);
                             break;
                         }
                     case BarcodeFormat.CODE_128:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsCode128 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.Code128Writer().encode(Content, ZXing.BarcodeFormat.CODE_128, 0, 0, hintsCode128);
                             break;
                         }
                     case BarcodeFormat.CODABAR:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsCodaBar = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.CodaBarWriter().encode(Content, ZXing.BarcodeFormat.CODABAR, 0, 0, hintsCodaBar);
                             break;
                         }
                     case BarcodeFormat.ITF:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsITF = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.ITFWriter().encode(Content, ZXing.BarcodeFormat.ITF, 0, 0, hintsITF);
                             break;
                         }
                     case BarcodeFormat.UPC_A:
                         {
-                            var marg = 20;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsUPCA = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 20,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.UPCAWriter().encode(Content + CalcCheckDigit(Content), ZXing.BarcodeFormat.UPC_A, 0, 0, hintsUPCA);
                             break;
                         }
                     case BarcodeFormat.UPC_E:
                         {
-                            var marg = 10;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsUPCE = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 10,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.UPCEWriter().encode("0" + Content + CalcCheckDigit(Content), ZXing.BarcodeFormat.UPC_E, 0, 0, hintsUPCE);
                             break;
                         }
                     case BarcodeFormat.EAN_8:
                         {
-                            var marg = 5;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsEAN8 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 5,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.EAN8Writer().encode(Content + CalcCheckDigit(Content), BarcodeFormat.EAN_8, 0, 0, hintsEAN8);
                             break;
                         }
                     case BarcodeFormat.EAN_13:
                         {
-                            var marg = 20;
-                            var onDimensionWidth = rctb.Width;
-                            var onDimensionHeight = rctb.Height;
                             var hintsEAN13 = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
-                                [EncodeHintType.WIDTH] = onDimensionWidth,
-                                [EncodeHintType.HEIGHT] = onDimensionHeight
+                                [EncodeHintType.MARGIN] = 20,
+                                [EncodeHintType.WIDTH] = rctb.Width,
+                                [EncodeHintType.HEIGHT] = rctb.Height
                             };
                             bitMatrix = new ZXing.OneD.EAN13Writer().encode((Content.Length == 13 ? Content : (Content + CalcCheckDigit(Content))), BarcodeFormat.EAN_13, 0, 0, hintsEAN13);
                             break;
@@ -994,11 +956,9 @@ namespace Vellevia.TP.SDK
                         }
                     case BarcodeFormat.QR_CODE:
                         {
-                            var marg = 1;
-
                             var hintsQRCode = new System.Collections.Generic.Dictionary<EncodeHintType, object>()
                             {
-                                [EncodeHintType.MARGIN] = marg,
+                                [EncodeHintType.MARGIN] = 1,
                                 [EncodeHintType.CHARACTER_SET] = "UTF-8",
                                 [EncodeHintType.DISABLE_ECI] = true,
                                 [EncodeHintType.ERROR_CORRECTION] = ZXing.QrCode.Internal.ErrorCorrectionLevel.L

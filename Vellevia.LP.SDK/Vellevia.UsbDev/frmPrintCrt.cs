@@ -398,8 +398,7 @@ namespace Vellevia.UsbDev
                 _btBuf.Initialize();
                 int currentColumnCount = (BufLength - beforeData) / (PrintSetting.MaxDotValue / 8);
                 ushort printColumnCount = 0;
-                PAGE_REG_BITS REG;
-                REG = default(PAGE_REG_BITS);
+                PAGE_REG_BITS REG = default;
                 if (this._nCurrentColumnIndex == 0)
                 {
                     REG.PageSt = 1;

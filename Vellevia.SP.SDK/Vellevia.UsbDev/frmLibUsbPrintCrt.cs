@@ -360,8 +360,7 @@ namespace Vellevia.UsbDev
                 {
                     if (_bCancelled)
                         return false;
-                    int nRet = Transfer();
-                    if (nRet != 1)
+                    if (Transfer() != 1)
                         return false;
                 }
             }
@@ -474,8 +473,8 @@ namespace Vellevia.UsbDev
                     checksum += _btBuf[(p + 1) * 256 - 1];
                 }
 
-                _btBuf[0] = (byte)checksum; ;
-                _btBuf[1] = (byte)(checksum >> 8); ;
+                _btBuf[0] = (byte)checksum;
+                _btBuf[1] = (byte)(checksum >> 8);
 
                 SetMsg("正在传送数据... ...", string.Empty);
 

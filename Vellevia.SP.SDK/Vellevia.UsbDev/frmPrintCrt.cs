@@ -131,8 +131,7 @@ namespace Vellevia.UsbDev
           }
           lock (this)
           {
-              int iret = UsbCtrlFunc.VendorReq(hdev, wIndex, wValue, _btAnswer, 500);
-              if (iret < 0)
+              if (UsbCtrlFunc.VendorReq(hdev, wIndex, wValue, _btAnswer, 500) < 0)
               {
                   return false;
               }
@@ -322,8 +321,7 @@ namespace Vellevia.UsbDev
               else if (!this._SPptFlag.mStaReg.BufFull)
               {
                   if (this._bCancelled) return false;
-                  int n = this.Transfer();
-                  if (n != 1)
+                  if (this.Transfer() != 1)
                   {
                       return false;
                   }

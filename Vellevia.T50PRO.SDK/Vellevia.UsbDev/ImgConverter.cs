@@ -281,8 +281,7 @@ namespace Vellevia.UsbDev
                 int tPropH = srcImage.Height;
                 int marginX = 0;
                 int marginY = 0;
-                double dWidthCom = 1;
-                dWidthCom = ((double)iWidth / iHeight) * ((double)srcImage.Height / srcImage.Width);
+                double dWidthCom = ((double)iWidth / iHeight) * ((double)srcImage.Height / srcImage.Width);
                 if (dWidthCom > 1)
                 {
                     tPropW = int.Parse(Math.Round(srcImage.Width / dWidthCom).ToString());

@@ -65,10 +65,7 @@ namespace Vellevia.UsbDev
 
 		public ushort CopySendData()
 		{
-			return (new PRINTER_FLAG
-			{
-				SendData = SendData
-			}).SendData;
+			return SendData;
 		}
 
 		public static byte Reverse(byte b)

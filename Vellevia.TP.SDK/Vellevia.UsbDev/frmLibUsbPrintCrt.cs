@@ -194,8 +194,7 @@ namespace Vellevia.UsbDev
                 SetMsg(Language.Equals("zh-CN") ? "设备忙，稍后再试" : "Printer is busy ,Try again later", string.Empty);
                 return false;
             }
-            int nRet = HidUsbCtrlFunc.VendorReq(hdev, (byte)wIndex, wValue, _btAnswer, 200);
-            if (nRet > 0)
+            if (HidUsbCtrlFunc.VendorReq(hdev, (byte)wIndex, wValue, _btAnswer, 200) > 0)
             {
                 _P76ptFlag.Refresh(_btAnswer);
                 if (_P76ptFlag.FSTA_REG.PrtSta && wIndex == CMD_INQUIRY_STA)
@@ -441,8 +440,7 @@ namespace Vellevia.UsbDev
                             return false;
                         }
                         //向打印机传送数据
-                        int nRet = Transfer();
-                        if (nRet != 1)
+                        if (Transfer() != 1)
                         {
                             return false;
                         }
