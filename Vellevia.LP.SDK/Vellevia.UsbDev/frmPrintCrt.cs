@@ -396,7 +396,7 @@ namespace Vellevia.UsbDev
 
                 int blocksPerline = PrintSetting.MaxDotValue / 8;
                 _btBuf.Initialize();
-                int currentColumnCount = (BufLength - beforeData) / (PrintSetting.MaxDotValue / 8);
+                int currentColumnCount = (BufLength - beforeData) / blocksPerline;
                 ushort printColumnCount = 0;
                 PAGE_REG_BITS REG = default;
                 if (this._nCurrentColumnIndex == 0)
@@ -488,7 +488,7 @@ namespace Vellevia.UsbDev
                     myBuff[3] = (byte)(nIndex >> 8);
                     if ((i + 1) * nMaxLength < beforeData)
                     {
-                        Array.Copy(_btBuf, nMaxLength * i, myBuff, 4, 508);
+                        Array.Copy(_btBuf, nMaxLength * i, myBuff, 4, nMaxLength);
                     }
                     else
                     {

@@ -409,7 +409,7 @@ namespace Vellevia.UsbDev
                 btInf[3] |= (byte)(codeMaterial << 4);//材料
                 btInf[3] |= (byte)PrintSetting.Deepness;
                 if (_nColumnLeftCount > nDataBufByteLength)
-                    btInf[4] = 0xC2;//数据字节数 194
+                    btInf[4] = (byte)nDataBufByteLength;//数据字节数
                 else
                 {
                     btInf[4] = (byte)_nColumnLeftCount;

@@ -381,7 +381,7 @@ namespace Vellevia.UsbDev
 
               if (_nColumnLeftCount > nMax)
               {
-                  btHeader[4] = 194;
+                  btHeader[4] = (byte)nMax;
               }
               else
               {
@@ -467,12 +467,12 @@ namespace Vellevia.UsbDev
                   btSend[3] = (byte)((wPackIndex & 0xff00) >> 8);
                   if ((((i + 1) * BulkBytes)) < BufLength)
                   {
-                      Array.Copy(_btBuf, 508 * i, btSend, 4, 508);
+                      Array.Copy(_btBuf, BulkBytes * i, btSend, 4, BulkBytes);
                   }
                   else
                   {
                       int inTempLength = BufLength - i * BulkBytes;
-                      Array.Copy(_btBuf, 508 * i, btSend, 4, inTempLength);
+                      Array.Copy(_btBuf, BulkBytes * i, btSend, 4, inTempLength);
                   }
                   if (UsbCtrlFunc.BulkWrite(hdev, btSend, 8 * 64, 500) < 0)
                   {

@@ -272,22 +272,22 @@ namespace Vellevia.UsbDev
                     }
                     //6.取得设备实际分辨率
                     SendCmd(CMD_RD_LAB_DPI, 0);
-                    if (PrintSetting.MaterialCode <= 3)
+                    if (PrintSetting.MaterialCode <= (byte)Material.热敏白色连续纸)
                     {
                         ushort dpi = (ushort)(_btAnswer[2] + (_btAnswer[3] << 8));
                         PrintSetting.DPI = dpi / 100f;
                     }
-                    else if (PrintSetting.MaterialCode <= 6)
+                    else if (PrintSetting.MaterialCode <= (byte)Material.热敏黄色不干胶)
                     {
                         ushort dpi = (ushort)(_btAnswer[0] + (_btAnswer[1] << 8));
                         PrintSetting.DPI = dpi / 100f;
                     }
-                    else if (PrintSetting.MaterialCode <= 9)
+                    else if (PrintSetting.MaterialCode <= (byte)Material.热敏粉色PVC不干胶)
                     {
                         ushort dpi = (ushort)(_btAnswer[4] + (_btAnswer[5] << 8));
                         PrintSetting.DPI = dpi / 100f;
                     }
-                    else if (PrintSetting.MaterialCode == 10)
+                    else if (PrintSetting.MaterialCode == (byte)Material.热敏银色PET不干胶)
                     {
                         PrintSetting.DPI = 11.606f;
                     }
@@ -467,7 +467,7 @@ namespace Vellevia.UsbDev
             g.Clear(Color.White);//整张图片为白色
             int ptrPrintW = (int)((bmp.Width - bmpPrint.Width) / 2f + 0.5f + PrintSetting.OffsetH);
             int ptrPrintH = bmp.Height - bmpPrint.Height;
-            if (PrintSetting.MaterialCode == 10)
+            if (PrintSetting.MaterialCode == (byte)Material.热敏银色PET不干胶)
             {
                 int percent = PrintSetting.MaxDotValue - (int)(PrintSetting.MaterialHeightmm * PrintSetting.DPI + 0.5f);
                 if ((int)PrintSetting.MaterialHeightmm <= 4)
@@ -507,7 +507,6 @@ namespace Vellevia.UsbDev
             lock (this)
             {
                 SetMsg(Language.Equals("zh-CN") ? "正在传输数据..." : "Data transfering ...", string.Empty);
-                const int bufLength = 4096;
                 int nDataOffset = 14;//数据偏移位
                 int nBytesPerColumn = PrintSetting.MaxDotValue / 8;//单位列字节数
                 _btBuf.Initialize();
@@ -517,9 +516,9 @@ namespace Vellevia.UsbDev
                     data.PageSt = 1;
                 }
                 data.Nodu = PrintSetting.Deepness;
-                data.Mat = PrintSetting.MaterialCode <= 3 ? 0 : (PrintSetting.MaterialCode <= 6 ? 6 : (PrintSetting.MaterialCode <= 9 ? 7 : 8));
+                data.Mat = PrintSetting.MaterialCode <= (byte)Material.热敏白色连续纸 ? 0 : (PrintSetting.MaterialCode <= (byte)Material.热敏黄色不干胶 ? 6 : (PrintSetting.MaterialCode <= (byte)Material.热敏粉色PVC不干胶 ? 7 : 8));
                 data.Cut = PrintSetting.CutType;
-                int nColumnPerTime = (bufLength - nDataOffset) / (PrintSetting.MaxDotValue / 8);//每次传送的列数
+                int nColumnPerTime = (BufLength - nDataOffset) / nBytesPerColumn;//每次传送的列数
                 if (_nColumnLeftCount > nColumnPerTime)//本包传送的列数
                 {
                     _nColumnLeftCount -= nColumnPerTime;
@@ -803,22 +802,22 @@ namespace Vellevia.UsbDev
 
             //取得设备实际分辨率
             SendCmd(CMD_RD_LAB_DPI, 0);
-            if (PrintSetting.MaterialCode <= 3)
+            if (PrintSetting.MaterialCode <= (byte)Material.热敏白色连续纸)
             {
                 ushort dpi = (ushort)(_btAnswer[2] + (_btAnswer[3] << 8));
                 PrintSetting.DPI = dpi / 100f;
             }
-            else if (PrintSetting.MaterialCode <= 6)
+            else if (PrintSetting.MaterialCode <= (byte)Material.热敏黄色不干胶)
             {
                 ushort dpi = (ushort)(_btAnswer[0] + (_btAnswer[1] << 8));
                 PrintSetting.DPI = dpi / 100f;
             }
-            else if (PrintSetting.MaterialCode <= 9)
+            else if (PrintSetting.MaterialCode <= (byte)Material.热敏粉色PVC不干胶)
             {
                 ushort dpi = (ushort)(_btAnswer[4] + (_btAnswer[5] << 8));
                 PrintSetting.DPI = dpi / 100f;
             }
-            else if (PrintSetting.MaterialCode == 10)
+            else if (PrintSetting.MaterialCode == (byte)Material.热敏银色PET不干胶)
             {
                 PrintSetting.DPI = 11.606f;
             }

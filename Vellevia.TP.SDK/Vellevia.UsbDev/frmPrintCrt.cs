@@ -436,7 +436,7 @@ namespace Vellevia.UsbDev
                 nCurprotlen = 22;//一包打印数据所需要的长度
 
                 _btBuf.Initialize();
-                nColumnPerTime = (0x4000 - 22) / (PrintSetting.MaxDotValue / 8);//每次传输的列声
+                nColumnPerTime = (BufLength - 22) / (PrintSetting.MaxDotValue / 8);//每次传输的列声
                 wCollen = 0;
                 if (_nColumnLeftCount > nColumnPerTime)
                 {
@@ -620,20 +620,20 @@ namespace Vellevia.UsbDev
 
                     if ((nTrun + 1) * wTxlen < nCurprotlen)
                     {
-                        Array.Copy(_btBuf, 508 * nTrun, buf, 4, 508);
+                        Array.Copy(_btBuf, wTxlen * nTrun, buf, 4, wTxlen);
                     }
                     else
                     {
                         int index = nCurprotlen - (nTrun * wTxlen);
 
-                        Array.Copy(_btBuf, 508 * nTrun, buf, 4, index);
+                        Array.Copy(_btBuf, wTxlen * nTrun, buf, 4, index);
                         index += 4;
-                        for (; index < 512; index++)
+                        for (; index < PKTLEN; index++)
                         {
                             buf[index] = 0x00;
                         }
                     }
-                    if (UsbCtrlFunc.BulkWrite(hdev, buf, 512, 500) < 0)
+                    if (UsbCtrlFunc.BulkWrite(hdev, buf, PKTLEN, 500) < 0)
                     {
                         isTransferdata = false;
                         SetMsg(String.Empty, Language.Equals("zh-CN") ? "写错误!" : "Write error!");
