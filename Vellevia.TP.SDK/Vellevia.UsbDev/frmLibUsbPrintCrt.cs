@@ -524,9 +524,9 @@ namespace Vellevia.UsbDev
                     _nColumnLeftCount -= nColumnPerTime;
                     _btBuf[4] = (byte)nColumnPerTime;
                     _btBuf[5] = (byte)(nColumnPerTime >> 8);
-                    byte[] cmdAry = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, nColumnPerTime);
-                    Array.Copy(cmdAry, 0, _btBuf, nDataOffset, cmdAry.Length);
-                    nDataOffset += cmdAry.Length;
+                    byte[] columnData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, nColumnPerTime);
+                    Array.Copy(columnData, 0, _btBuf, nDataOffset, columnData.Length);
+                    nDataOffset += columnData.Length;
                     _nCurrentColumnIndex += nColumnPerTime;
                 }
                 else
@@ -535,9 +535,9 @@ namespace Vellevia.UsbDev
                     if (PrintImages.Count <= 1) data.PrtEnd = 1;
                     _btBuf[4] = (byte)_nColumnLeftCount;
                     _btBuf[5] = (byte)(_nColumnLeftCount >> 8);
-                    byte[] cmdAry = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, _nColumnLeftCount);
-                    Array.Copy(cmdAry, 0, _btBuf, nDataOffset, cmdAry.Length);
-                    nDataOffset += cmdAry.Length;
+                    byte[] columnData = _imgCnvt.GetBytes(240, _nCurrentColumnIndex, _nColumnLeftCount);
+                    Array.Copy(columnData, 0, _btBuf, nDataOffset, columnData.Length);
+                    nDataOffset += columnData.Length;
                     _nCurrentColumnIndex += _nColumnLeftCount;
                 }
                 Array.Copy(data.ToBtyeArray(), 0, _btBuf, 2, 2);
