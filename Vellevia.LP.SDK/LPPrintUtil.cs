@@ -172,7 +172,9 @@ namespace Vellevia.LP.SDK
                                         Stream stream = GetImageStreamByUrl(item.Content);
                                         if (stream!=null)
                                         {
-                                            Bitmap tmp = new Bitmap(CutForCustom(stream,(int)(item.Width* (decimal)paramter.PrintSet.DPI),(int)(item.Height* (decimal)paramter.PrintSet.DPI)));
+                                            Image cut = CutForCustom(stream,(int)(item.Width* (decimal)paramter.PrintSet.DPI),(int)(item.Height* (decimal)paramter.PrintSet.DPI));
+                                            Bitmap tmp = new Bitmap(cut);
+                                            cut.Dispose();
                                             if (tmp != null)
                                             {
                                                 g.DrawImage(
@@ -202,7 +204,7 @@ namespace Vellevia.LP.SDK
                                             }
                                             catch
                                             {
-
+                                                throw;
                                             }
                                             RectangleF bounds = path.GetBounds();
                                             using (Matrix mtx = new Matrix())
@@ -215,7 +217,7 @@ namespace Vellevia.LP.SDK
                                                 mtx.Translate(rectangleF.X, rectangleF.Y, MatrixOrder.Append);
                                                 path.Transform(mtx);
                                             }
-                                            g.FillPath(new SolidBrush(Color.Black), path);
+                                            g.FillPath(Brushes.Black, path);
                                             path.Dispose();
                                         }
                                     }
@@ -248,7 +250,7 @@ namespace Vellevia.LP.SDK
                                                 mtx.Translate(rectangleF.X + offset, rectangleF.Y + (rectangleF.Height - bounds.Height) / 2, MatrixOrder.Append);
                                                 path.Transform(mtx);
                                             }
-                                            g.FillPath(new SolidBrush(Color.Black), path);
+                                            g.FillPath(Brushes.Black, path);
                                         }
                                     }
                                 }
@@ -280,6 +282,7 @@ namespace Vellevia.LP.SDK
                     frm.AddPrintTask(bitmaps, pagewidthmms, printSetting);
                     return true;
                 }
+                bitmaps.ForEach(b => b.Dispose());
             }
             catch (Exception ex)
             {
@@ -342,8 +345,8 @@ namespace Vellevia.LP.SDK
             using (Graphics g = Graphics.FromImage(bitmap))
             {
                 g.Save();
-                Brush brushBackground = new SolidBrush(Color.White);
-                Brush brushForeground = new SolidBrush(Color.Black);
+                Brush brushBackground = Brushes.White;
+                Brush brushForeground = Brushes.Black;
                 float x = rctb.X;
                 float y = rctb.Y;
                 float barwidth = rctb.Width / bitMatrix.Width;
@@ -366,12 +369,14 @@ namespace Vellevia.LP.SDK
                     stringFormat.Alignment = StringAlignment.Center;
                     x = rctb.X;
                     y = rctb.Bottom - fontsize * 1.2f;
+                    Font font = new Font("Arial", fontsize * 0.8f);
                     g.DrawString(
                       text,
-                      new Font("Arial", fontsize * 0.8f),
+                      font,
                       brushForeground,
                       new RectangleF(x - rctb.X, y - rctb.Y, rctb.Width, fontsize),
                       stringFormat);
+                    font.Dispose();
                 }
             }
             return bitmap;
@@ -394,8 +399,8 @@ namespace Vellevia.LP.SDK
             bitmap = new Bitmap((int)rctb.Width, (int)rctb.Height);
             using (Graphics g = Graphics.FromImage(bitmap))
             {
-                Brush brushBackground = new SolidBrush(Color.White);
-                Brush brushForeground = new SolidBrush(Color.Black);
+                Brush brushBackground = Brushes.White;
+                Brush brushForeground = Brushes.Black;
                 float x = rctb.X, y = rctb.Y;
                 float c = rctb.Width / bitMatrix.Width;
                 rctb.Height = rctb.Width;
@@ -437,8 +442,8 @@ namespace Vellevia.LP.SDK
                 float x = rctb.X;
                 float y = rctb.Y;
                 float barwidth = rctb.Width / bitMatrix.Width;
-                Brush brushBackground = new SolidBrush(Color.White);
-                Brush brushForeground = new SolidBrush(Color.Black);
+                Brush brushBackground = Brushes.White;
+                Brush brushForeground = Brushes.Black;
                 g.FillRectangle(brushBackground, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                 int n01 = 0;
                 int n10 = 0;
@@ -481,9 +486,10 @@ namespace Vellevia.LP.SDK
                     stringFormat.Alignment = StringAlignment.Center;
                     y = rctb.Bottom - fontsize;
                     float per = rctb.Width / text.Length;
+                    Font font = new Font("Arial", fontsize * 0.8f);
                     g.DrawString(
                       text[0].ToString(),
-                      new Font("Arial", fontsize * 0.8f),
+                      font,
                       brushForeground,
                       new RectangleF(rctb.X - rctb.X, y + offset - rctb.Y, b1Start * barwidth, fontsize + offset),
                       stringFormat);
@@ -495,7 +501,7 @@ namespace Vellevia.LP.SDK
                     {
                         g.DrawString(
                        lftext[i].ToString(),
-                       new Font("Arial", fontsize * 0.8f),
+                       font,
                        brushForeground,
                        new RectangleF(lft.X + i * lftw, lft.Y, lftw, lft.Height),
                        stringFormat);
@@ -509,11 +515,12 @@ namespace Vellevia.LP.SDK
                     {
                         g.DrawString(
                        rgtext[i].ToString(),
-                       new Font("Arial", fontsize * 0.8f),
+                       font,
                        brushForeground,
                        new RectangleF(rgt.X + i * rgtw, rgt.Y, rgtw, rgt.Height),
                        stringFormat);
                     }
+                    font.Dispose();
                 }
             }
             return bitmap;
@@ -655,8 +662,7 @@ namespace Vellevia.LP.SDK
             }
             catch
             {
-                        
-
+                throw;
             }
             return bitMatrix;
 
@@ -738,7 +744,7 @@ namespace Vellevia.LP.SDK
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 
@@ -766,6 +772,8 @@ namespace Vellevia.LP.SDK
                 g2.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                 g2.Clear(Color.White);
                 g2.DrawImage(image, new Rectangle(0, 0, maxWidth, maxHeight), new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
+                g2.Dispose();
+                image.Dispose();
                 return finalImage;
             }
             Image cutImage = null;
@@ -827,6 +835,7 @@ namespace Vellevia.LP.SDK
             g.Dispose();
             g1.Dispose();
             cutImage.Dispose();
+            image.Dispose();
             return finalImage1;
             #endregion
         }

@@ -57,6 +57,7 @@ namespace SdkTests
             Assert.Equal(Done, result.PrintDes);
             var labels = Labels(Blocks("LP0001"));
             Assert.Equal(new[] { labels[1], labels[1] }, labels.Skip(6));
+            Assert.Equal("close", Captured("LP0001").Last()[0]);
         }
 
         [Theory]

@@ -218,6 +218,11 @@ namespace SdkTests
             Assert.False(LP.LPPrintUtil.DoPrint(null, lp));
             Assert.False(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = lpPages }, "usb#vid_3e75&pid_2027#NONE"));
             Assert.Null(LP.LPPrintUtil.GetPrintResult("usb#vid_3e75&pid_2027#NONE"));
+            // a barcode its content cannot make, an image that cannot be fetched
+            foreach (var lpObject in new[] { new LP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontName = "Arial", FontSize = "2" }, new LP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5, FontName = "Arial", FontSize = "2" } })
+            {
+                Assert.False(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = new List<LP.SDKPrintPage> { new LP.SDKPrintPage { Width = 30, DrawObjects = new List<LP.SDKPrintPageDrawObject> { lpObject } } } }, lp));
+            }
 
             string sp = PathOf(SP.SPPrintUtil.GetDevicePaths(), "SP0001");
             Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage>() }, sp));
@@ -237,6 +242,20 @@ namespace SdkTests
             Assert.Null(T50.T50PROPrintUtil.GetPrintResult("T0000"));
 
             Assert.Empty(Requests("LP0001").Concat(Requests("SP0001")).Concat(Requests("T50P0001")));
+        }
+
+        /// <summary>
+        /// A part's print on a printer of another family sends it nothing and reports 无可用设备！.
+        /// </summary>
+        [Fact]
+        public void APrinterOfAnotherFamilyIsNotPrintedOn()
+        {
+            var lpText = new LP.SDKPrintPageDrawObject { Format = "TEXT", Content = "A", Width = 5, Height = 5, FontName = "Arial", FontSize = "3" };
+            var lpPages = new List<LP.SDKPrintPage> { new LP.SDKPrintPage { DrawObjects = new List<LP.SDKPrintPageDrawObject> { lpText } } };
+            string sp = PathOf(LP.LPPrintUtil.GetDevicePaths(), "SP0001");
+            LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = lpPages }, sp);
+            Assert.Equal("无可用设备！", LP.LPPrintUtil.GetPrintResult(sp).ErrorMsg);
+            Assert.Empty(Requests("SP0001"));
         }
 
         /// <summary>

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 using ZXing;
 
@@ -76,6 +78,16 @@ namespace SdkTests
                 var result = new BarcodeReader { Options = { TryHarder = true, PossibleFormats = new[] { BarcodeFormat.CODE_39, BarcodeFormat.CODE_128 } } }.Decode(page);
                 return result?.BarcodeFormat + ":" + result?.Text;
             }
+        }
+
+        /// <summary>An image address on this machine that nothing answers.</summary>
+        protected static string ClosedUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}/none.png";
         }
 
         /// <summary>Runs a print from a working directory where print.bmp cannot be written (it is a directory).</summary>

@@ -134,6 +134,7 @@ namespace Vellevia.UsbDev
             printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             this.DoPrint();
+            CloseUsbDev();
             printResult.State = DeviceState.Waiting;
         }
         /// <summary>
@@ -163,7 +164,7 @@ namespace Vellevia.UsbDev
 
         private void CloseUsbDev()
         {
-            UsbCtrlFunc.CloseHandle(hdev);
+            UsbCtrlFunc.CloseDev(ref hdev);
         }
 
         /// <summary>
@@ -222,52 +223,52 @@ namespace Vellevia.UsbDev
                 if (this._ptFlag.MSTA_REG.LabRwErr != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒读写错误" : "Label read and write error"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.MSTA_REG.LabEnd != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "贴纸余量为0" : "Label remain amount 0"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.MSTA_REG.LabXhErr != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "贴纸盒型号错" : "Wrong ribbon model"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.MSTA_REG.ComExeSta != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "设备忙" : "Printer busy"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.MSTA_REG.SysErr != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "固件出错" : "Firmware error"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.FSTA_REG.CoverOpen != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "上盖未压紧" : "Cover is open"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.FSTA_REG.LabEnd != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "贴纸用完" : "End of label"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.FSTA_REG.sDevBusy != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "设备忙" : "Printer busy"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.FSTA_REG.LabFixErr != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "贴纸未装好" : "The label is not installed"));
-                    return true;
+                    return false;
                 }
                 if (this._ptFlag.FSTA_REG.qCutErr != 0)
                 {
                     SetMsg("", (Language.Equals("zh-CN") ? "切刀出错" : "Cutter error"));
-                    return true;
+                    return false;
                 }
 
                 SetMsg((Language.Equals("zh-CN") ? "启动打印..." : "Start printing..."), "");
@@ -296,8 +297,9 @@ namespace Vellevia.UsbDev
                     {
                         bPrintImage = PrintImage(this.PrintImages[index], this.PageLengths[index]);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        SetMsg("", ex.Message);
                     }
                     if (!bPrintImage)
                     {
@@ -319,7 +321,8 @@ namespace Vellevia.UsbDev
                 }
                 return false;
             }
-            return true;
+            SetMsg("", (Language.Equals("zh-CN") ? "无可用设备！" : "No printer available"));
+            return false;
         }
 
         /// <summary>

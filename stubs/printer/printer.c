@@ -9,6 +9,7 @@
  *                    (PID hex product id, KIND "usb" = vendor interface, "hid")
  * VELLEVIA_CAPTURE   file the printers append what they receive to, a line each:
  *                      open SERIAL                    (the interface claimed to print)
+ *                      close SERIAL                   (that handle closed)
  *                      req SERIAL REQUEST VALUE       (hex)
  *                      packed SERIAL HEX              an LZMA-packed transfer as received
  *                      block SERIAL HEX               a print block: USB packets joined,
@@ -72,7 +73,7 @@ typedef struct device {
 
 typedef struct handle {
     libusb_device dev;
-    int printing, pages, packed, b1full;
+    int claimed, printing, pages, packed, b1full;
     size_t len;
     unsigned char block[BLOCK_MAX];
 } libusb_device_handle;
@@ -191,6 +192,7 @@ int libusb_open(libusb_device *dev, libusb_device_handle **handle)
 
 void libusb_close(libusb_device_handle *handle)
 {
+    if (handle->claimed) capture("close", handle->dev.serial, NULL, 0, -1, 0);
     free(handle);
 }
 
@@ -212,6 +214,7 @@ int libusb_set_auto_detach_kernel_driver(libusb_device_handle *h, int enable)
 int libusb_claim_interface(libusb_device_handle *h, int number)
 {
     (void)number;
+    h->claimed = 1;
     capture("open", h->dev.serial, NULL, 0, -1, 0);
     return 0;
 }
