@@ -191,6 +191,7 @@ namespace Vellevia.SP.SDK {
                                                 );
                                             }
                                             bmpImage.Dispose();
+                                            img.Dispose();
                                             stream.Close();
                                         }
                                     }
@@ -220,7 +221,7 @@ namespace Vellevia.SP.SDK {
                                                              format
                                                             );
                                     }
-                                        catch { }
+                                        catch { throw; }
                                     RectangleF r0 = pathToFill.GetBounds();
 
                                     using (Matrix m = new Matrix()) {
@@ -231,7 +232,7 @@ namespace Vellevia.SP.SDK {
                                         pathToFill.Transform(m);
                                     }
 
-                                    g.FillPath(new SolidBrush(Color.Black), pathToFill);
+                                    g.FillPath(Brushes.Black, pathToFill);
                                     pathToFill.Dispose();
                                 }
 
@@ -278,7 +279,7 @@ namespace Vellevia.SP.SDK {
                                             pathToFill.Transform(m);
                                         }
 
-                                        g.FillPath(new SolidBrush(Color.Black), pathToFill);
+                                        g.FillPath(Brushes.Black, pathToFill);
                                     }
                                 }
 
@@ -325,6 +326,7 @@ namespace Vellevia.SP.SDK {
                             return true;
                         }
                     }
+                    bitmaps.ForEach(b => b.Dispose());
                 }
             }
             catch (Exception e) {
@@ -409,12 +411,8 @@ namespace Vellevia.SP.SDK {
 
                 using (Graphics g = Graphics.FromImage(bitmap)) {
                     GraphicsState state = g.Save();
-                    Brush Wb = new SolidBrush(
-                                        Color.White
-                                 );
-                    Brush Bb = new SolidBrush(
-                                        Color.Black
-                                 );
+                    Brush Wb = Brushes.White;
+                    Brush Bb = Brushes.Black;
 
                     var x = rctb.X;
                     var y = rctb.Y;
@@ -457,12 +455,13 @@ namespace Vellevia.SP.SDK {
                             StringAlignment.Center;
                         x = rctb.X;
                         y = rctb.Bottom - fontsize * 1.2f;
-                        g.DrawString(
-                                     text,
-                                     new Font(
+                        Font font = new Font(
                                               "Arial",
                                               fontsize * 0.8f
-                                             ),
+                                             );
+                        g.DrawString(
+                                     text,
+                                     font,
                                      Bb,
                                      new RectangleF
                                          (
@@ -472,6 +471,7 @@ namespace Vellevia.SP.SDK {
                                          ),
                                      format
                                     );
+                        font.Dispose();
                     }
                 }
                 return bitmap;
@@ -497,12 +497,8 @@ namespace Vellevia.SP.SDK {
                 Bitmap bitmap = new Bitmap((int)rctb.Width, (int)rctb.Height);
 
                 using (Graphics g = Graphics.FromImage(bitmap)) {
-                    Brush Wb = new SolidBrush(
-                                        Color.White
-                                 );
-                    Brush Bb = new SolidBrush(
-                                        Color.Black
-                                 );
+                    Brush Wb = Brushes.White;
+                    Brush Bb = Brushes.Black;
 
                     var x = rctb.X;
                     var y = rctb.Y;
@@ -551,12 +547,8 @@ namespace Vellevia.SP.SDK {
                     var x = rctb.X;
                     var y = rctb.Y;
                     float w = rctb.Width / m.Width;
-                    Brush Wb = new SolidBrush(
-                                        Color.White
-                                 );
-                    Brush Bb = new SolidBrush(
-                                        Color.Black
-                                 );
+                    Brush Wb = Brushes.White;
+                    Brush Bb = Brushes.Black;
 
                     g.FillRectangle(
                                     Wb,
@@ -616,12 +608,13 @@ namespace Vellevia.SP.SDK {
                         format.Alignment =
                             StringAlignment.Center;
                         y = rctb.Bottom - fontsize;
-                        g.DrawString(
-                                     text[0].ToString(),
-                                     new Font(
+                        Font font = new Font(
                                               "Arial",
                                               fontsize * 0.8f
-                                             ),
+                                             );
+                        g.DrawString(
+                                     text[0].ToString(),
+                                     font,
                                      Bb,
                                      new RectangleF(
                                                     rctb.X - rctb.X,
@@ -648,10 +641,7 @@ namespace Vellevia.SP.SDK {
                         for (var i = 0; i < lftext.Length; i++) {
                             g.DrawString(
                                          lftext[i].ToString(),
-                                         new Font(
-                                                  "Arial",
-                                                  fontsize * 0.8f
-                                                 ),
+                                         font,
                                          Bb,
                                          new RectangleF(
                                                         lft.X + i * pad,
@@ -681,10 +671,7 @@ namespace Vellevia.SP.SDK {
                         for (var i = 0; i < rgtext.Length; i++) {
                             g.DrawString(
                                          rgtext[i].ToString(),
-                                         new Font(
-                                                  "Arial",
-                                                  fontsize * 0.8f
-                                                 ),
+                                         font,
                                          Bb,
                                          new RectangleF(
                                                         rgt.X + i * pad,
@@ -695,6 +682,7 @@ namespace Vellevia.SP.SDK {
                                          format
                                         );
                         }
+                        font.Dispose();
                     }
                 }
 
@@ -903,7 +891,7 @@ namespace Vellevia.SP.SDK {
                         break;
                 }
             }
-                catch { }
+                catch { throw; }
 
             return matrix;
         }
@@ -987,7 +975,7 @@ namespace Vellevia.SP.SDK {
                 return resp.GetResponseStream();
             }
             catch {
-                return null;
+                throw;
             }
         }
 
@@ -1033,6 +1021,8 @@ namespace Vellevia.SP.SDK {
                                          ),
                             GraphicsUnit.Pixel
                            );
+                g.Dispose();
+                image.Dispose();
                 return bitmap;
             } else {
                 Image imgShow = null;
@@ -1142,6 +1132,7 @@ namespace Vellevia.SP.SDK {
                 g.Dispose();
                 g2.Dispose();
                 imgShow.Dispose();
+                image.Dispose();
                 return bitmap;
             }
         }

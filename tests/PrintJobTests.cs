@@ -72,10 +72,10 @@ namespace SdkTests
                 DrawObjects = new List<SP.SDKPrintPageDrawObject>
                 {
                     new SP.SDKPrintPageDrawObject { Format = "TEXT", Content = text, X = 2, Y = 2, Width = 30, Height = 8, FontName = "Arial", FontSize = "5" },
-                    new SP.SDKPrintPageDrawObject { Format = text == "123" ? "CODE_39" : "CODE_128", Content = text, X = 2, Y = 12, Width = 30, Height = 14, FontSize = "3" },
+                    new SP.SDKPrintPageDrawObject { Format = text == "123" ? "CODE_39" : "CODE_128", Content = text, X = 2, Y = 12, Width = 45, Height = 14, FontSize = "3" },
                 },
             }).ToList();
-            var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5, MarginLeft = 3, MarginRight = 1 };
+            var set = new SP.SDKPrintSet { Copy = 2, OneByOne = false, MaterialCode = 2, Deepness = 5, MarginLeft = 3.5f, MarginRight = 1 };
 
             Assert.True(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = set, PrintPages = pages }, path));
 
@@ -87,10 +87,20 @@ namespace SdkTests
             AssertPages(blocks, 6);
             Assert.All(blocks, b => Assert.Equal(0x25, b[3]));  // material 2, deepness 5
             // a page's first block: left margin past the hole and 1 mm, right margin, in dots
-            Assert.All(blocks.Where(b => (b[2] & 0x02) != 0), b => Assert.Equal((24, 12), (b[8] | b[9] << 8, b[10] | b[11] << 8)));
+            Assert.All(blocks.Where(b => (b[2] & 0x02) != 0), b => Assert.Equal((30, 12), (b[8] | b[9] << 8, b[10] | b[11] << 8)));
+            // 84 bytes a column, nothing after a block's columns
+            Assert.All(blocks, b => Assert.All(b.Skip(14 + b[4] * 84), x => Assert.Equal(0, x)));
             Assert.Contains("1a 0002", Requests(serial));       // material set
             Assert.Equal(serial == "SP0002", Captured(serial).Any(p => p[0] == "packed"));
             Assert.Equal("CODE_39:123", SavedBarcode());
+            Assert.Equal("close", Captured(serial).Last()[0]);
+            // the last label's columns are print.bmp's from the left margin on: 3.5 mm is dot 41
+            var first = blocks.Last(b => (b[2] & 0x02) != 0);
+            using (var page = new Bitmap("print.bmp"))
+            {
+                Assert.Equal(Enumerable.Range(41, first[4]).Select(x => Enumerable.Range(0, page.Height).Count(y => 0.3 * page.GetPixel(x, y).R + 0.59 * page.GetPixel(x, y).G + 0.11 * page.GetPixel(x, y).B < 240)),
+                    Enumerable.Range(0, first[4]).Select(c => Enumerable.Range(0, 84 * 8).Count(d => (first[14 + c * 84 + d / 8] >> (d % 8) & 1) != 0)));
+            }
         }
 
         static TP.SDKTPParamter TpLabel(int copy, string text = "Hello", string excel = null, int column = -1, string format = "TEXT")

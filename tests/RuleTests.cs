@@ -228,6 +228,10 @@ namespace SdkTests
             Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage>() }, sp));
             Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject>() } } }, "usb#vid_3e75&pid_2024#NONE"));
             Assert.Null(SP.SPPrintUtil.GetPrintResult("usb#vid_3e75&pid_2026&mi_00#NONE"));
+            foreach (var spObject in new[] { new SP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new SP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5 } })
+            {
+                Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject> { spObject } } } }, sp));
+            }
 
             TP.TPPrintUtil.GetDevicePaths();
             var tpText = new TP.SDKPrintPageDrawObject { Format = "TEXT", Content = "A", Width = 5, Height = 5, FontName = "Arial", FontSize = "3" };
@@ -256,6 +260,15 @@ namespace SdkTests
             LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = lpPages }, sp);
             Assert.Equal("无可用设备！", LP.LPPrintUtil.GetPrintResult(sp).ErrorMsg);
             Assert.Empty(Requests("SP0001"));
+
+            var spPages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject>() } };
+            var spPaths = SP.SPPrintUtil.GetDevicePaths();
+            foreach (string path in new[] { PathOf(spPaths, "LP0001"), PathOf(spPaths, "TP0001") })
+            {
+                SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = spPages }, path);
+                Assert.Equal("无可用设备！", SP.SPPrintUtil.GetPrintResult(path).ErrorMsg);
+            }
+            Assert.Empty(Requests("LP0001").Concat(Requests("TP0001")));
         }
 
         /// <summary>

@@ -44,6 +44,7 @@ namespace Vellevia.UsbDev
             printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
+            HidUsbCtrlFunc.CloseDev(ref hdev);
             printResult.State = DeviceState.Waiting;
         }
 
@@ -293,7 +294,8 @@ namespace Vellevia.UsbDev
                     return false;
                 }
             }
-            return true;
+            SetMsg(string.Empty, "无可用设备！");
+            return false;
         }
 
 
@@ -379,7 +381,7 @@ namespace Vellevia.UsbDev
             int left = PrintSetting.OffsetH;
             int top = (int)((bmp.Height - bmpPrint.Height) / 2f + 0.5f + PrintSetting.OffsetV);
 
-            gra.DrawImage(bmpPrint, new RectangleF(left, top, bmp.Width, bmpPrint.Height), new RectangleF((int)PrintSetting.MarginLeft * PrintSetting.DPI, 0, bmp.Width, bmpPrint.Height), GraphicsUnit.Pixel);
+            gra.DrawImage(bmpPrint, new RectangleF(left, top, bmp.Width, bmpPrint.Height), new RectangleF((int)(PrintSetting.MarginLeft * PrintSetting.DPI), 0, bmp.Width, bmpPrint.Height), GraphicsUnit.Pixel);
 
             gra.Dispose();
             _imgCnvt.SetImg(bmp);
@@ -436,7 +438,7 @@ namespace Vellevia.UsbDev
                 btInf[12] = 0x00;//checksum
                 btInf[13] = 0x00;
                 #endregion
-                _btBuf.Initialize();
+                Array.Clear(_btBuf, 0, _btBuf.Length);
                 Array.Copy(btInf, _btBuf, nHeaderLen);
                 ushort nColumn = 0;
                 if (_nColumnLeftCount > nDataBufByteLength)

@@ -59,6 +59,7 @@ namespace Vellevia.UsbDev
           this.printResult.ErrorMsg = string.Empty;
           this.printResult.State = DeviceState.Printting;
           DoPrint();
+          CloseUsbDev();
           this.printResult.State = DeviceState.Waiting;
       }
 
@@ -142,7 +143,7 @@ namespace Vellevia.UsbDev
 
       private void CloseUsbDev()
       {
-          UsbCtrlFunc.CloseHandle(hdev);
+          UsbCtrlFunc.CloseDev(ref hdev);
       }
 
       private bool DoPrint()
@@ -263,7 +264,8 @@ namespace Vellevia.UsbDev
                   return false;
               }
           }
-          return true;
+          SetMsg(string.Empty, "无可用设备！");
+          return false;
       }
 
       private bool PrintImage(Bitmap printImg, float pageLength)
@@ -345,7 +347,7 @@ namespace Vellevia.UsbDev
           int OffsetH = this.PrintSetting.OffsetH;
           int OffsetV = (int)((bitImg.Height - bmpPrint.Height) / 2.0f + 0.5f + this.PrintSetting.OffsetV);  //垂直方向居中打印
           graph.DrawImage(bmpPrint, new RectangleF(OffsetH, OffsetV, bitImg.Width, bmpPrint.Height),
-              new RectangleF((int)this.PrintSetting.MarginLeft * this.PrintSetting.DPI, 0, bitImg.Width, bmpPrint.Height), GraphicsUnit.Pixel);
+              new RectangleF((int)(this.PrintSetting.MarginLeft * this.PrintSetting.DPI), 0, bitImg.Width, bmpPrint.Height), GraphicsUnit.Pixel);
           graph.Dispose();
 
           _imgCnvt.SetImg(bitImg);
