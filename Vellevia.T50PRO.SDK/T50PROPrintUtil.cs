@@ -96,7 +96,9 @@ namespace Vellevia.T50PRO.SDK
                                             var bit = GetImageStreamByUrl(dobj.Content);
                                             if (bit != null)
                                             { 
-                                                var bitt = new System.Drawing.Bitmap(CutForCustom(bit, (int)(dobj.Width * (decimal)paramter.PrintSet.DPI), (int)(dobj.Height * (decimal)paramter.PrintSet.DPI)));
+                                                var cut = CutForCustom(bit, (int)(dobj.Width * (decimal)paramter.PrintSet.DPI), (int)(dobj.Height * (decimal)paramter.PrintSet.DPI));
+                                                var bitt = new System.Drawing.Bitmap(cut);
+                                                cut.Dispose();
                                                 if (bitt != null)
                                                 {
                                                     g.DrawImage(bitt, new RectangleF(RctB.X, RctB.Y, bitt.Width, bitt.Height), new Rectangle(0, 0, bitt.Width, bitt.Height), GraphicsUnit.Pixel);
@@ -119,7 +121,7 @@ namespace Vellevia.T50PRO.SDK
                                             {
                                                 stringpath.AddString("√", new System.Drawing.FontFamily(dobj.FontName), dobj.FontStyle, fz, RctB.Location, sf);
                                             }
-                                            catch { }
+                                            catch { throw; }
                                             var rect = stringpath.GetBounds();
                                             using (var mtr = new System.Drawing.Drawing2D.Matrix())
                                             {
@@ -128,7 +130,7 @@ namespace Vellevia.T50PRO.SDK
                                                 mtr.Translate(RctB.X, RctB.Y, System.Drawing.Drawing2D.MatrixOrder.Append);
                                                 stringpath.Transform(mtr);
                                             }
-                                            var brush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
+                                            var brush = System.Drawing.Brushes.Black;
                                             g.FillPath(brush, stringpath);
                                             stringpath.Dispose();
                                         }
@@ -154,7 +156,7 @@ namespace Vellevia.T50PRO.SDK
                                                     matrix.Translate(RctB.X + IL, RctB.Y + (RctB.Height - rect.Height) / 2, System.Drawing.Drawing2D.MatrixOrder.Append);
                                                     stringPath.Transform(matrix);
                                                 }
-                                                g.FillPath(new System.Drawing.SolidBrush(System.Drawing.Color.Black), stringPath);
+                                                g.FillPath(System.Drawing.Brushes.Black, stringPath);
                                             }
                                         }
                                     }
@@ -196,6 +198,7 @@ namespace Vellevia.T50PRO.SDK
                         frmLibUsbPrintCrt.AddPrintTask(bitmaps, setting);
                         return true;
                     }
+                    bitmaps.ForEach(b => b.Dispose());
                 }
             }
             catch (Exception ex) { File.AppendAllText("error.txt", ex.ToString()); }
@@ -244,8 +247,8 @@ namespace Vellevia.T50PRO.SDK
             using (var g = System.Drawing.Graphics.FromImage(bitmap))
             {
                 g.Save();
-                System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-                System.Drawing.Brush fb = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
+                System.Drawing.Brush brush = System.Drawing.Brushes.White;
+                System.Drawing.Brush fb = System.Drawing.Brushes.Black;
 
                 float x = rctb.X;
                 float y = rctb.Y;
@@ -278,7 +281,9 @@ namespace Vellevia.T50PRO.SDK
                         {
                             x = rctb.X;
                             y = rctb.Bottom - fontsize * 1.2f;
-                            g.DrawString(text, new System.Drawing.Font("Arial", fontsize * 0.8f), fb, new System.Drawing.RectangleF(x - rctb.X, y - rctb.Y, rctb.Width, fontsize), stringf);
+                            var font = new System.Drawing.Font("Arial", fontsize * 0.8f);
+                            g.DrawString(text, font, fb, new System.Drawing.RectangleF(x - rctb.X, y - rctb.Y, rctb.Width, fontsize), stringf);
+                            font.Dispose();
                         }
                     }
             }
@@ -296,8 +301,8 @@ namespace Vellevia.T50PRO.SDK
             {
 
 
-                System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-                System.Drawing.Brush fb = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
+                System.Drawing.Brush brush = System.Drawing.Brushes.White;
+                System.Drawing.Brush fb = System.Drawing.Brushes.Black;
 
                 float x = rctb.X;
                 float y = rctb.Y;
@@ -342,8 +347,8 @@ namespace Vellevia.T50PRO.SDK
 
                 float w = (rctb.Width / bitMatrix.Width);
 
-                System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-                System.Drawing.Brush fb = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
+                System.Drawing.Brush brush = System.Drawing.Brushes.White;
+                System.Drawing.Brush fb = System.Drawing.Brushes.Black;
 
                 var safeRectangle = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
                 g.FillRectangle(brush, safeRectangle);
@@ -384,14 +389,15 @@ namespace Vellevia.T50PRO.SDK
                         stringf.LineAlignment = System.Drawing.StringAlignment.Near;
                         stringf.Alignment = System.Drawing.StringAlignment.Center;
                         y = rctb.Bottom - fontsize;
-                        g.DrawString(text[0].ToString(), new System.Drawing.Font("Arial", fontsize * 0.8f), fb, new System.Drawing.RectangleF(rctb.X - rctb.X, y + movey - rctb.Y, b1Start * w, fontsize + movey), stringf);
+                        var font = new System.Drawing.Font("Arial", fontsize * 0.8f);
+                        g.DrawString(text[0].ToString(), font, fb, new System.Drawing.RectangleF(rctb.X - rctb.X, y + movey - rctb.Y, b1Start * w, fontsize + movey), stringf);
                         var lftext = text.Substring(1, 6);
                         var lft = new System.Drawing.RectangleF(rctb.X + b2Start * w - rctb.X, y + movey - rctb.Y, (b2End - b2Start) * w, fontsize + movey);
                         g.FillRectangle(brush, lft);
                         var lftw = (int)lft.Width / 6;
                         for (int i = 0; i < lftext.Length; i++)
                         {
-                            g.DrawString(lftext[i].ToString(), new System.Drawing.Font("Arial", fontsize * 0.8f), fb, new System.Drawing.RectangleF(lft.X + (i) * lftw, lft.Y, lftw, lft.Height), stringf);
+                            g.DrawString(lftext[i].ToString(), font, fb, new System.Drawing.RectangleF(lft.X + (i) * lftw, lft.Y, lftw, lft.Height), stringf);
                         }
 
                         var rgtext = text.Substring(7, 5).ToString() + CalcCheckDigit(text);
@@ -400,8 +406,9 @@ namespace Vellevia.T50PRO.SDK
                         var rgtw = (int)rgt.Width / 6;
                         for (int i = 0; i < rgtext.Length; i++)
                         {
-                            g.DrawString(rgtext[i].ToString(), new System.Drawing.Font("Arial", fontsize * 0.8f), fb, new System.Drawing.RectangleF(rgt.X + i * rgtw, rgt.Y, rgtw, rgt.Height), stringf);
+                            g.DrawString(rgtext[i].ToString(), font, fb, new System.Drawing.RectangleF(rgt.X + i * rgtw, rgt.Y, rgtw, rgt.Height), stringf);
                         }
+                        font.Dispose();
 
                     }
             }
@@ -540,6 +547,7 @@ namespace Vellevia.T50PRO.SDK
             }
             catch
             {
+                throw;
             }
             return bitMatrix;
         }
@@ -625,7 +633,7 @@ namespace Vellevia.T50PRO.SDK
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 
@@ -652,7 +660,8 @@ namespace Vellevia.T50PRO.SDK
                 tosbg.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                 tosbg.Clear(System.Drawing.Color.White);
                 tosbg.DrawImage(iSource, new System.Drawing.Rectangle(0, 0, maxWidth, maxHeight), new System.Drawing.Rectangle(0, 0, iSource.Width, iSource.Height), System.Drawing.GraphicsUnit.Pixel);
-               
+                tosbg.Dispose();
+                iSource.Dispose();
                 return tosb;
             }
 
@@ -719,6 +728,7 @@ namespace Vellevia.T50PRO.SDK
             g.Dispose();
             fromg.Dispose();
             from.Dispose();
+            iSource.Dispose();
             return tob;
         }
 

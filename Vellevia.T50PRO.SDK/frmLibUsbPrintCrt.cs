@@ -83,6 +83,7 @@ namespace Vellevia.T50PRO.SDK
             printResult.ErrorMsg = string.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
+            HidUsbCtrlFunc.CloseDev(ref hdev);
             printResult.State = DeviceState.Waiting;
         }
 

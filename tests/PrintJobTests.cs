@@ -325,6 +325,7 @@ namespace SdkTests
             Assert.All(blocks, b => Assert.Equal(0x27, b[3]));  // paper type 2, deepness 7
             Assert.Equal(4 * 50 * 8, blocks.Sum(b => b[4]));    // 50 mm at 8 dots/mm a page
             Assert.Equal("CODE_39:T50", SavedBarcode());
+            Assert.Equal("close", Captured("T50P0001").Last()[0]);
         }
     }
 }

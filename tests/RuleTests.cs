@@ -73,6 +73,8 @@ namespace SdkTests
             sp.Refresh(b);
             Assert.Equal((true, true, true, false, true, true, false, 0x1234),
                 (sp.mStaReg.BufFull, sp.mStaReg.ChkMatOk, sp.mStaReg.ComExeSta, sp.mStaReg.SysErr, sp.fStaReg.CoverOpen, sp.fStaReg.PrtSta, sp.fStaReg.LabEnd, (int)sp.pPageCnt));
+            sp.Refresh(new byte[] { 0x0E, 0, 0, 0, 0, 0, 0, 0 });
+            Assert.Equal((true, true, true, false), (sp.mStaReg.LabRwErr, sp.mStaReg.LabEnd, sp.mStaReg.LabXhErr, sp.mStaReg.RibRwErr));
 
             var tp = new P76_PRINTER_FLAG();
             tp.Refresh(b);
@@ -146,6 +148,7 @@ namespace SdkTests
             Assert.Equal(new byte[] { 0, 0, 1 << 5, 0, 0, 1 << 4 }, rows);
             Assert.Null(cnvt.GetBytes(240, 20, 3));
             Assert.Equal(new byte[] { 0, 0, 1 << 7, 0 }, cnvt.GetBytes(Color.Red, 5, 2));
+            Assert.Equal(14 * 2, cnvt.GetBytes(Color.Red, 6, 14).Length);  // up to the last row
 
             // LCP: turned clockwise, so column x, dot y is row x, dot 15 - y
             cnvt.SetImgLcp(bmp);
@@ -154,6 +157,7 @@ namespace SdkTests
             lcp[4 * 2] = 1 << 3;
             lcp[6 * 2 + 1] = 1 << 0;
             Assert.Equal(lcp, cnvt.GetBytesLcp(240, 0, 8));
+            Assert.Equal(lcp.Concat(new byte[12 * 2]), cnvt.GetBytesLcp(240, 0, 20));
         }
 
         [Fact]
@@ -165,7 +169,8 @@ namespace SdkTests
                 g.Clear(Color.White);
                 g.FillRectangle(Brushes.Red, 10, 4, 6, 3);
             }
-            Assert.Equal(new Rectangle(10, 4, 5, 2), ImgConverter.GetColorRect(bmp, Color.FromArgb(255, 255, 0, 0)));
+            Assert.Equal(new Rectangle(10, 4, 6, 3), ImgConverter.GetColorRect(bmp, Color.FromArgb(255, 255, 0, 0)));
+            Assert.Equal(Rectangle.Empty, ImgConverter.GetColorRect(bmp, Color.Blue));
             Assert.Equal(new Size(10, 5), ImgConverter.CutImage(bmp, 30, 15, 50, 50).Size);
             Assert.Null(ImgConverter.CutImage(bmp, 40, 0, 5, 5));
             Assert.Equal(new Size(30, 30), ImgConverter.SizeImageWithOldPercent(bmp, 30, 30).Size);
@@ -244,6 +249,10 @@ namespace SdkTests
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage>() }, "T50P0001"));
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject>() } } }, "TNOPE"));
             Assert.Null(T50.T50PROPrintUtil.GetPrintResult("T0000"));
+            foreach (var t50Object in new[] { new T50.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new T50.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5 } })
+            {
+                Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject> { t50Object } } } }, "T50P0001"));
+            }
 
             Assert.Empty(Requests("LP0001").Concat(Requests("SP0001")).Concat(Requests("T50P0001")));
         }

@@ -196,7 +196,7 @@ namespace Vellevia.UsbDev
         //lcp
         public byte[] GetBytesLcp(int threshold, int nIndex, int nCnt)
         {
-            nCnt = Math.Min(this._szBmp.Height - nIndex - 1, nCnt);
+            nCnt = Math.Min(this._szBmp.Height - nIndex, nCnt);
             int nBitByteWidth = (this._szBmp.Width + 7) / 8;
             byte[] data = new byte[nBitByteWidth * nCnt];
             if (data == null || data.Length != nBitByteWidth * nCnt)
@@ -231,7 +231,7 @@ namespace Vellevia.UsbDev
 
         public byte[] GetBytes(System.Drawing.Color clr, int nIndex, int nCnt)
         {
-            nCnt = Math.Min(this._szBmp.Height - nIndex - 1, nCnt);
+            nCnt = Math.Min(this._szBmp.Height - nIndex, nCnt);
             int nBitByteWidth = (this._szBmp.Width + 7) / 8;
             byte[] data = new byte[nBitByteWidth * nCnt];
             if (data == null || data.Length != nBitByteWidth * nCnt)
@@ -307,6 +307,7 @@ namespace Vellevia.UsbDev
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.Default;
                 graphics.DrawImage(tBitmap, new Rectangle(0, 0, iWidth, iHeight), new Rectangle(0, 0, tBitmap.Width, tBitmap.Height), System.Drawing.GraphicsUnit.Pixel);
                 graphics.Dispose();
+                tBitmap.Dispose();
                 return bitmap;
             }
             catch (Exception)
@@ -371,7 +372,10 @@ namespace Vellevia.UsbDev
                         }
                     }
                 }
-                result = new Rectangle(x0, y0, x1 - x0, y1 - y0);
+                if (x1 >= x0)
+                {
+                    result = new Rectangle(x0, y0, x1 - x0 + 1, y1 - y0 + 1);
+                }
             }
             return result;
         }

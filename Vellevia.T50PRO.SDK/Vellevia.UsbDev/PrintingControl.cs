@@ -48,6 +48,7 @@ namespace Vellevia.UsbDev
             {
                 Buf1Valid = Buf1Valid,
                 Buf2Valid = Buf2Valid,
+                Buf3Valid = Buf3Valid,
                 BufWaitForPrint = BufWaitForPrint,
                 CheckSum = CheckSum,
                 ColumnLeft = ColumnLeft,
@@ -60,6 +61,8 @@ namespace Vellevia.UsbDev
                 ErrorCode = ErrorCode,
                 FrameLeft = FrameLeft,
                 FrameTransferred = FrameTransferred,
+                FullCutStarted = FullCutStarted,
+                HalfCutStarted = HalfCutStarted,
                 PagePrinted = PagePrinted,
                 PrintingStarted = PrintingStarted,
                 SNCount = SNCount,

@@ -19,6 +19,9 @@ namespace Vellevia.UsbDev
 		public void Refresh(ushort mStaReg)
 		{
 			BufFull = System.Convert.ToBoolean(mStaReg & 1);
+			LabRwErr = System.Convert.ToBoolean(mStaReg & 2);
+			LabEnd = System.Convert.ToBoolean(mStaReg & 4);
+			LabXhErr = System.Convert.ToBoolean(mStaReg & 8);
 			RibRwErr = System.Convert.ToBoolean(mStaReg & 0x10);
 			RibEnd = System.Convert.ToBoolean(mStaReg & 0x20);
 			RibXhErr = System.Convert.ToBoolean(mStaReg & 0x40);
