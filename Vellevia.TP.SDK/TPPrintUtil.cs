@@ -226,7 +226,9 @@ namespace Vellevia.TP.SDK
                                                 var imgStream = GetImageStreamByUrl(drawObject.Content);
                                                 if (imgStream != null)
                                                 {
-                                                    Bitmap bmp = new Bitmap(CutForCustom(imgStream, (int)(drawObject.Width * (decimal)paramter.PrintSet.DPI), (int)(drawObject.Height * (decimal)paramter.PrintSet.DPI)));
+                                                    Image cut = CutForCustom(imgStream, (int)(drawObject.Width * (decimal)paramter.PrintSet.DPI), (int)(drawObject.Height * (decimal)paramter.PrintSet.DPI));
+                                                    Bitmap bmp = new Bitmap(cut);
+                                                    cut.Dispose();
                                                     if (bmp != null)
                                                     {
                                                         g.DrawImage(bmp, new RectangleF(rectf.X, rectf.Y, bmp.Width, bmp.Height), new Rectangle(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel);
@@ -253,7 +255,7 @@ namespace Vellevia.TP.SDK
                                                 }
                                                 catch
                                                 {
-
+                                                    throw;
                                                 }
                                                 var bounds = pen_path.GetBounds();
 
@@ -264,7 +266,7 @@ namespace Vellevia.TP.SDK
                                                     matrix.Translate(rectf.X, rectf.Y, MatrixOrder.Append);
                                                     pen_path.Transform(matrix);
                                                 }
-                                                g.FillPath(new SolidBrush(Color.Black), pen_path);
+                                                g.FillPath(Brushes.Black, pen_path);
                                                 pen_path.Dispose();
                                             }
 
@@ -311,7 +313,7 @@ namespace Vellevia.TP.SDK
                                                         matrix.Translate(rectf.X + xOff, rectf.Y + (rectf.Height - bounds.Height) / 2, MatrixOrder.Append);
                                                         pen_path.Transform(matrix);
                                                     }
-                                                    g.FillPath(new SolidBrush(Color.Black), pen_path);
+                                                    g.FillPath(Brushes.Black, pen_path);
                                                 }
                                             }
 
@@ -362,6 +364,7 @@ namespace Vellevia.TP.SDK
                             return true;
                         }
                     }
+                    bmps.ForEach(b => b.Dispose());
 
 
                 }
@@ -591,7 +594,7 @@ namespace Vellevia.TP.SDK
                     }
                 }
             }
-            catch
+            catch when (excelReader == null)
             {
 
             }
@@ -612,8 +615,8 @@ namespace Vellevia.TP.SDK
             using (Graphics g = Graphics.FromImage(image))
             {
                 g.Save();
-                Brush whiteBrush = new SolidBrush(Color.White);
-                Brush blackBrush = new SolidBrush(Color.Black);
+                Brush whiteBrush = Brushes.White;
+                Brush blackBrush = Brushes.Black;
 
                 var x = rctb.X;
                 var y = rctb.Y;
@@ -645,7 +648,9 @@ namespace Vellevia.TP.SDK
                         sf.Alignment = StringAlignment.Center;
                         x = rctb.X;
                         y = rctb.Bottom - (fontsize * 1.2f);
-                        g.DrawString(text, new Font("Arial", fontsize * 0.8f), blackBrush, new RectangleF(x - rctb.X, y - rctb.Y, rctb.Width, fontsize), sf);//文字上浮
+                        Font font = new Font("Arial", fontsize * 0.8f);
+                        g.DrawString(text, font, blackBrush, new RectangleF(x - rctb.X, y - rctb.Y, rctb.Width, fontsize), sf);//文字上浮
+                        font.Dispose();
                     }
                 }
                 #endregion
@@ -666,8 +671,8 @@ namespace Vellevia.TP.SDK
             Bitmap image = new Bitmap((int)rctb.Width, (int)rctb.Height);
             using (Graphics g = Graphics.FromImage(image))
             {
-                Brush whiteBrush = new SolidBrush(Color.White);
-                Brush blackBrush = new SolidBrush(Color.Black);
+                Brush whiteBrush = Brushes.White;
+                Brush blackBrush = Brushes.Black;
 
                 var x = rctb.X;
                 var y = rctb.Y;
@@ -718,8 +723,8 @@ namespace Vellevia.TP.SDK
                 var y = rctb.Y;
                 var f_width = rctb.Width / bitMatrix.Width;
 
-                Brush whiteBrush = new SolidBrush(Color.White);
-                Brush blackBrush = new SolidBrush(Color.Black);
+                Brush whiteBrush = Brushes.White;
+                Brush blackBrush = Brushes.Black;
 
                 #region 条码绘制
                 g.FillRectangle(whiteBrush, new Rectangle(0, 0, image.Width, image.Height));
@@ -786,8 +791,8 @@ namespace Vellevia.TP.SDK
                         sf.LineAlignment = StringAlignment.Near;
                         sf.Alignment = StringAlignment.Center;
                         y = rctb.Bottom - fontsize;
-
-                        g.DrawString(text[0].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush, new RectangleF(rctb.X - rctb.X, y + singleLen - rctb.Y, b1Start * f_width, fontsize + singleLen), sf);//文字上浮
+                        Font font = new Font("Arial", fontsize * heightWordRatio);
+                        g.DrawString(text[0].ToString(), font, blackBrush, new RectangleF(rctb.X - rctb.X, y + singleLen - rctb.Y, b1Start * f_width, fontsize + singleLen), sf);//文字上浮
 
                         var lftext = text.Substring(1, 6);
 
@@ -799,7 +804,7 @@ namespace Vellevia.TP.SDK
 
                         for (int i = 0; i < lftext.Length; i++)
                         {
-                            g.DrawString(lftext[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
+                            g.DrawString(lftext[i].ToString(), font, blackBrush,
                                 new RectangleF(lft.X + (i) * lftw, (lft.Y), lftw, lft.Height), sf);//文字上浮
                         }
 
@@ -812,9 +817,10 @@ namespace Vellevia.TP.SDK
                         int rgtw = (int)rgt.Width / 6;
                         for (int i = 0; i < rgtext.Length; i++)
                         {
-                            g.DrawString(rgtext[i].ToString(), new Font("Arial", fontsize * heightWordRatio), blackBrush,
+                            g.DrawString(rgtext[i].ToString(), font, blackBrush,
                                 new RectangleF(rgt.X + (i) * rgtw, rgt.Y, rgtw, rgt.Height), sf);//文字上浮
                         }
+                        font.Dispose();
                     }
                 }
                 #endregion
@@ -974,6 +980,7 @@ namespace Vellevia.TP.SDK
             }
             catch
             {
+                throw;
             }
             return bitMatrix;
         }
@@ -1043,7 +1050,7 @@ namespace Vellevia.TP.SDK
             }
             catch
             {
-                return null;
+                throw;
             }
         }
         static Image CutForCustom(Stream fromFile, int maxWidth, int maxHeight)
@@ -1071,7 +1078,8 @@ namespace Vellevia.TP.SDK
                 g.Clear(Color.White);
                 //上下左右全部等比例缩小
                 g.DrawImage(image, new Rectangle(0, 0, maxWidth, maxHeight), new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
-
+                g.Dispose();
+                image.Dispose();
                 return result;
 
             }
@@ -1171,6 +1179,7 @@ namespace Vellevia.TP.SDK
             g1.Dispose();
             CutG.Dispose();
             cutresult.Dispose();
+            image.Dispose();
             return result1;
         }
         #endregion

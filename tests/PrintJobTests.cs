@@ -156,11 +156,28 @@ namespace SdkTests
                 Assert.True(printing.Join(TimeSpan.FromSeconds(30)));
                 Assert.Equal((Done, 4), (result.PrintDes, result.DevPrintedPageCount));
                 AssertPages(Blocks(serial).Skip(blocks.Count).ToList(), 4);
+
+                // a label of noise: a block that packs no smaller than 4 KiB goes on its own
+                string file = Path.Combine(Path.GetTempPath(), "vellevia-noise.png");
+                var random = new Random(1);
+                var noise = new Bitmap(300, 144);
+                for (int i = 0; i < 300 * 144; i++)
+                {
+                    noise.SetPixel(i % 300, i / 300, random.Next(2) == 0 ? Color.Black : Color.White);
+                }
+                noise.Save(file, ImageFormat.Png);
+                var image = new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = file, FontSize = "1" };
+                var noisy = new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet { MaterialCode = 2, PrintHeightdot = 144 }, PrintPages = new List<TP.SDKPrintPage> { new TP.SDKPrintPage { Width = 25, DrawObjects = new List<TP.SDKPrintPageDrawObject> { image } } } };
+                printing = new Thread(() => TP.TPPrintUtil.DoPrint(noisy, path)) { IsBackground = true };
+                printing.Start();
+                Assert.True(printing.Join(TimeSpan.FromSeconds(30)));
+                Assert.Equal((Done, 1), (result.PrintDes, result.DevPrintedPageCount));
             }
             else
             {
                 Assert.Contains("12 0201", Requests(serial));       // check device: material 2, cut 1
             }
+            Assert.Equal("close", Captured(serial).Last()[0]);
         }
 
         [Fact]
@@ -181,6 +198,7 @@ namespace SdkTests
             Assert.Equal(2 * (int)(40 * 11.8f + 0.5f), blocks.Sum(b => b[8] | b[9] << 8));
             Assert.Contains("18 0201", Requests("TP0003"));
             Assert.Contains("11 0000", Requests("TP0003"));  // finish
+            Assert.Equal("close", Captured("TP0003").Last()[0]);
             Assert.Equal("CODE_39:HELLO", SavedBarcode());
         }
 

@@ -244,6 +244,10 @@ namespace SdkTests
             Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = tpPage }, ""));
             Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = tpPage }, "usb#vid_3e75&pid_202c&mi_00#NONE"));
             Assert.False(TP.TPPrintUtil.CancelPrint("usb#vid_3e75&pid_2029#NONE"));
+            foreach (var tpObject in new[] { new TP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 8, FontSize = "2" }, new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5, FontSize = "2" } })
+            {
+                Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = new List<TP.SDKPrintPage> { new TP.SDKPrintPage { DrawObjects = new List<TP.SDKPrintPageDrawObject> { tpObject } } } }, PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001")));
+            }
 
             T50.T50PROPrintUtil.GetDevicePaths();
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage>() }, "T50P0001"));

@@ -154,6 +154,7 @@ namespace Vellevia.UsbDev
             printResult.ErrorMsg = string.Empty;
             printResult.State = Vellevia.TP.SDK.DeviceState.Printting;
             DoPrint();
+            HidUsbCtrlFunc.CloseDev(ref hdev);
             printResult.State = Vellevia.TP.SDK.DeviceState.Waiting;
         }
 
@@ -910,7 +911,7 @@ namespace Vellevia.UsbDev
                                     dataFinal = LzmaCompress(dataSrc2Compress.ToArray());
                                     nMergeCount--;
                                 }
-                            } while (dataFinal == null || dataFinal.Length > _bufLength);
+                            } while (dataFinal == null || dataFinal.Length > _bufLength && nMergeCount > 0);
 
                             if (TP86ATransfer(dataFinal, speed) == 1)
                             {
@@ -923,9 +924,10 @@ namespace Vellevia.UsbDev
                             }
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            continue;
+                            SetMsg(string.Empty, ex.Message);
+                            return false;
                         }
                         finally
                         {

@@ -78,6 +78,7 @@ namespace Vellevia.UsbDev
             printResult.ErrorMsg = String.Empty;
             printResult.State = DeviceState.Printting;
             DoPrint();
+            CloseUsbDev();
             printResult.State = DeviceState.Waiting;
         }
 
@@ -158,7 +159,7 @@ namespace Vellevia.UsbDev
 
         private void CloseUsbDev()
         {
-            UsbCtrlFunc.CloseHandle(hdev);
+            UsbCtrlFunc.CloseDev(ref hdev);
 
         }
 
@@ -252,7 +253,7 @@ namespace Vellevia.UsbDev
             }
             if (_TP76ptFlag.FSTA_REG.Prting)
             {
-                SetMsg(String.Empty, "");
+                SetMsg(String.Empty, Language.Equals("zh-CN") ? "设备忙" : "Printer busy");
                 return false;
             }
             if (_TP76ptFlag.MSTA_REG.RibRdErr)
@@ -316,9 +317,9 @@ namespace Vellevia.UsbDev
                 {
                     blnprt = PrintImage(PrintImages[i], PageLengths[i]);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    SetMsg(String.Empty, ex.Message);
                 }
                 if (!blnprt)
                 {
