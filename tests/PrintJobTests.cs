@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Vellevia.UsbDev;
 using Xunit;
@@ -249,10 +248,7 @@ namespace SdkTests
         {
             string file = Path.Combine(Path.GetTempPath(), "vellevia-square.png");
             Square(8).Save(file, ImageFormat.Png);
-            var server = new TcpListener(IPAddress.Loopback, 0);
-            server.Start();
-            string url = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/square.png";
-            server.Stop();
+            string url = FreeUrl("square.png");
             var http = new HttpListener();
             http.Prefixes.Add(url.Replace("square.png", ""));
             http.Start();

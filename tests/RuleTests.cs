@@ -224,7 +224,7 @@ namespace SdkTests
             Assert.False(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = lpPages }, "usb#vid_3e75&pid_2027#NONE"));
             Assert.Null(LP.LPPrintUtil.GetPrintResult("usb#vid_3e75&pid_2027#NONE"));
             // a barcode its content cannot make, an image that cannot be fetched
-            foreach (var lpObject in new[] { new LP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontName = "Arial", FontSize = "2" }, new LP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5, FontName = "Arial", FontSize = "2" } })
+            foreach (var lpObject in new[] { new LP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontName = "Arial", FontSize = "2" }, new LP.SDKPrintPageDrawObject { Format = "IMAGE", Content = FreeUrl(), Width = 5, Height = 5, FontName = "Arial", FontSize = "2" } })
             {
                 Assert.False(LP.LPPrintUtil.DoPrint(new LP.SDKLPParamter { PrintSet = new LP.SDKPrintSet(), PrintPages = new List<LP.SDKPrintPage> { new LP.SDKPrintPage { Width = 30, DrawObjects = new List<LP.SDKPrintPageDrawObject> { lpObject } } } }, lp));
             }
@@ -233,7 +233,7 @@ namespace SdkTests
             Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage>() }, sp));
             Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject>() } } }, "usb#vid_3e75&pid_2024#NONE"));
             Assert.Null(SP.SPPrintUtil.GetPrintResult("usb#vid_3e75&pid_2026&mi_00#NONE"));
-            foreach (var spObject in new[] { new SP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new SP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5 } })
+            foreach (var spObject in new[] { new SP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new SP.SDKPrintPageDrawObject { Format = "IMAGE", Content = FreeUrl(), Width = 5, Height = 5 } })
             {
                 Assert.False(SP.SPPrintUtil.DoPrint(new SP.SDKSPParamter { PrintSet = new SP.SDKPrintSet(), PrintPages = new List<SP.SDKPrintPage> { new SP.SDKPrintPage { DrawObjects = new List<SP.SDKPrintPageDrawObject> { spObject } } } }, sp));
             }
@@ -244,7 +244,7 @@ namespace SdkTests
             Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = tpPage }, ""));
             Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = tpPage }, "usb#vid_3e75&pid_202c&mi_00#NONE"));
             Assert.False(TP.TPPrintUtil.CancelPrint("usb#vid_3e75&pid_2029#NONE"));
-            foreach (var tpObject in new[] { new TP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 8, FontSize = "2" }, new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5, FontSize = "2" } })
+            foreach (var tpObject in new[] { new TP.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 8, FontSize = "2" }, new TP.SDKPrintPageDrawObject { Format = "IMAGE", Content = FreeUrl(), Width = 5, Height = 5, FontSize = "2" } })
             {
                 Assert.False(TP.TPPrintUtil.DoPrint(new TP.SDKTPParamter { PrintSet = new TP.SDKPrintSet(), PrintPages = new List<TP.SDKPrintPage> { new TP.SDKPrintPage { DrawObjects = new List<TP.SDKPrintPageDrawObject> { tpObject } } } }, PathOf(TP.TPPrintUtil.GetDevicePaths(), "TP0001")));
             }
@@ -253,7 +253,7 @@ namespace SdkTests
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage>() }, "T50P0001"));
             Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject>() } } }, "TNOPE"));
             Assert.Null(T50.T50PROPrintUtil.GetPrintResult("T0000"));
-            foreach (var t50Object in new[] { new T50.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new T50.SDKPrintPageDrawObject { Format = "IMAGE", Content = ClosedUrl(), Width = 5, Height = 5 } })
+            foreach (var t50Object in new[] { new T50.SDKPrintPageDrawObject { Format = "EAN_13", Content = "ABC", Width = 20, Height = 10, FontSize = "2" }, new T50.SDKPrintPageDrawObject { Format = "IMAGE", Content = FreeUrl(), Width = 5, Height = 5 } })
             {
                 Assert.False(T50.T50PROPrintUtil.DoPrint(new T50.SDKSPParamter { PrintSet = new T50.SDKPrintSet(), PrintPages = new List<T50.SDKPrintPage> { new T50.SDKPrintPage { DrawObjects = new List<T50.SDKPrintPageDrawObject> { t50Object } } } }, "T50P0001"));
             }

@@ -80,14 +80,14 @@ namespace SdkTests
             }
         }
 
-        /// <summary>An image address on this machine that nothing answers.</summary>
-        protected static string ClosedUrl()
+        /// <summary>An image address on a free port of this machine: nothing answers it until a test serves it.</summary>
+        protected static string FreeUrl(string file = "none.png")
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return $"http://127.0.0.1:{port}/none.png";
+            return $"http://127.0.0.1:{port}/{file}";
         }
 
         /// <summary>Runs a print from a working directory where print.bmp cannot be written (it is a directory).</summary>
